@@ -1,6 +1,4 @@
-using Ixvera.Mfg2.ErrorHandling;
 using Ixvera.IFace.Mcat;
-using Ixvera.Persistence;
 
 namespace Ixvera.Ctlrsvc.Mcat2
 {

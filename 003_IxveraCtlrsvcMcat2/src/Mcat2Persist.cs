@@ -11,7 +11,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
     using System.Linq;
     using System;
 
-    using static Mcat2PersistData;
+    using Ixvera.Ctlrsvc.Mcat2.Mcat2PersistData;
+    using MediaFamilyDescriptor = Ixvera.Ctlrsvc.Mcat2.Mcat2PersistData.MediaFamilyDescriptor;
+    using MediaPrintModeDescriptor = Ixvera.Ctlrsvc.Mcat2.Mcat2PersistData.MediaPrintModeDescriptor;
+    using IServerSession = Ixvera.IFace.Persisti.IServerSession;
+    using Range = Ixvera.IFace.Mcat.Range;
 
     public class Mcat2Persist : Module, IMcat2Persist
     {
@@ -57,15 +61,15 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {RemPaperFormatEnum.A2, FormatId.SizeA2},
             {RemPaperFormatEnum.A2HOR, FormatId.SizeA2HOR},
             {RemPaperFormatEnum.A3HOR, FormatId.SizeA3HOR},
-            {RemPaperFormatEnum.A4, FormatId.SizeA4},
-            {RemPaperFormatEnum.A3, FormatId.SizeA3},
+            {RemPaperFormatEnum.A4, FormatId.A4},
+            {RemPaperFormatEnum.A3, FormatId.A3},
             {RemPaperFormatEnum.ANSI_arch_C, FormatId.SizeANSI_arch_C},
             {RemPaperFormatEnum.ANSI_arch_D, FormatId.SizeANSI_arch_D},
             {RemPaperFormatEnum.A4P, FormatId.SizeA4P},
             {RemPaperFormatEnum.Benchdrawing_nr_609, FormatId.SizeGerberBenchdrawing_nr_609},
             {RemPaperFormatEnum.A4L, FormatId.SizeA4L},
-            {RemPaperFormatEnum.A5, FormatId.SizeA5},
-            {RemPaperFormatEnum.A6, FormatId.SizeA6},
+            {RemPaperFormatEnum.A5, FormatId.A5},
+            {RemPaperFormatEnum.A6, FormatId.A6},
             {RemPaperFormatEnum.A4HOR, FormatId.SizeA4HOR},
             {RemPaperFormatEnum.Line_drawing_nr_622, FormatId.SizeGerberLine_drawing_nr_622},
             {RemPaperFormatEnum.Newsprint_nr_386_2, FormatId.SizeGerberNewsprint_nr_386_2},
@@ -341,7 +345,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             var atLeastOnePrintmodeChanged = false;
             foreach (var printmode in mediaFamily.Printmodes) {
-                var compliantPrintmodeParameters = compliantParameterDetails.Where(detail => detail.Scope == ScopeType.SCOPE_PRINT_MODE)
+                var compliantPrintmodeParameters = compliantParameterDetails.Where(detail => detail.Scope == ScopeType.PrintMode)
                     .GroupJoin(
                         printmode.Parameters,
                         detail => detail.Key,
@@ -438,7 +442,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             var printModeParameterDetails = new List<ParameterDetail>();
             foreach (ParameterDetail pd in printModeInternalParameterDetails.Select(kvp => kvp.Value.ParameterDetail)) {
                 Dus.Trace3("Key: " + pd.Key);
-                Dus.Assert(pd.Scope == ScopeType.SCOPE_PRINT_MODE, $"Method should only be called with the print mode parameter details.");
+                Dus.Assert(pd.Scope == ScopeType.PrintMode, $"Method should only be called with the print mode parameter details.");
                 Dus.Trace3("ParameterDetail is for default printmode");
                 IResource parameterDetailsResource = serverSidePrintmodeParameterDetails.CreateChildResource((int)Resources.RES_PARAMETER_DETAIL, SingleResourceProperties, out success);
                 Dus.Assert(success, "Could not create resource");
@@ -802,7 +806,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             }
 
             switch (pd.ParameterType) {
-                case ParameterType.PARAMETER_TYPE_LIST:
+                case ParameterType.Enum:
                     if (pd.HasEnumValues) {
                         var list = pdr.CreateChildResource((int)Resources.RES_LIST_VALUES, ListResourceProperties, out var success);
                         Dus.Assert(success, "Failed to create RES_LIST_VALUES");
@@ -813,7 +817,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         }
                     }
                     break;
-                case ParameterType.PARAMETER_TYPE_RANGE:
+                case ParameterType.Integer:
                     if (pd.HasRange) {
                         if (!pdr.CreateAttribute(CreateReadOnlyAi((int)Attributes.RA_MIN_RANGE, 0, pd.Range.Min.ToString()))) {
                             Dus.Fatal("");

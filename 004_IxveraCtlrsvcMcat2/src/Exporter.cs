@@ -98,15 +98,15 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 switch (id)
                 {
-                    case SpecialMediaId.SpmBlackLine: this.specialMediaExportValues.Add(id, "DefaultAutoGradationAdjustmentHeavy1"); break;
-                    case SpecialMediaId.SpmColorLine: this.specialMediaExportValues.Add(id, "DefaultAutoGradationAdjustmentHeavy2"); break;
-                    case SpecialMediaId.SpmHalftoneLine: this.specialMediaExportValues.Add(id, "DefaultAutoGradationAdjustmentPlain"); break;
-                    case SpecialMediaId.SpmDefaultBanner: this.specialMediaExportValues.Add(id, "DefaultBanner"); break;
-                    case SpecialMediaId.SpmDefaultFrontCover: this.specialMediaExportValues.Add(id, "DefaultFrontCover"); break;
-                    case SpecialMediaId.SpmDefaultBackCover: this.specialMediaExportValues.Add(id, "DefaultBackCover"); break;
-                    case SpecialMediaId.SpmDefaultSlipSheet: this.specialMediaExportValues.Add(id, "DefaultSlipSheet"); break;
-                    case SpecialMediaId.SpmDefaultWhiteSheet: this.specialMediaExportValues.Add(id, "DefaultWhiteSheetTest"); break;
-                    case SpecialMediaId.SpmQaWwFrameLenExt: this.specialMediaExportValues.Add(id, "DefaultQa"); break;
+                    case SpecialMediaId.AutoGradAdjustHeavy1: this.specialMediaExportValues.Add(id, "DefaultAutoGradationAdjustmentHeavy1"); break;
+                    case SpecialMediaId.AutoGradAdjustHeavy2: this.specialMediaExportValues.Add(id, "DefaultAutoGradationAdjustmentHeavy2"); break;
+                    case SpecialMediaId.AutoGradAdjustPlain: this.specialMediaExportValues.Add(id, "DefaultAutoGradationAdjustmentPlain"); break;
+                    case SpecialMediaId.Banner: this.specialMediaExportValues.Add(id, "DefaultBanner"); break;
+                    case SpecialMediaId.FrontCover: this.specialMediaExportValues.Add(id, "DefaultFrontCover"); break;
+                    case SpecialMediaId.RearCover: this.specialMediaExportValues.Add(id, "DefaultBackCover"); break;
+                    case SpecialMediaId.SlipSheet: this.specialMediaExportValues.Add(id, "DefaultSlipSheet"); break;
+                    case SpecialMediaId.WhiteSheetTest: this.specialMediaExportValues.Add(id, "DefaultWhiteSheetTest"); break;
+                    case SpecialMediaId.QA: this.specialMediaExportValues.Add(id, "DefaultQa"); break;
                     default: Dus.Fatal(@"Unknown special media id: " + id.ToString()); break;
                 }
             });
@@ -387,7 +387,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                             // an empty one, is exported as No.
                             outputValue = (p.Value.ToLower() == "true") ? "Yes" : "No";
                             break;
-                        case ParameterType.Enumeration:
+                        case ParameterType.Enum:
                             // An enum value with no export mapping makes the indexer on the next
                             // line throw. AddMedia does not catch this.
                             Dus.Assert(detail.ExportEnumValues.ContainsKey(p.Value), @"Enum [" + p.Key + "] doesn't contain value [" + p.Value + "]");

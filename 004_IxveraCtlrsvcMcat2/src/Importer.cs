@@ -38,49 +38,49 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     {
                         switch (id)
                         {
-                            case SpecialMediaId.ASG_HEAVY_1:
+                            case SpecialMediaId.AutoGradAdjustHeavy1:
                                 {
                                     this.specialMediaImportValues.Add("DefaultAutoGradationAdjustmentHeavy1", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.ASG_HEAVY_2:
+                            case SpecialMediaId.AutoGradAdjustHeavy2:
                                 {
                                     this.specialMediaImportValues.Add("DefaultAutoGradationAdjustmentHeavy2", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.ASG_PLAIN:
+                            case SpecialMediaId.AutoGradAdjustPlain:
                                 {
                                     this.specialMediaImportValues.Add("DefaultAutoGradationAdjustmentPlain", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.BANNER:
+                            case SpecialMediaId.Banner:
                                 {
                                     this.specialMediaImportValues.Add("DefaultBanner", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.COVER_FRONT:
+                            case SpecialMediaId.FrontCover:
                                 {
                                     this.specialMediaImportValues.Add("DefaultFrontCover", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.COVER_BACK:
+                            case SpecialMediaId.RearCover:
                                 {
                                     this.specialMediaImportValues.Add("DefaultBackCover", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.SLIP_SHEET:
+                            case SpecialMediaId.SlipSheet:
                                 {
                                     this.specialMediaImportValues.Add("DefaultSlipSheet", id);
                                     break;
                                 }
 
-                            case SpecialMediaId.STANDARD_TEST_PRINT:
+                            case SpecialMediaId.WhiteSheetTest:
                                 {
                                     this.specialMediaImportValues.Add("DefaultWhiteSheetTest", id);
                                     break;
@@ -397,19 +397,19 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         List<Parameter> parms = null;
                         switch (ipd.Value.ParamType)
                         {
-                            case ParamType.MEDIA:
+                            case ParamType.Media:
                                 {
                                     parms = media.MediaParameters;
                                     break;
                                 }
 
-                            case ParamType.ADJUSTMENT:
+                            case ParamType.Adjust:
                                 {
                                     parms = media.AdjustmentParameters;
                                     break;
                                 }
 
-                            case ParamType.GENERIC:
+                            case ParamType.Generic:
                                 {
                                     // don't do anything
                                     break;
@@ -435,7 +435,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
                             switch (ipd.Value.ParameterDetail.ParameterType)
                             {
-                                case ParameterType.BOOLEAN:
+                                case ParameterType.Boolean:
                                     {
                                         switch (this.RemoveInvalidChars(xapd.Value))
                                         {
@@ -459,7 +459,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                                         break;
                                     }
 
-                                case ParameterType.ENUM:
+                                case ParameterType.Enum:
                                     {
                                         // The raw value is tested here, but the trimmed value is
                                         // compared below, so whitespace around an enum value makes
@@ -484,7 +484,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                                         break;
                                     }
 
-                                case ParameterType.INTEGER:
+                                case ParameterType.Integer:
                                     {
                                         try
                                         {
@@ -509,7 +509,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                                         break;
                                     }
 
-                                case ParameterType.STRING:
+                                case ParameterType.String:
                                     {
                                         p.Value = this.RemoveInvalidChars(xapd.Value);
                                         p.IsDefined = true;
@@ -548,19 +548,19 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         // Set  parms back in media
                         switch (ipd.Value.ParamType)
                         {
-                            case ParamType.GENERIC:
+                            case ParamType.Generic:
                                 {
                                     // don't do anything
                                     break;
                                 }
 
-                            case ParamType.MEDIA:
+                            case ParamType.Media:
                                 {
                                     media.MediaParameters = parms;
                                     break;
                                 }
 
-                            case ParamType.ADJUSTMENT:
+                            case ParamType.Adjust:
                                 {
                                     media.AdjustmentParameters = parms;
                                     break;
@@ -618,7 +618,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 switch (ipd.ParamType)
                 {
-                    case ParamType.MEDIA:
+                    case ParamType.Media:
                         while (true)
                         {
                             if (mps.Exists(p => p.Key == ipd.ParameterDetail.Key))
@@ -634,7 +634,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
                         break;
 
-                    case ParamType.ADJUSTMENT:
+                    case ParamType.Adjust:
                         while (true)
                         {
                             if (aps.Exists(p => p.Key == ipd.ParameterDetail.Key))
@@ -648,7 +648,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
                         break;
 
-                    case ParamType.GENERIC:
+                    case ParamType.Generic:
                         // Of the generic parameters, only thickness and its accuracy are taken
                         // from existing media; the others come from the file or the defaults.
                         if (ipd.ParameterDetail.Key == "thickness" || ipd.ParameterDetail.Key == "thickness_accuracy")

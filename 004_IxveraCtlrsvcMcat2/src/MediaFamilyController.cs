@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ixvera.Ctlrsvc.Mcat2.DataModel;
 using Ixvera.Ctlrsvc.Mcat2.InternalDataModel;
 using Ixvera.Ctlrsvc.Mcat2.Services;
 using Ixvera.Ctlrsvc.Mcat2.Utils;
@@ -506,7 +505,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
       // Only this notification carries the parameter details. All the others pass null.
       FireFamilyChanged("Parameter details updated", mf.ParameterDetails);
 
-      return MediaFamilyActionResult.OK;
+      return MediaFamilyActionResult.Ok;
     }
 
     // CalculateNextFreePrintModeIdCallback made `internal` by DUPJ-962.

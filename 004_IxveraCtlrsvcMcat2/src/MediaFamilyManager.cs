@@ -13,6 +13,8 @@ using Halftone = System.String;
 using ParamList = System.Collections.Generic.IEnumerable<Ixvera.IFace.Mcat.ParameterDetail>;
 using MediaFamilyChanged_ = System.Collections.Generic.List<Ixvera.IFace.Mcat.ChangedMediaFamily>;
 using MediaFamilyAdded_ = System.Collections.Generic.List<Ixvera.IFace.Mcat.AddedMediaFamily>;
+using MediaFamilyDescriptor = Ixvera.IFace.Mcat.MediaFamilyDescriptor;
+using MediaPrintModeDescriptor = Ixvera.IFace.Mcat.MediaPrintModeDescriptor;
 
 namespace Ixvera.Ctlrsvc.Mcat2
 {
@@ -83,7 +85,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             CreateDefaultParameterDetails(internalParameterDetails);
             adjustParameterDetails =
                 internalParameterDetails
-                .Where(ipd => ipd.ParamType == ParamType.FamilyApply)
+                .Where(ipd => ipd.ParamType == ParamType.Adjust)
                 .Select(ipd => ipd.ParameterDetail)
                 .ToList();
 

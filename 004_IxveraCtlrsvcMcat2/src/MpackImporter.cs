@@ -290,9 +290,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			var commitResult = ImportMediaToCatalog(mediaList);
 			// A commit that reports nothing or a failure overrides a success from the storing
 			// loop.
-			if (commitResult == CommitResult.NothingToCommit)
+			if (commitResult == CommitResult.CR_SUCCESS_IMMEDIATE)
 				status = ReadMpackResultCode.ReadFailedDueToNoMediaFoundReadMpackResult;
-			else if (commitResult == CommitResult.Failed)
+			else if (commitResult == CommitResult.FAIL)
 				status = ReadMpackResultCode.UnableToLoadFileWithArgsForReadMpackResult;
 
 			if (status != ReadMpackResultCode.ReadSuccessfulReadMpackResult)
@@ -415,7 +415,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 				if (version == null || importer.RemoveInvalidChars(version.Value) != "1.1")
 				{
 					Dus.Trace2("Syntax error");
-					importer.AddParseError(doc.Root, 0, ReadError.InvalidSyntaxForReadError, "Error parsing version, should be: 1.1");
+					importer.AddParseError(doc.Root, 0, ReadError.Error, "Error parsing version, should be: 1.1");
 				}
 				else
 				{
@@ -434,12 +434,12 @@ namespace Ixvera.Ctlrsvc.Mcat2
 							// recorded once the count goes past MaxNumberOfMedia.
 							if (it.NumberOfMedia > it.MaxNumberOfMedia)
 							{
-								importer.AddParseError(media, id, ReadError.TooManyError, "Too many media");
+								importer.AddParseError(media, id, ReadError.TooManyMedia, "Too many media");
 							}
 						}
 						else
 						{
-							importer.AddParseError(media, 0, ReadError.InvalidSyntaxForReadError,
+							importer.AddParseError(media, 0, ReadError.Error,
 								"Invalid media item: " + media.Name.LocalName);
 						}
 					}

@@ -6,7 +6,7 @@ using Ixvera.Proglibs.Dus;
 
 namespace Ixvera.Ctlrsvc.Mcat2
 {
-    class ProductSpecificConverter
+    static class ProductSpecificConverter
     {
         /// <summary>
         /// Copies the generic key/value list into the typed fields of the media.
@@ -1973,7 +1973,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     // the adjustment list, matching how AddParam routed them.
                     switch (kvp.Value.ParamType)
                     {
-                        case ParamType.Product:
+                        case ParamType.Media:
                             if (!mediaParameters.Exists((p) => p.Key == kvp.Key))
                             {
                                 Ixvera.IFace.Mcat.Parameter param =
@@ -1985,7 +1985,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                                 mediaParameters.Add(param);
                             }
                             break;
-                        case ParamType.Adjustment:
+                        case ParamType.Adjust:
                             if (!adjustmentParameters.Exists((p) => p.Key == kvp.Key))
                             {
                                 Ixvera.IFace.Mcat.Parameter param =
@@ -2070,10 +2070,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
             parameter.IsDefined = true;
             switch (details[key].ParamType)
             {
-                case ParamType.Product:
+                case ParamType.Media:
                     mediaParameters.Add(parameter);
                     break;
-                case ParamType.Adjustment:
+                case ParamType.Adjust:
                     adjustmentParameters.Add(parameter);
                     break;
                 case ParamType.Generic:
@@ -2098,10 +2098,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
             parameter.IsDefined = true;
             switch (details[key].ParamType)
             {
-                case ParamType.Product:
+                case ParamType.Media:
                     mediaParameters.Add(parameter);
                     break;
-                case ParamType.Adjustment:
+                case ParamType.Adjust:
                     adjustmentParameters.Add(parameter);
                     break;
                 case ParamType.Generic:
@@ -2126,10 +2126,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
             parameter.IsDefined = true;
             switch (details[key].ParamType)
             {
-                case ParamType.Product:
+                case ParamType.Media:
                     mediaParameters.Add(parameter);
                     break;
-                case ParamType.Adjustment:
+                case ParamType.Adjust:
                     adjustmentParameters.Add(parameter);
                     break;
                 case ParamType.Generic:
@@ -2471,7 +2471,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// PerformDirtyHackTrident(Media) produces.
         /// </summary>
         internal static List<ParameterDetail>
-        PerformDirtyHackTrident(List<ParameterDetail> details)
+        PerformDirtyHackTrident(this List<ParameterDetail> details)
         {
             // Each delta entry is replaced in place by a measured-size entry, so the list keeps
             // its order and length.

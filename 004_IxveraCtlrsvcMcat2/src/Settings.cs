@@ -312,6 +312,44 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 case FormatId.A4TAB:        return "FORMATID_FORMAT_A4TAB";
                 case FormatId.LetterTab:    return "FORMATID_FORMAT_LETTERTAB";
                 case FormatId.Letter825x10: return "FORMATID_FORMAT_LETTER_825X10";
+                //Wide and drawing formats of the persisted paper-format list
+                case FormatId.SizeVar_Width_50x157:              return "FORMATID_FORMAT_VAR_WIDTH_50X157";
+                case FormatId.SizeVar_Width_40x157:              return "FORMATID_FORMAT_VAR_WIDTH_40X157";
+                case FormatId.SizeVar_Width_30x157:              return "FORMATID_FORMAT_VAR_WIDTH_30X157";
+                case FormatId.SizeB0:                            return "FORMATID_FORMAT_B0";
+                case FormatId.SizeB0P:                           return "FORMATID_FORMAT_B0P";
+                case FormatId.SizeB0L:                           return "FORMATID_FORMAT_B0L";
+                case FormatId.SizeB1HOR:                         return "FORMATID_FORMAT_B1HOR";
+                case FormatId.SizeBBGX1:                         return "FORMATID_FORMAT_BBGX1";
+                case FormatId.SizeA0:                            return "FORMATID_FORMAT_A0";
+                case FormatId.SizeA1:                            return "FORMATID_FORMAT_A1";
+                case FormatId.SizeCustom1:                       return "FORMATID_FORMAT_CUSTOM1";
+                case FormatId.SizeA2:                            return "FORMATID_FORMAT_A2";
+                case FormatId.SizeA2HOR:                         return "FORMATID_FORMAT_A2HOR";
+                case FormatId.SizeA3HOR:                         return "FORMATID_FORMAT_A3HOR";
+                case FormatId.SizeANSI_arch_C:                   return "FORMATID_FORMAT_ANSI_ARCH_C";
+                case FormatId.SizeANSI_arch_D:                   return "FORMATID_FORMAT_ANSI_ARCH_D";
+                case FormatId.SizeA4P:                           return "FORMATID_FORMAT_A4P";
+                case FormatId.SizeGerberBenchdrawing_nr_609:     return "FORMATID_FORMAT_GERBER_BENCHDRAWING_NR_609";
+                case FormatId.SizeA4L:                           return "FORMATID_FORMAT_A4L";
+                case FormatId.SizeA4HOR:                         return "FORMATID_FORMAT_A4HOR";
+                case FormatId.SizeGerberLine_drawing_nr_622:     return "FORMATID_FORMAT_GERBER_LINE_DRAWING_NR_622";
+                case FormatId.SizeGerberNewsprint_nr_386_2:      return "FORMATID_FORMAT_GERBER_NEWSPRINT_NR_386_2";
+                case FormatId.SizeGerberNewsprint_nr_386C:       return "FORMATID_FORMAT_GERBER_NEWSPRINT_NR_386C";
+                case FormatId.SizeGerberNewsprint_nr_386:        return "FORMATID_FORMAT_GERBER_NEWSPRINT_NR_386";
+                case FormatId.SizeGerberTracing_nr_609:          return "FORMATID_FORMAT_GERBER_TRACING_NR_609";
+                case FormatId.SizeGerberYellow_tracing_nr_622X2: return "FORMATID_FORMAT_GERBER_YELLOW_TRACING_NR_622X2";
+                case FormatId.SizeGerberYellow_tracing_nr_622:   return "FORMATID_FORMAT_GERBER_YELLOW_TRACING_NR_622";
+                case FormatId.SizeARCH_A:                        return "FORMATID_FORMAT_ARCH_A";
+                case FormatId.SizeARCH_B:                        return "FORMATID_FORMAT_ARCH_B";
+                case FormatId.SizeARCH_C:                        return "FORMATID_FORMAT_ARCH_C";
+                case FormatId.SizeARCH_D:                        return "FORMATID_FORMAT_ARCH_D";
+                case FormatId.SizeARCH_E:                        return "FORMATID_FORMAT_ARCH_E";
+                case FormatId.SizeARCH_E1:                       return "FORMATID_FORMAT_ARCH_E1";
+                case FormatId.SizeB1LAND:                        return "FORMATID_FORMAT_B1LAND";
+                case FormatId.SizeB2LAND:                        return "FORMATID_FORMAT_B2LAND";
+                case FormatId.SizeB3LAND:                        return "FORMATID_FORMAT_B3LAND";
+                case FormatId.SizeB4LAND:                        return "FORMATID_FORMAT_B4LAND";
             }
 
             // Reached only by an enum value with no case above. CheckAllFormatIds triggers it when

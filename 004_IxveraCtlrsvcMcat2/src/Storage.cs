@@ -4,7 +4,6 @@ using System.Linq;
 using Ixvera.IFace.Mcat;
 using Ixvera.Proglibs.AO;
 using Ixvera.Proglibs.Dus;
-using Ixvera.Utils;
 
 namespace Ixvera.Ctlrsvc.Mcat2
 {
@@ -100,7 +99,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
             // Stored media keep their persisted ids. AddCachedMedia raises MediaId to the highest
             // one, so new media get ids above them.
-            InitializeMedia(MediaType.MEDIA, innerData.Value.Persist.GetMedia());
+            InitializeMedia(MediaType.Normal, innerData.Value.Persist.GetMedia());
 
             innerData.Value.State = State.Idle;
             return ids;
@@ -360,7 +359,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             if (innerData.Value.FactoryDefaultMediaList == null)
             {
                 innerData.Value.FactoryDefaultMediaList = new List<Media>();
-                InitializeMedia(MediaType.FACTORY_DEFAULT, innerData.Value.Persist.GetFactoryDefaultMedia());
+                InitializeMedia(MediaType.FactoryDefault, innerData.Value.Persist.GetFactoryDefaultMedia());
             }
             // MediaId is read again on each pass, and AddCachedMedia raises it, so every default
             // gets the next fresh id. For example, with MediaId 12 the defaults get ids 13, 14, 15
@@ -543,9 +542,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
             if (innerData.Value.Server.MediaInternalParameterDetails.ContainsKey("media_family"))
             {
                 var internalFamilyParameterDetails = innerData.Value.Server.MediaInternalParameterDetails["media_family"];
-                var parameters = internalFamilyParameterDetails.ParamType == ParamType.PT_GENERIC
+                var parameters = internalFamilyParameterDetails.ParamType == ParamType.Generic
                     ? media.GenericParameters
-                    : internalFamilyParameterDetails.ParamType == ParamType.PT_MEDIA
+                    : internalFamilyParameterDetails.ParamType == ParamType.Media
                         ? media.MediaParameters
                         : media.AdjustmentParameters;
                 var familyParameter = parameters.Find(prm => prm.Key == internalFamilyParameterDetails.ParameterDetail.Key);
@@ -554,9 +553,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 if (familyParameter != null && !innerData.Value.Server.MediaFamilyNames.Contains(familyParameter.Value))
                 {
                     Dus.Trace3("Overriding media family name");
-                    var defmedfamparam = (internalFamilyParameterDetails.ParamType == ParamType.PT_GENERIC
+                    var defmedfamparam = (internalFamilyParameterDetails.ParamType == ParamType.Generic
                         ? defaultMedia.GenericParameters
-                        : internalFamilyParameterDetails.ParamType == ParamType.PT_MEDIA
+                        : internalFamilyParameterDetails.ParamType == ParamType.Media
                             ? defaultMedia.MediaParameters
                             : defaultMedia.AdjustmentParameters).Find(prm => prm.Key == familyParameter.Key);
                     if (defmedfamparam != null)
@@ -565,13 +564,13 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         familyParameter.IsDefined = !innerData.Value.Server.MediaInternalParameterDetails[familyParameter.Key].ParameterDetail.Critical;
                         switch (internalFamilyParameterDetails.ParamType)
                         {
-                            case ParamType.PT_GENERIC:
+                            case ParamType.Generic:
                                 media.GenericParameters = parameters;
                                 break;
-                            case ParamType.PT_MEDIA:
+                            case ParamType.Media:
                                 media.MediaParameters = parameters;
                                 break;
-                            case ParamType.PT_ADJUSTMENT:
+                            case ParamType.Adjust:
                                 media.AdjustmentParameters = parameters;
                                 break;
                             default:
@@ -587,11 +586,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
             // Only MEDIA goes into the live cache. FACTORY_DEFAULT media wait in their own list
             // until a revert.
-            if (mediaType == MediaType.MEDIA)
+            if (mediaType == MediaType.Normal)
             {
                 AddCachedMedia(id, media);
             }
-            else if (mediaType == MediaType.FACTORY_DEFAULT)
+            else if (mediaType == MediaType.FactoryDefault)
             {
                 innerData.Value.FactoryDefaultMediaList.Add(media);
             }
@@ -626,7 +625,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 var filtertype = details.ParameterDetail.ParameterType;
                 switch (filtertype)
                 {
-                    case ParameterType.PT_BOOL:
+                    case ParameterType.Boolean:
                         try
                         {
                             bool b = bool.Parse(param.Value);
@@ -640,17 +639,17 @@ namespace Ixvera.Ctlrsvc.Mcat2
                             Dus.Fatal("Parameter [" + param.Key + "] has no boolean value [" + param.Value + "]");
                         }
                         break;
-                    case ParameterType.PT_ENUM:
+                    case ParameterType.Enum:
                         // Enum values must match exactly. Case is not ignored.
                         Dus.Assert(details.ParameterDetail.EnumValues.Contains(param.Value), "Parameter [" + param.Key + "] has invalid value [" + param.Value + "]");
                         break;
-                    case ParameterType.PT_INT:
+                    case ParameterType.Integer:
                         if (!int.TryParse(param.Value, out var ii))
                         {
                             Dus.Fatal("Parameter [" + param.Key + "] has no integer value [" + param.Value + "]");
                         }
                         break;
-                    case ParameterType.PT_STRING:
+                    case ParameterType.String:
                         break;
                     default:
                         Dus.Fatal("Unknown parameter type: " + details.ParameterDetail.ParameterType);
@@ -658,9 +657,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 }
             }
 
-            m.GenericParameters.ForEach(p => { AddParameter(p, ParamType.PT_GENERIC); genericParameters.Add(ipds[p.Key].Order, p); });
-            m.MediaParameters.ForEach(p => { AddParameter(p, ParamType.PT_MEDIA); mediaParameters.Add(ipds[p.Key].Order, p); });
-            m.AdjustmentParameters.ForEach(p => { AddParameter(p, ParamType.PT_ADJUSTMENT); adjustmentParameters.Add(ipds[p.Key].Order, p); });
+            m.GenericParameters.ForEach(p => { AddParameter(p, ParamType.Generic); genericParameters.Add(ipds[p.Key].Order, p); });
+            m.MediaParameters.ForEach(p => { AddParameter(p, ParamType.Media); mediaParameters.Add(ipds[p.Key].Order, p); });
+            m.AdjustmentParameters.ForEach(p => { AddParameter(p, ParamType.Adjust); adjustmentParameters.Add(ipds[p.Key].Order, p); });
 
             m.GenericParameters = new List<Parameter>(genericParameters.Values);
             m.MediaParameters = new List<Parameter>(mediaParameters.Values);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using Range = Ixvera.IFace.Mcat.Range;
 
 namespace Ixvera.Ctlrsvc.Mcat2
 {

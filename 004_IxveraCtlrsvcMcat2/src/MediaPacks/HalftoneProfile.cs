@@ -1,4 +1,3 @@
-using Ixvera.DS.SerializationExtensions;
 using System.Xml.Serialization;
 
 namespace Ixvera.Ctlrsvc.MCat2.MediaPacks

@@ -6,6 +6,7 @@ using Ixvera.Proglibs.Dus;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Range = Ixvera.IFace.Mcat.Range;
 
 namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
 {
@@ -34,17 +35,17 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
                     {
                         ExportKey = "SheetThickness",
                         Order = server.AllInternalParameterDetails.Max(pd => pd.Value.Order) + 1,
-                        ParamType = ParamType.ADJUSTMENT_ONLY,
+                        ParamType = ParamType.Adjust,
                         ExportEnumValues = null,//legacy mediapack version 1 didn't use enums at all
                         ParameterDetail = new ParameterDetail()
                         {
                             Key = "sheet_thickness",
                             Group = "default",
-                            ParameterType = ParameterType.Lut,
+                            ParameterType = ParameterType.Integer,
                             Visible = true,
                             Editable = false,
                             Licensed = false,
-                            Scope = ScopeType.MEDIA,
+                            Scope = ScopeType.Media,
                             Defaultvalue = 100.ToString(),
                             Unit = Unit.MICRON,
                             Range = new Range() { Min = 50, Max = 400 },
@@ -161,7 +162,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
         private static List<Parameter> GetMediaGroupingKey(MediaFamily family, Media media)
         {
             return media.AdjustmentParameters
-                .Where(p => family.Parameterdetails.Exists(pd => pd.Key == p.Key && pd.Scope == ScopeType.MEDIAPRINTMODE))
+                .Where(p => family.Parameterdetails.Exists(pd => pd.Key == p.Key && pd.Scope == ScopeType.PrintMode))
                 .OrderBy(p => p.Key)
                 .ToList();
         }

@@ -1,4 +1,3 @@
-using Ixvera.DS.SerializationExtensions;
 using System;
 using System.Collections.Generic;
 using System.IO;

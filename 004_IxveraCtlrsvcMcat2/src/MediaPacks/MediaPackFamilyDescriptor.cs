@@ -1,4 +1,3 @@
-using Ixvera.DS.SerializationExtensions;
 
 namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
 {

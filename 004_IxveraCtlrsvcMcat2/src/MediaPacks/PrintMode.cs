@@ -1,4 +1,3 @@
-using Ixvera.DS.SerializationExtensions;
 using Ixvera.IFace.Mcat;
 using System.Collections.Generic;
 using System.Xml.Serialization;

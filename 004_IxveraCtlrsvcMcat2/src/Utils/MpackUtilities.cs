@@ -64,7 +64,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
 
       MakeParametersCompliant(mpackPrintmodeParams, familyDetails);
 
-      CompleteWithSystemParameters(mpackPrintmodeParams, familyDetails, referenceDetails, ScopeType.Printmode, ParamType.Adjust);
+      CompleteWithSystemParameters(mpackPrintmodeParams, familyDetails, referenceDetails, ScopeType.PrintMode, ParamType.Adjust);
 
       return mpackPrintmodeParams;
     }
@@ -82,7 +82,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
       // reads the type of the detail it finds.
       mediaParams.RemoveAll(p => !rd.Exists(spd => spd.ParameterDetail.Key == p.Key));
       MakeParametersCompliant(mediaParams, familyDetails);
-      CompleteWithSystemParameters(mediaParams, familyDetails, referenceDetails, ScopeType.Media, ParamType.Print);
+      CompleteWithSystemParameters(mediaParams, familyDetails, referenceDetails, ScopeType.Media, ParamType.Media);
 
       // Only system media type parameters are relevant
       adjustParams.RemoveAll(p => !rd.Exists(spd => spd.ParameterDetail.Key == p.Key));
@@ -130,11 +130,11 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
     {
       switch (detail.ParameterType)
       {
-        case Ixvera.IFace.Mcat.ParameterType.bool_:
+        case Ixvera.IFace.Mcat.ParameterType.Boolean:
           // Bool values are only checked, never changed. Any case of "true" or "false" passes.
           return parameter.Value.ToLower() == "true" || parameter.Value.ToLower() == "false";
 
-        case Ixvera.IFace.Mcat.ParameterType.enum_:
+        case Ixvera.IFace.Mcat.ParameterType.Enum:
 
           // An invalid enum value is replaced by the default when it is allowed, otherwise by the
           // first allowed value.
@@ -156,7 +156,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
           }
           return true;
 
-        case Ixvera.IFace.Mcat.ParameterType.int_:
+        case Ixvera.IFace.Mcat.ParameterType.Integer:
 
           if (detail.HasRange)
           {
@@ -169,7 +169,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
           }
           return true;
 
-        case Ixvera.IFace.Mcat.ParameterType.str_:
+        case Ixvera.IFace.Mcat.ParameterType.String:
           // assume anything is valid...
           return true;
 
@@ -196,16 +196,16 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
         parameterDetail.Visible = false;
 
       // clean up the stuff for what we don't have values
-      if (parameterDetail.ParameterType != Ixvera.IFace.Mcat.ParameterType.enum_)
+      if (parameterDetail.ParameterType != Ixvera.IFace.Mcat.ParameterType.Enum)
         parameterDetail.EnumValues = null;
       // Clearing these leaves only the data that fits the detail type, so the checks below see
       // consistent fields.
-      if (parameterDetail.ParameterType != Ixvera.IFace.Mcat.ParameterType.int_)
+      if (parameterDetail.ParameterType != Ixvera.IFace.Mcat.ParameterType.Integer)
         parameterDetail.Range = null;
 
       switch (parameterDetail.ParameterType)
       {
-        case Ixvera.IFace.Mcat.ParameterType.enum_:
+        case Ixvera.IFace.Mcat.ParameterType.Enum:
 
           if (!parameterDetail.HasEnumValues)
             throw new Exception("Invalid parameter detail enum: " + parameterDetail.Key);
@@ -217,7 +217,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
           if (parameterDetail.EnumValues.Count == 0)
             parameterDetail.EnumValues.Add(referenceDetail.Defaultvalue);
           break;
-        case Ixvera.IFace.Mcat.ParameterType.int_:
+        case Ixvera.IFace.Mcat.ParameterType.Integer:
 
           // Without a range on both sides nothing is clipped and the default value is not checked.
           if (!referenceDetail.HasRange || !parameterDetail.HasRange)
@@ -246,8 +246,8 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
             parameterDetail.Defaultvalue = parameterDetail.Range.Min.ToString();
 
           break;
-        case Ixvera.IFace.Mcat.ParameterType.str_:
-        case Ixvera.IFace.Mcat.ParameterType.bool_:
+        case Ixvera.IFace.Mcat.ParameterType.String:
+        case Ixvera.IFace.Mcat.ParameterType.Boolean:
           // no work needed
           break;
 

@@ -23,7 +23,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 
 			switch (inputDetail.ParameterType)
 			{
-				case ParameterType.INT:
+				case ParameterType.Integer:
 					{
 						var newValue = restrictiveParameter.GetIntValue();
 						// A value outside the range is ignored rather than clamped, so the copy
@@ -45,7 +45,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 						return new ParameterDetail(inputDetail);
 					}
 
-				case ParameterType.ENUM:
+				case ParameterType.Enum:
 					{
 						// Narrows the choices to the single tail value only when that value is
 						// already allowed.
@@ -60,8 +60,8 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 						return new ParameterDetail(inputDetail);
 					}
 
-				case ParameterType.STRING:
-				case ParameterType.FLAG:
+				case ParameterType.String:
+				case ParameterType.Boolean:
 					return new ParameterDetail(inputDetail);
 
 				default:
@@ -78,7 +78,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 		{
 			switch (parameterDetail.ParameterType)
 			{
-				case ParameterType.INT:
+				case ParameterType.Integer:
 					{
 						// Example: range 10..50, value 70 becomes 50, value 3 becomes 10.
 						var clampedValue = Clamp(parameter.GetIntValue(), parameterDetail.Range.Min, parameterDetail.Range.Max);
@@ -86,7 +86,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 						break;
 					}
 
-				case ParameterType.ENUM:
+				case ParameterType.Enum:
 					{
 						if (!parameterDetail.EnumValues.Contains(parameter.Value))
 						{
@@ -97,8 +97,8 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 						break;
 					}
 
-				case ParameterType.STRING:
-				case ParameterType.FLAG:
+				case ParameterType.String:
+				case ParameterType.Boolean:
 					break;
 
 				default:
@@ -160,7 +160,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 			var newDetail = new ParameterDetail(parameterDetail);
 			switch (parameterDetail.ParameterType)
 			{
-				case ParameterType.INT:
+				case ParameterType.Integer:
 					// Both bounds are clamped into the reference range, e.g. 0..200 against
 					// 50..100 gives 50..100.
 					var min = Clamp(parameterDetail.Range.Min, referenceDetail.Range.Min, referenceDetail.Range.Max);
@@ -175,7 +175,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 					newDetail.Range.StepSize = referenceDetail.Range.StepSize;
 					break;
 
-				case ParameterType.ENUM:
+				case ParameterType.Enum:
 					// Keeps only choices allowed by both, in this detail's order.
 					newDetail.EnumValues = parameterDetail.EnumValues.Intersect(referenceDetail.EnumValues).ToList();
 					if (newDetail.EnumValues.Count == 0)
@@ -192,8 +192,8 @@ namespace Ixvera.Ctlrsvc.MCat2.Extensions
 					}
 					break;
 
-				case ParameterType.STRING:
-				case ParameterType.FLAG:
+				case ParameterType.String:
+				case ParameterType.Boolean:
 					break;
 
 				default:

@@ -1,0 +1,149 @@
+// Stand-in for the colour-management server (Colori): one CM set, written from its callers in
+// MCat2 (PrintModeService, MediaFamilyController, Extensions), not from the real product.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Ixvera.IFace.Colori
+{
+    /// <summary>
+    /// One CM set held by <see cref="ColorServer"/>. Every change is saved by the owner; a set
+    /// that was removed from the server can still be changed but is no longer saved.
+    /// </summary>
+    internal sealed class CMSet : ICMSet
+    {
+        /// <summary>State of one halftone and sheet side.</summary>
+        internal sealed class SideState
+        {
+            public CMYKCurves Curves;
+            public DateTime? Date;
+            public bool Target;
+            public bool IsEmpty => Curves == null && Date == null && !Target;
+        }
+
+        static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        readonly ColorServer owner;
+        internal readonly Dictionary<string, string> Profiles = new Dictionary<string, string>(StringComparer.Ordinal);
+        internal readonly Dictionary<string, CmykCurveSettings> Adjustments = new Dictionary<string, CmykCurveSettings>(StringComparer.Ordinal);
+        internal readonly Dictionary<(string Halftone, SheetSide Side), SideState> Sides = new Dictionary<(string, SheetSide), SideState>();
+        internal string Name { get; }
+        internal string Description;
+        internal bool G7;
+        internal int Interval;
+        internal MediaSpecification Media;
+
+        internal CMSet(ColorServer owner, string name)
+        {
+            this.owner = owner;
+            Name = name;
+        }
+
+        /// <summary>Deep copy under a new name; the opaque curve and media objects are cloned.</summary>
+        internal CMSet CopyAs(string name)
+        {
+            var copy = new CMSet(owner, name) { Description = Description, G7 = G7, Interval = Interval, Media = Clone(Media) };
+            foreach (var p in Profiles) copy.Profiles[p.Key] = p.Value;
+            foreach (var a in Adjustments) copy.Adjustments[a.Key] = Clone(a.Value);
+            foreach (var s in Sides) copy.Sides[s.Key] = new SideState { Curves = Clone(s.Value.Curves), Date = s.Value.Date, Target = s.Value.Target };
+            return copy;
+        }
+
+        internal static T Clone<T>(T value) where T : class => value == null ? null : (T)memberwiseClone.Invoke(value, null);
+
+        static (string, SheetSide) Key(HalftoneSheetSide halftoneSheetSide)
+        {
+            if (halftoneSheetSide == null) throw new ArgumentNullException(nameof(halftoneSheetSide));
+            if (halftoneSheetSide.Halftone == null) throw new ArgumentException("Halftone is null", nameof(halftoneSheetSide));
+            return (halftoneSheetSide.Halftone, halftoneSheetSide.SheetSide);
+        }
+
+        static string Check(string halftone) => halftone ?? throw new ArgumentNullException(nameof(halftone));
+
+        T Read<T>(Func<T> read)
+        {
+            lock (owner.Sync) return read();
+        }
+
+        void Change(Action change)
+        {
+            lock (owner.Sync)
+            {
+                change();
+                owner.Changed(this);
+            }
+        }
+
+        SideState Side(HalftoneSheetSide halftoneSheetSide)
+        {
+            Sides.TryGetValue(Key(halftoneSheetSide), out var state);
+            return state;
+        }
+
+        void DropIfEmpty(HalftoneSheetSide halftoneSheetSide)
+        {
+            var key = Key(halftoneSheetSide);
+            if (Sides.TryGetValue(key, out var state) && state.IsEmpty) Sides.Remove(key);
+        }
+
+        public bool IsG7() => Read(() => G7);
+        public void SetG7(bool g7) => Change(() => G7 = g7);
+        public void SetDescription(string description) => Change(() => Description = description);
+        public int GetCalibrationInterval() => Read(() => Interval);
+
+        public void SetCalibrationInterval(int interval) => Change(() => Interval = interval);
+
+        public bool HasMediaForCalibration() => Read(() => Media != null);
+        public MediaSpecification GetMediaForCalibration() => Read(() => Media);
+        public void SetMediaForCalibration(MediaSpecification media) => Change(() => Media = media);
+        public void ClearMediaForCalibration() => Change(() => Media = null);
+
+        public void SetProfile(string halftone, string profile) => Change(() =>
+        {
+            if (profile == null) Profiles.Remove(Check(halftone));
+            else Profiles[Check(halftone)] = profile;
+        });
+
+        public string GetProfile(string halftone) => Read(() => Profiles.TryGetValue(Check(halftone), out var profile) ? profile : null);
+        public CMYKCurves GetCalibration(HalftoneSheetSide halftoneSheetSide) => Read(() => Side(halftoneSheetSide)?.Curves);
+        public DateTime? GetCalibrationDate(HalftoneSheetSide halftoneSheetSide) => Read(() => Side(halftoneSheetSide)?.Date);
+        public bool HasCalibration(HalftoneSheetSide halftoneSheetSide) => Read(() => Side(halftoneSheetSide)?.Curves != null);
+
+        /// <summary>Stores the curves, stamps the date and makes this calibration the target.</summary>
+        public void SetCalibration(HalftoneSheetSide halftoneSheetSide, CMYKCurves curves)
+        {
+            if (curves == null) throw new ArgumentNullException(nameof(curves));
+            var key = Key(halftoneSheetSide);
+            Change(() => Sides[key] = new SideState { Curves = curves, Date = DateTime.Now, Target = true });
+        }
+
+        /// <summary>Removes curves and date; the target stays.</summary>
+        public void ClearCalibration(HalftoneSheetSide halftoneSheetSide) => Change(() =>
+        {
+            var state = Side(halftoneSheetSide);
+            if (state == null) return;
+            state.Curves = null;
+            state.Date = null;
+            DropIfEmpty(halftoneSheetSide);
+        });
+
+        /// <summary>Removes the target only; curves and date stay.</summary>
+        public void ClearCalibrationTarget(HalftoneSheetSide halftoneSheetSide) => Change(() =>
+        {
+            var state = Side(halftoneSheetSide);
+            if (state == null) return;
+            state.Target = false;
+            DropIfEmpty(halftoneSheetSide);
+        });
+
+        public CmykCurveSettings GetAdjustment(string halftone) => Read(() => Adjustments.TryGetValue(Check(halftone), out var settings) ? settings : null);
+
+        public void SetAdjustment(string halftone, CmykCurveSettings settings) => Change(() =>
+        {
+            if (settings == null) Adjustments.Remove(Check(halftone));
+            else Adjustments[Check(halftone)] = settings;
+        });
+
+        public void ClearAdjustment(string halftone) => Change(() => Adjustments.Remove(Check(halftone)));
+    }
+}
