@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using Ixvera.IFace.Mcat;
 using Xunit;
 
 namespace Mcat2.Tests
@@ -18,6 +20,23 @@ namespace Mcat2.Tests
 
             host.Restart();
             Assert.Equal(3, host.Host.Server.NumberOfMedia);
+        }
+
+        [Fact]
+        public void MediaStoredWithAnUnknownFamilyComeBackWithTheDefaultFamily()
+        {
+            using var host = new TestHost();
+            host.Restart(() =>
+            {
+                var file = Path.Combine(host.DataFolder, "persist.xml");
+                var text = File.ReadAllText(file);
+                const string family = "<Attribute id=\"RA_KEY\">media_family</Attribute>\n              <Attribute id=\"RA_VALUE\">Plain</Attribute>";
+                Assert.Contains(family, text);
+                File.WriteAllText(file, text.Replace(family, family.Replace(">Plain<", ">Gone<")));
+            });
+            var it = host.Register().OpenCatalog();
+            var families = Enumerable.Range(0, 3).Select(_ => { it.GetNextMedia(out var m); return m.ProductSpecificParameters.MediaFamily; });
+            Assert.Equal(new[] { "Plain", "Plain", "Plain" }, families);
         }
     }
 }

@@ -22,9 +22,10 @@ namespace Mcat2.Tests
         public IServerSession Register() => Host.Server.Register(this);
 
         /// <summary>Stops the program and starts it again on the same data folder.</summary>
-        public void Restart()
+        public void Restart(Action whileStopped = null)
         {
             Host.Stop();
+            whileStopped?.Invoke();
             Host = McatHost.Start(new HostOptions { DataFolder = DataFolder });
         }
 
