@@ -10,6 +10,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
     using Ixvera.ctlrsvc.Persist.Types;
     using System.Linq;
     using System;
+    using System.Threading.Tasks;
 
     using Ixvera.Ctlrsvc.Mcat2.Mcat2PersistData;
     using MediaFamilyDescriptor = Ixvera.Ctlrsvc.Mcat2.Mcat2PersistData.MediaFamilyDescriptor;
@@ -167,21 +168,25 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         /// <summary>
         /// Both restore steps are queued on the active object. The catalogue is rebuilt before the
-        /// families are reset.
+        /// families are reset. When a step fails, the restore is flagged for after a restart.
         /// </summary>
         public void RestoreColorFactoryDefaults(string defaultFamilyName)
         {
-            RestoreMedia();
-            RestoreMediaFamilies(defaultFamilyName);
+            var restores = new[] { RestoreMedia(), RestoreMediaFamilies(defaultFamilyName) };
+            activeObject.Schedule(() => {
+                if (restores.Any(restore => restore.IsFaulted)) {
+                    mCatSettingsResource.SetBooleanAttribute((int)Attributes.RW_RESTORE_CF_DEFAULTS, true);
+                }
+            });
         }
 
         /// <summary>
         /// Replaces the current catalogue with a fresh copy of every factory-default media item.
         /// The factory catalogue itself is left unchanged.
         /// </summary>
-        private void RestoreMedia()
+        private Task RestoreMedia()
         {
-            activeObject.Schedule(() => {
+            return activeObject.Schedule(() => {
                 currentMediaCatalogueResource.RemoveAllChildResources();
                 GetMedia(factoryDefaultCatalogueResource).ForEach(media => {
                     IResource mediaResource = CreateMediaResource(media.Id, media);
@@ -214,9 +219,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// The order matters here. Non-factory families are removed first, so that the default flag
         /// and the print-mode reset only see factory-installed families.
         /// </summary>
-        private void RestoreMediaFamilies(string defaultFamilyName)
+        private Task RestoreMediaFamilies(string defaultFamilyName)
         {
-            activeObject.Schedule(() => {
+            return activeObject.Schedule(() => {
                 RemoveNonFactoryInstalledMediaFamilies();
                 ReInitDefaultFamily(defaultFamilyName);
                 RestorePrintModesInFactoryInstalledFamilies();
@@ -735,12 +740,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// Each DeleteMediaFamily queues its own work from inside this action, so the actual
-        /// removals run later on the active object.
+        /// Each DeleteMediaFamily queues its own work, in call order.
         /// </summary>
         public void DeleteMediaFamilies(List<int> fids)
         {
-            activeObject.Schedule(() => fids.ForEach(DeleteMediaFamily));
+            fids.ForEach(DeleteMediaFamily);
         }
 
         public void DeleteMediaFamily(int fid)
