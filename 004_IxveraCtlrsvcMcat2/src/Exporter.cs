@@ -118,7 +118,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             if (this.errorDetected == false)
             {
-                this.xmlWriter.WriteStartElement(@"MediaCatalog", @"http://www.mediacatalog.example/MediaCatalog.xsd");
+                this.xmlWriter.WriteStartElement(@"MediaCatalog", Constants.XmlnsMcatValue);
                 this.xmlWriter.WriteAttributeString(@"xmlns", @"xsi", null, @"http://www.w3.org/2001/XMLSchema-instance");
                 this.xmlWriter.WriteAttributeString(@"xsi", @"noNamespaceSchemaLocation", null, @"MediaCatalog.xsd");
 
@@ -135,8 +135,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             if (this.errorDetected == false)
             {
-                this.xmlWriter.WriteStartElement(@"MediaUsage", @"http://www.mediacatalog.example/MediaCatalog.xsd");
-                this.xmlWriter.WriteAttributeString(@"xmlns", @"ocemc", null, @"http://www.mediacatalog.example/MediaCatalog.xsd");
+                this.xmlWriter.WriteStartElement(@"MediaUsage", Constants.XmlnsMcatValue);
+                this.xmlWriter.WriteAttributeString(@"xmlns", @"ocemc", null, Constants.XmlnsMcatValue);
                 this.xmlWriter.WriteAttributeString(@"xmlns", @"xs", null, @"http://www.w3.org/2001/XMLSchema");
                 this.xmlWriter.WriteAttributeString(@"version", @"1.1");
             }

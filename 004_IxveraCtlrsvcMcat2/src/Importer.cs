@@ -139,7 +139,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
             try
             {
-                var xd = XDocument.Load(stream);
+                var xd = XDocument.Load(stream, LoadOptions.SetLineInfo);
                 parse.Invoke(xd);
             }
             catch (FileNotFoundException exc)
@@ -764,7 +764,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         internal void AddParseError(XElement x, Int32 mediaInstance, ReadError errorType, String errorParam)
         {
-            // Line 0 when the document was loaded without line info.
+            // Line 0 when the element has no line info.
             this.AddParseError(((IXmlLineInfo)x).HasLineInfo() ? ((IXmlLineInfo)x).LineNumber : 0, mediaInstance, errorType, errorParam);
         }
 

@@ -242,23 +242,23 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // An empty list also fails, so a cleared iterator cannot empty the storage.
             if (!error && mediaList.Count > 0)
             {
+                // Free space is taken from the storage count before this commit changes it: the
+                // erased entries are already subtracted from numberOfNewEntries, and a cleared
+                // iterator starts from an empty storage.
+                var freeSpace = maxNumberOfMedia - (isCleared ? 0 : storage.NumberOfMedia);
                 var transaction = storage.CreateTransaction();
-                if (isCleared)
-                {
-                    Dus.Assert(removed.Count == 0, "A cleared iterator should not keep removed media.");
-                    transaction.Clear();
-                }
-                else
-                {
-                    removed.ForEach(m => transaction.RemoveMedia(m));
-                }
-
-                // Free space is taken from the current storage count, before removals in this
-                // transaction are applied. For example, with 290 stored and 5 removed, at most 10
-                // new entries are accepted, not 15.
-                var freeSpace = maxNumberOfMedia - storage.NumberOfMedia;
                 if (numberOfNewEntries <= freeSpace)
                 {
+                    if (isCleared)
+                    {
+                        Dus.Assert(removed.Count == 0, "A cleared iterator should not keep removed media.");
+                        transaction.Clear();
+                    }
+                    else
+                    {
+                        removed.ForEach(m => transaction.RemoveMedia(m));
+                    }
+
                     // The list is held in reverse of the storage order; reversing restores the
                     // storage order before writing and moving entries.
                     mediaList.Reverse();
@@ -273,8 +273,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 {
                     result = CommitResult.FAIL;
                     Dus.Trace2($"Iterator can't commit {numberOfNewEntries} new media entries to the catalogue. This commit will be ignored entirely!");
-                    // The transaction is still ended so it is not left open, but the FAIL result
-                    // is returned regardless of its outcome.
+                    // The transaction is still ended so it is not left open; nothing was changed
+                    // in it.
                     transaction.EndTransaction();
                 }
 
@@ -329,8 +329,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             Dus.Assert(!isCommitted, "Already committed");
             // Only the net offset is kept; moves in opposite directions cancel each other out and
-            // cause no move at commit.
-            CurrentMedia.MoveDelta += (direction == Direction.BEFORE) ? -1 : +1;
+            // cause no move at commit. The storage counts MoveDelta toward the front, so BEFORE is +1.
+            CurrentMedia.MoveDelta += (direction == Direction.BEFORE) ? +1 : -1;
         }
 
         public bool NextMedia()

@@ -29,12 +29,13 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// Writable copy of a storage entry: the Id is kept so the commit updates that entry,
-        /// MoveDelta starts at 0 and ReadOnly is false.
+        /// Writable copy of a storage entry: the Id and a move already made are kept, so the commit
+        /// updates and moves that entry; ReadOnly is false.
         /// </summary>
         private LocalMedia(LocalMedia media)
         {
             Id = media.Id;
+            MoveDelta = media.MoveDelta;
             Media = new Media(media.Media);
         }
 

@@ -167,7 +167,15 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         internal Media GetSpecialMedia(SpecialMediaId id) => storage.GetSpecialMedia(id);
 
-        internal void SetSpecialMedia(SpecialMediaId id, Media media) => storage.SetSpecialMedia(id, media);
+        /// <summary>
+        /// Completes the media first: the settings hand over only its typed fields, a session its
+        /// parameter lists, and the storage keeps both.
+        /// </summary>
+        internal void SetSpecialMedia(SpecialMediaId id, Media media)
+        {
+            ProductSpecificConverter.CompleteParameters(media, storage.GetSpecialMedia(id), DefaultMedia, MediaInternalParameterDetails);
+            storage.SetSpecialMedia(id, media);
+        }
 
         internal void UpdateSpecialMedia(SpecialMediaId id) => sessions.ForEach(s => s.SpecialMediaChanged(id));
 

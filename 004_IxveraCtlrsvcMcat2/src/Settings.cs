@@ -28,11 +28,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
             internal bool? IsTab = null;
             internal int? PunchCount = null;
 
-            private FormatId? PaperFormat = null;
-
             /// <summary>
-            /// True only when every attribute, including the paper format, has a value. Only
-            /// complete entries are sent to the server in SetSetting.
+            /// True only when every attribute has a value; the paper format follows from the size
+            /// and is not set. Only complete entries are sent to the server in SetSetting.
             /// </summary>
             internal bool Complete
             {
@@ -46,8 +44,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                            Weight.HasValue &&
                            IsInsert.HasValue &&
                            IsTab.HasValue &&
-                           PunchCount.HasValue &&
-                           PaperFormat.HasValue;
+                           PunchCount.HasValue;
                 }
             }
 

@@ -198,11 +198,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         internal Iterator CreateIterator()
         {
-            // Iteration is only allowed outside a transaction. The iterator gets its own entries
-            // taken from the current list.
+            // Iteration is only allowed outside a transaction. The iterator gets its own entries:
+            // read-only copies of the current list, so nothing it leaves uncommitted stays here.
             Dus.Assert(innerData.Value.State == State.Idle, "Not idle");
             var it = new Iterator(this, innerData.Value.Server);
-            innerData.Value.MediaList.ForEach(m => it.AddMedia(m));
+            innerData.Value.MediaList.ForEach(m => it.AddMedia(new LocalMedia(m.Id, m.Media)));
             return it;
         }
 
@@ -465,7 +465,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         private void RemoveCachedMedia(LocalMedia media)
         {
-            innerData.Value.MediaList.Remove(media);
+            // The iterator holds copies, so the cached entry is found by id.
+            innerData.Value.MediaList.Remove(innerData.Value.MediaById[media.Id]);
             innerData.Value.MediaById.Remove(media.Id);
         }
 
@@ -473,8 +474,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             // MoveDelta counts places toward the front, so it is subtracted from the current index
             // and wrapped with %. Example: 5 media, index 1, MoveDelta 3 gives (1 - 3) % 5 = -2,
-            // and since C# % keeps the sign of the dividend, the next step adds 5 to make it 4.
-            var targetPosition = (innerData.Value.MediaList.IndexOf(media) - media.MoveDelta) % innerData.Value.MediaList.Count;
+            // and since C# % keeps the sign of the dividend, the next step adds 5 to make it 3.
+            // The iterator holds copies, so the cached entry is found by id.
+            var cached = innerData.Value.MediaById[media.Id];
+            var targetPosition = (innerData.Value.MediaList.IndexOf(cached) - media.MoveDelta) % innerData.Value.MediaList.Count;
             if (targetPosition < 0)
             {
                 targetPosition += innerData.Value.MediaList.Count;
@@ -482,8 +485,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // The target index is computed against the full list, before the item is removed.
             // Insert stays in range because the largest target is Count - 1, which equals the
             // shortened Count.
-            innerData.Value.MediaList.Remove(media);
-            innerData.Value.MediaList.Insert(targetPosition, media);
+            innerData.Value.MediaList.Remove(cached);
+            innerData.Value.MediaList.Insert(targetPosition, cached);
             // The delta is reset to 0 so the same LocalMedia cannot be moved a second time by a
             // later commit.
             media.MoveDelta = 0;
