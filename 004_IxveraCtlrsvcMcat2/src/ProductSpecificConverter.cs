@@ -2527,10 +2527,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     // is added as a signed offset to that nominal size.
                     int size = (lef ? media_.Width : media_.Length) + value;
 
-                    // The delta entry is removed and the measured entry is appended at the end, so
-                    // the order of the adjustment list changes.
+                    // The delta entry is removed and the measured entry, defined as the delta was,
+                    // is appended at the end, so the order of the adjustment list changes.
                     adjustments.Remove(delta);
-                    adjustments.Add(new Parameter() { Key = measured_key, Value = size.ToString() });
+                    adjustments.Add(new Parameter() { Key = measured_key, Value = size.ToString(), IsDefined = delta.IsDefined });
                 }
 
             };
@@ -2578,11 +2578,12 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     adjustments.Remove(delta);
                     // The stored delta is clamped to [-40, 40]. Example: measured 260 with width
                     // 210 gives 50, which is stored as 40, so a round trip is lossy outside that
-                    // range.
+                    // range. The delta is defined as the measured size was.
                     adjustments.Add(new Parameter()
                     {
                         Key = delta_key,
-                        Value = Math.Min(40, Math.Max(-40, value)).ToString()
+                        Value = Math.Min(40, Math.Max(-40, value)).ToString(),
+                        IsDefined = delta.IsDefined
                     });
                 }
             };
