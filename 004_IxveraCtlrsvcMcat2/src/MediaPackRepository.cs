@@ -16,7 +16,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
     /// <summary>
     /// Holds the media pack families and media items in memory and owns the on-disk pack folder
     /// under MediaPackRepositoryPath, whose layout is
-    /// segment\packVersion\compatibilityVersion\name.
+    /// segment/packVersion/compatibilityVersion/name.
     /// </summary>
     internal class MediaPackRepository
     {
@@ -81,10 +81,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         internal string GetMediaPackRootPath(MediaPackFamilyDescriptor mediaFamily)
         {
-            return Constants.MediaPackRepositoryPath
-                   + "\\" + mediaFamily.PackSegment
-                   + "\\" + mediaFamily.MediaFamily.MediaPackVersion
-                   + "\\" + mediaFamily.MediaFamily.MediaCompatibilityVersion;
+            return Path.Combine(Constants.MediaPackRepositoryPath,
+                   mediaFamily.PackSegment,
+                   mediaFamily.MediaFamily.MediaPackVersion.ToString(),
+                   mediaFamily.MediaFamily.MediaCompatibilityVersion.ToString());
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// </summary>
         internal string GetMediaPackPath(MediaPackFamilyDescriptor mediaFamily)
         {
-            return GetMediaPackRootPath(mediaFamily) + "\\" + (mediaFamily.MediaFamily.MediaPackVersion==3 ? MpackUtilities.ToHex(mediaFamily.OriginalName) : mediaFamily.OriginalName);
+            return Path.Combine(GetMediaPackRootPath(mediaFamily), mediaFamily.MediaFamily.MediaPackVersion==3 ? MpackUtilities.ToHex(mediaFamily.OriginalName) : mediaFamily.OriginalName);
         }
         
         internal void MakeProfilesAvailableOnColori(MediaPackFamilyDescriptor familyDescriptor)
@@ -105,7 +105,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 foreach (var halftoneProfile in pm.HalftoneProfiles)
                 {
-                    String fqProfilepath = String.Format("{0}\\profiles{1}\\{2}", GetMediaPackPath(familyDescriptor), familyDescriptor.MediaFamily.MediaPackVersion == 3 ? $"\\{pm.Id}" : "", halftoneProfile.Path);
+                    String fqProfilepath = Path.Combine(GetMediaPackPath(familyDescriptor), "profiles", familyDescriptor.MediaFamily.MediaPackVersion == 3 ? pm.Id.ToString() : "", halftoneProfile.Path);
                     IProfile profile;
                     profiles.Parse(halftoneProfile.Profile, "en_US", fqProfilepath, out profile);
                     profiles.Add(profile);
@@ -259,14 +259,14 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// targetdir must end with a backslash. Every entry is checked against the full target path
+        /// targetdir must end with the directory separator. Every entry is checked against the full target path
         /// before it is extracted, so a name like "..\x" is rejected instead of being written
         /// outside the folder. Any failure, including that rejection, is wrapped in
         /// MediaPackExtractionException.
         /// </summary>
         public void UnZip(String zipFileName, String targetdir)
         {
-            Dus.Assert(targetdir.Last<Char>() == '\\', "targetdir must be directory, do not use ., use .\\");   // Design by Contract
+            Dus.Assert(targetdir.Last<Char>() == Path.DirectorySeparatorChar, "targetdir must be directory, do not use ., use ." + Path.DirectorySeparatorChar);   // Design by Contract
             try
             {
                 string targetFullPath = Path.GetFullPath(targetdir);

@@ -47,7 +47,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
 			List<Media> mediaList = new List<Media>();
 			var mediaFamilies = new List<MediaPackFamilyDescriptor>();
-			string repositorypath = Constants.MediaPackRepositoryPath + "\\";
+			string repositorypath = Constants.MediaPackRepositoryPath + Path.DirectorySeparatorChar;
 			// The pack folder is named after the SHA-256 of the zip, so importing the same zip
 			// twice is refused. If the zip cannot be read, the hash is empty and the folder check
 			// below is made on the repository path itself.
@@ -65,7 +65,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			bool resultfull = false;
 			try
 			{
-				repository.UnZip(zipFileName, repositorypath + packsegment + "\\");
+				repository.UnZip(zipFileName, repositorypath + packsegment + Path.DirectorySeparatorChar);
 			}
 			catch (MediaPackExtractionException e)
 			{
@@ -403,7 +403,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
 			try
 			{
-				var folename = $"{path}\\mediadescription.xml";
+				var folename = Path.Combine(path, "mediadescription.xml");
 				XDocument doc = XDocument.Load(folename);
 
 				Dus.Trace2("mediadescription.xml loaded");
@@ -531,15 +531,15 @@ namespace Ixvera.Ctlrsvc.Mcat2
 					// while version 1 keeps them all in "profiles".
 					string printModeProfilesPath =
 						mediaFamily.MediaPackVersion == 3
-							? $"profiles\\{printMode.Id}"
+							? Path.Combine("profiles", printMode.Id.ToString())
 							: "profiles";
 
 					string packPath = repository.GetMediaPackPath(mediaPackFamilyDescriptor);
-					string profilesFolder = packPath + $"\\{printModeProfilesPath}";
+					string profilesFolder = Path.Combine(packPath, printModeProfilesPath);
 
 					string originalProfilePath =
-						repository.GetMediaPackPath(mediaPackFamilyDescriptor) +
-						$"\\{printModeProfilesPath}\\{halftoneProfile.Path}";
+						Path.Combine(repository.GetMediaPackPath(mediaPackFamilyDescriptor),
+						printModeProfilesPath, halftoneProfile.Path);
 
 					// Rejects profile paths that resolve outside the pack's profiles folder, e.g.
 					// a Path of "..\..\x.icc". Both checks must pass before the file is moved or
@@ -605,12 +605,12 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			string profilePathinPack = repository.GenerateSafeProfileFilename();
 			string printModeProfilesPath =
 				mediaFamily.MediaPackVersion == 3
-					? $"profiles\\{printMode.Id}"
+					? Path.Combine("profiles", printMode.Id.ToString())
 					: "profiles";
 			
 			string newPath =
-				repository.GetMediaPackPath(mediaPackFamilyDescriptor) +
-				$"\\{printModeProfilesPath}\\{profilePathinPack}";
+				Path.Combine(repository.GetMediaPackPath(mediaPackFamilyDescriptor),
+				printModeProfilesPath, profilePathinPack);
 
 			File.Move(fullProfilePath, newPath);
 
@@ -677,7 +677,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			string packPath = repository.GetMediaPackPath(mfam);
 			// Every pack needs a profiles folder. First() here throws if the family has no print
 			// modes.
-			if (!Directory.Exists(packPath + "\\profiles"))
+			if (!Directory.Exists(Path.Combine(packPath, "profiles")))
 			{
 				Dus.Trace2($"Pack path: {packPath}; version: {mfam.MediaFamily.MediaPackVersion}");
 				importResult.result = MediaPackImportMediaPackImportResult.MediaPackImportMediaPackParseFailureDueToMissingProfilesMediaPackImportResult;
@@ -690,7 +690,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			{
 				foreach (var printMode in mfam.MediaFamily.PrintModes)
 				{
-					if (!Directory.Exists(packPath + $"\\profiles\\{printMode.Id}"))
+					if (!Directory.Exists(Path.Combine(packPath, "profiles", printMode.Id.ToString())))
 					{
 						Dus.Trace2($"Pack path: {packPath}; print mode id: {printMode.Id}");
 						importResult.result = MediaPackImportMediaPackImportResult.MediaPackImportMediaPackParseFailureDueToMissingProfilesMediaPackImportResult;
@@ -743,7 +743,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 				return;
 			}
 
-			var path = Constants.MediaPackRepositoryPath + "\\" + mpackFolderName;
+			var path = Path.Combine(Constants.MediaPackRepositoryPath, mpackFolderName);
 			if (Directory.Exists(path))
 			{
 				DirectoryInfo directoryInfo = new DirectoryInfo(path);

@@ -39,37 +39,24 @@ namespace Ixvera.IFace.Colori
         internal void Put(Profile profile) => profiles[profile.Name] = profile;
 
         /// <summary>
-        /// Succeeds when the file exists and is not empty. A path written with Windows separators
-        /// is also tried with the local separator. The profile is not added.
+        /// Succeeds when the file exists and is not empty. The profile is not added.
         /// </summary>
         public bool Parse(string name, string locale, string path, out IProfile profile)
         {
             profile = null;
             if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(path)) return false;
-            string file = Locate(path);
-            if (file == null) return false;
+            if (!File.Exists(path)) return false;
             try
             {
-                using (var stream = File.OpenRead(file))
+                using (var stream = File.OpenRead(path))
                 {
                     if (stream.Length == 0 || stream.ReadByte() < 0) return false;
                 }
             }
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
-            profile = new Profile(name, System.IO.Path.GetFullPath(file));
+            profile = new Profile(name, System.IO.Path.GetFullPath(path));
             return true;
-        }
-
-        static string Locate(string path)
-        {
-            if (File.Exists(path)) return path;
-            if (System.IO.Path.DirectorySeparatorChar != '\\' && path.Contains('\\'))
-            {
-                string local = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
-                if (File.Exists(local)) return local;
-            }
-            return null;
         }
 
         /// <summary>Adds or replaces the profile of that name.</summary>

@@ -70,7 +70,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
                 XmlSerializer serializer;
                 serializer = new XmlSerializer(typeof(LegacyMediaFamily));
 
-                using (var fs = File.Open(string.Format("{0}\\{1}", path, "mediapackfamily.xml"), FileMode.Open))
+                using (var fs = File.Open(Path.Combine(path, "mediapackfamily.xml"), FileMode.Open))
                 using (var reader = XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
                     return (LegacyMediaFamily)serializer.Deserialize(reader);

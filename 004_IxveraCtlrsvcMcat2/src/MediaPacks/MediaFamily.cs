@@ -42,9 +42,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
             try
             {
                 var reader = new XmlSerializer(typeof(MediaFamily));
-                // The path is joined with a backslash, so it assumes a Windows-style directory
-                // path.
-                using (var fstream = File.Open(String.Format("{0}\\{1}", path, "mediapackfamily.xml"), FileMode.Open))
+                using (var fstream = File.Open(Path.Combine(path, "mediapackfamily.xml"), FileMode.Open))
                 {
                     return (MediaFamily)reader.Deserialize(fstream);
                 }
