@@ -23,6 +23,9 @@ namespace Mcat2.Tests
             "<MediaDescription><MediaThickness>150</MediaThickness></MediaDescription>" +
             $"<ProductDependentList><ProductDependent DeviceType=\"STANDARD\"><MediaFamily>{family}</MediaFamily><Coated>Coated</Coated><FixSpeed>60</FixSpeed></ProductDependent></ProductDependentList></MediaItem>";
 
+        static string Legacy(string item, string speed, int sheetThickness) =>
+            item.Replace("<FixSpeed>", $"<PrintSpeed>{speed}</PrintSpeed><SheetThickness>{sheetThickness}</SheetThickness><FixSpeed>");
+
         static string Description(params string[] items) => $"<MediaCatalog xmlns=\"{Ns}\" version=\"1.1\">{string.Concat(items)}</MediaCatalog>";
 
         static string Mode(int id, string name, bool isDefault, string speed, params string[] halftones) =>
@@ -48,6 +51,23 @@ namespace Mcat2.Tests
                     z.AddEntry($"{folder}profiles/{id}/Standard.icc", "icc");
                     z.AddEntry($"{folder}profiles/{id}/Fine.icc", "icc");
                 }
+                z.Save(zip);
+            }
+            return zip;
+        }
+
+        /// <summary>A legacy version-1 pack: folder named after the family, profiles in one folder.</summary>
+        static string LegacyPack(string dir, string name, string descriptionXml)
+        {
+            string folder = $"1/1/{name}/";
+            string zip = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
+            using (var z = new ZipFile())
+            {
+                z.AddEntry(folder + "mediapackfamily.xml", $"<mediapackfamily name=\"{name}\" version=\"1.0\" Mpv=\"1\" Mcv=\"1\"><halftone2profiles>" +
+                    $"<ht2p htn=\"Standard\" prn=\"{name}_S.icc\" path=\"s.icc\"/><ht2p htn=\"Fine\" prn=\"{name}_F.icc\" path=\"f.icc\"/></halftone2profiles></mediapackfamily>");
+                z.AddEntry(folder + "mediadescription.xml", descriptionXml);
+                z.AddEntry(folder + "profiles/s.icc", "icc");
+                z.AddEntry(folder + "profiles/f.icc", "icc");
                 z.Save(zip);
             }
             return zip;
@@ -86,6 +106,71 @@ namespace Mcat2.Tests
             Assert.Equal(new[] { "Gloss 120", "Gloss 120 A3" }, media.Select(m => m.Name).OrderBy(n => n));
             Assert.All(media, m => Assert.Equal("60", m.AdjustmentParameters.Single(p => p.Key == "fix_speed").Value));
             Assert.Contains("CatalogChanged", host.Heard);
+        }
+    
+        [Fact]
+        public void ReadsALegacyPackAsOneFamilyPerSetOfPrintModeValues()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            var zip = LegacyPack(host.DataFolder, "Old", Description(Legacy(Item("Old 1", "Old"), "Speed625", 180), Legacy(Item("Old 2", "Old", 2970), "Speed833", 200)));
+            var result = session.ReadMediaPack(zip, false);
+
+            Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, result.ResultCode);
+            var manager = session.GetMediaFamilyManager();
+            var speeds = new[] { "Old 1", "Old 2" }.Select(f => manager.GetMediaFamilyInterface(f).MediaFamilyInterface.GetMediaFamilyInfo().MediaPrintModes.Single())
+                .Select(pm => pm.Descriptor.Name + " " + pm.Descriptor.Parameters.Single(p => p.Key == "print_speed").Value);
+            Assert.Equal(new[] { "Default speed_625", "Default speed_833" }, speeds);
+            Assert.Equal("Old_F.icc", manager.GetMediaFamilyInterface("Old 2").MediaFamilyInterface.GetCmsetForMediaPrintMode("Default").CMSet.GetProfile("Fine"));
+            var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily.StartsWith("Old")).OrderBy(m => m.Name).ToList();
+            Assert.Equal(new[] { "Old 1:Old 1:180", "Old 2:Old 2:200" }, media.Select(m => $"{m.Name}:{m.ProductSpecificParameters.MediaFamily}:{m.GenericParameters.Single(p => p.Key == "thickness").Value}"));
+        }
+    
+        [Fact]
+        public void SplitGivesOneFamilyPerPrintMode()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, session.ReadMediaPack(GlossPack(host.DataFolder), true).ResultCode);
+
+            var manager = session.GetMediaFamilyManager();
+            var modes = new[] { "Gloss 1", "Gloss 2" }.Select(f => manager.GetMediaFamilyInterface(f).MediaFamilyInterface.GetMediaFamilyInfo().MediaPrintModes.Single())
+                .Select(pm => $"{pm.Descriptor.Name} {pm.Descriptor.Description} {pm.Descriptor.Parameters.Single(p => p.Key == "print_speed").Value}");
+            Assert.Equal(new[] { "Default Normal speed_833", "Default Fast speed_1250" }, modes);
+            Assert.Equal("Fast_Standard.icc", manager.GetMediaFamilyInterface("Gloss 2").MediaFamilyInterface.GetCmsetForMediaPrintMode("Default").CMSet.GetProfile("Standard"));
+            var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily.StartsWith("Gloss")).Select(m => $"{m.ProductSpecificParameters.MediaFamily}/{m.Name}/{m.Type}");
+            Assert.Equal(new[] { "Gloss 1/Gloss 120 A3/Normal: Gloss", "Gloss 1/Gloss 120/Normal: Gloss", "Gloss 2/Gloss 120 A3/Fast: Gloss", "Gloss 2/Gloss 120/Fast: Gloss" }, media.OrderBy(m => m));
+        }
+    
+        [Fact]
+        public void RefusalsComeBackAsTheirResultCodes()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            string dir = host.DataFolder, both = Mode(1, "Normal", true, "speed_833", "Standard", "Fine");
+            string Read(string zip)
+            {
+                var result = session.ReadMediaPack(zip, false);
+                return string.Join(" ", new[] { result.ResultCode.ToString() }.Concat(result.TranslationArguments));
+            }
+            string Simple(string name, string modes, int version = 3, int compatibility = 2) =>
+                Pack(dir, name, Family(name, modes, version, compatibility), Description(Item("M", name)), 1);
+            string tooLong = new string('L', 41);
+
+            Assert.Equal($"MediaFamilyNameTooLongWithArgsForReadMpackResult {tooLong} 40", Read(Simple(tooLong, both)));
+            Assert.Equal("MediaFamilyAlreadyExistsWithArgsForReadMpackResult Plain", Read(Simple("Plain", both)));
+            Assert.Equal("MediaCompatibilityVersionIncompatibleWithArgsForReadMpackResult 1 2", Read(Simple("C", both, 3, 1)));
+            Assert.Equal("MediaPackVersionIncompatibleWithArgsForReadMpackResult 2 3", Read(Simple("V", both, 2)));
+            Assert.Equal($"MissingHalftonesWithArgsForReadMpackResult {Hex("H")} Normal Fine", Read(Simple("H", Mode(1, "Normal", true, "speed_833", "Standard"))));
+            Assert.Equal($"UnknownHalftonesWithArgsForReadMpackResult {Hex("U")} Normal Coarse", Read(Simple("U", Mode(1, "Normal", true, "speed_833", "Standard", "Fine", "Coarse"))));
+            Assert.Equal("MissingProfilesWithArgsForReadMpackResult P Fast", Read(Simple("P", both + Mode(2, "Fast", false, "speed_1250", "Standard", "Fine"))));
+            Assert.Equal("ReadFailedDueToNoMediaFoundReadMpackResult", Read(Pack(dir, "E", Family("E", both), Description(), 1)));
+            Assert.Equal(3, host.Host.Server.NumberOfMedia);
+
+            var gloss = GlossPack(dir);
+            Assert.Equal("ReadSuccessfulReadMpackResult", Read(gloss));
+            Assert.Equal("MediaFamilyAlreadyExistsWithArgsForReadMpackResult Gloss", Read(gloss));
+            Assert.Equal(5, host.Host.Server.NumberOfMedia);
         }
     }
 }

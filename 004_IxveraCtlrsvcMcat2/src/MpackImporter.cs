@@ -36,6 +36,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			this.mpackConverters = new List<IMpackConverter>
 			{
 				new LegacyMpackConversion(repository.Server),
+				new MpackDowngrade(repository.Server, splitMediaFamiliesPerMediaPrintMode),
 				new DefaultMpackConverter(repository.Server)
 			};
 		}
@@ -289,8 +290,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
 			var commitResult = ImportMediaToCatalog(mediaList);
 			// A commit that reports nothing or a failure overrides a success from the storing
-			// loop.
-			if (commitResult == CommitResult.CR_SUCCESS_IMMEDIATE)
+			// loop. With no media at all the commit fails, and that is reported as no media.
+			if (commitResult == CommitResult.CR_SUCCESS_IMMEDIATE || mediaList.Count == 0)
 				status = ReadMpackResultCode.ReadFailedDueToNoMediaFoundReadMpackResult;
 			else if (commitResult == CommitResult.FAIL)
 				status = ReadMpackResultCode.UnableToLoadFileWithArgsForReadMpackResult;

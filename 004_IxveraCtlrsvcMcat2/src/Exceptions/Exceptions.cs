@@ -115,7 +115,7 @@ namespace Ixvera.Ctlrsvc.MCat2.Exceptions
     }
 
     /// <summary>
-    /// The legacy converter throws this with version 1 as actual and 2 as expected when narrowing
+    /// The legacy converter throws this with version 1 as actual and the modern one as expected when narrowing
     /// leaves no valid values.
     /// </summary>
     class MediaPackVersionIncompatibleException : VersionIncompatibleException
