@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Ionic.Zip;
 using Ixvera.IFace.Mcat;
 using Xunit;
@@ -171,6 +172,58 @@ namespace Mcat2.Tests
             Assert.Equal("ReadSuccessfulReadMpackResult", Read(gloss));
             Assert.Equal("MediaFamilyAlreadyExistsWithArgsForReadMpackResult Gloss", Read(gloss));
             Assert.Equal(5, host.Host.Server.NumberOfMedia);
+        }
+    
+        [Fact]
+        public void WritesAPackThatReadsBackOnAFreshDataFolder()
+        {
+            string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            using (var host = new TestHost())
+            {
+                var session = host.Register();
+                session.ReadMediaPack(GlossPack(host.DataFolder), false);
+                var ids = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily == "Gloss").Select(m => m.Id).ToList();
+                Assert.True(session.WriteMediaPack(zip, ids, "1.2.3.4"));
+            }
+            using (var host = new TestHost())
+            {
+                var session = host.Register();
+                Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, session.ReadMediaPack(zip, false).ResultCode);
+                var info = session.GetMediaFamilyManager().GetMediaFamilyInterface("Gloss").MediaFamilyInterface.GetMediaFamilyInfo();
+                Assert.Equal(new[] { "Normal speed_833 Normal_Fine.icc", "Fast speed_1250 Fast_Fine.icc" }, info.MediaPrintModes.Select(pm =>
+                    $"{pm.Descriptor.Name} {pm.Descriptor.Parameters.Single(p => p.Key == "print_speed").Value} {pm.Descriptor.HalftoneProfiles.Single(h => h.Halftone == "Fine").Profile}"));
+                var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily == "Gloss").OrderBy(m => m.Name).ToList();
+                Assert.Equal(new[] { "Gloss 120 60 coated", "Gloss 120 A3 60 coated" }, media.Select(m =>
+                    $"{m.Name} {m.AdjustmentParameters.Single(p => p.Key == "fix_speed").Value} {m.MediaParameters.Single(p => p.Key == "coated").Value}"));
+            }
+            File.Delete(zip);
+        }
+    
+        [Fact]
+        public async Task WritesAColourConfigurationThatReadsBackOnAFreshDataFolder()
+        {
+            string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            using (var host = new TestHost())
+            {
+                var session = host.Register();
+                session.ReadMediaPack(GlossPack(host.DataFolder), false);
+                session.SetSpecialMedia(SpecialMediaId.FrontCover, Catalogue(session).Single(m => m.Name == "Gloss 120"));
+                Assert.True(await session.WriteColorConfiguration(zip));
+            }
+            using (var host = new TestHost())
+            {
+                Assert.True(await host.Register().ReadColorConfiguration(zip));
+                host.Restart();
+                var session = host.Register();
+                Assert.Equal(new[] { "Gloss", "Plain" }, host.Host.Server.MediaFamilyNames.OrderBy(n => n));
+                var gloss = session.GetMediaFamilyManager().GetMediaFamilyInterface("Gloss").MediaFamilyInterface;
+                Assert.Equal(new[] { "Normal speed_833", "Fast speed_1250" }, gloss.GetMediaFamilyInfo().MediaPrintModes.Select(pm =>
+                    $"{pm.Descriptor.Name} {pm.Descriptor.Parameters.Single(p => p.Key == "print_speed").Value}"));
+                Assert.Equal("Fast_Fine.icc", gloss.GetCmsetForMediaPrintMode("Fast").CMSet.GetProfile("Fine"));
+                Assert.Equal(new[] { "Coated 120", "Gloss 120", "Gloss 120 A3", "Plain 100", "Plain 80" }, Catalogue(session).Select(m => m.Name).OrderBy(n => n));
+                Assert.Equal("Gloss 120", session.GetSpecialMedia(SpecialMediaId.FrontCover).Name);
+            }
+            File.Delete(zip);
         }
     }
 }

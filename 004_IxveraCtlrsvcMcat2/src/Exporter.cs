@@ -118,7 +118,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             if (this.errorDetected == false)
             {
-                this.xmlWriter.WriteStartElement(@"MediaCatalog", @"http://www.mediacatalog.example/MediaCatalog.xsd");
+                this.xmlWriter.WriteStartElement(@"MediaCatalog", Constants.XmlnsMcatValue);
                 this.xmlWriter.WriteAttributeString(@"xmlns", @"xsi", null, @"http://www.w3.org/2001/XMLSchema-instance");
                 this.xmlWriter.WriteAttributeString(@"xsi", @"noNamespaceSchemaLocation", null, @"MediaCatalog.xsd");
 

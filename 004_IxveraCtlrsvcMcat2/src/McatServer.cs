@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml;
+using System.Xml.Serialization;
 using Ixvera.Ctlrsvc.Dril;
 using Ixvera.Ctlrsvc.Mcat2.Services;
 using Ixvera.Ctlrsvc.MCat2;
@@ -204,14 +206,155 @@ namespace Ixvera.Ctlrsvc.Mcat2
             persist.RestoreColorFactoryDefaults(mediaFamilyManager.GetDefaultMediaFamilyName());
         }
 
-        internal bool ReadColorConfiguration(string zipFileName) => false;
+        /// <summary>
+        /// Restores what WriteColorConfiguration wrote: the CM set and profiles of every print mode
+        /// on Colori, then the families, the catalogue and the special media in the persist. The
+        /// server reads them at its next start.
+        /// </summary>
+        internal bool ReadColorConfiguration(string zipFileName)
+        {
+            var folder = Constants.ColorConfigurationImportPath;
+            try
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                using (var zip = Ionic.Zip.ZipFile.Read(zipFileName))
+                {
+                    zip.Password = Constants.ColorConfigurationZipPassword;
+                    zip.ExtractAll(folder);
+                }
+                mediaPackRepository.UnZip(Path.Combine(folder, Constants.ColorSettingsMpackZipFileName), folder + Path.DirectorySeparatorChar);
+                Mcat2PersistData.ColorConfigurationExport configuration;
+                using (var stream = File.OpenRead(Path.Combine(folder, Constants.ColorSettingsMediaFileName)))
+                {
+                    configuration = (Mcat2PersistData.ColorConfigurationExport)new XmlSerializer(typeof(Mcat2PersistData.ColorConfigurationExport)).Deserialize(stream);
+                }
+                var profiles = colorServer.GetOutputProfiles();
+                foreach (var familyFolder in Directory.GetDirectories(Path.Combine(folder, Constants.MediaPackVersion.ToString(), Constants.MediaCompatibilityVersion.ToString())))
+                {
+                    foreach (var printMode in MCat2.MediaPacks.MediaFamily.FromXmlFile(familyFolder).PrintModes)
+                    {
+                        printMode.HalftoneProfiles.ForEach(h =>
+                        {
+                            if (profiles.Parse(h.Profile, "en_US", Path.Combine(familyFolder, "profiles", printMode.Id.ToString(), h.Path), out var profile)) profiles.Add(profile);
+                        });
+                        var cmSetName = Utils.Extensions.ToCmSetName(printMode.Id);
+                        colorServer.Remove(cmSetName);
+                        colorServer.Add(cmSetName, halftoneNames.Select(halftone => printMode.HalftoneProfiles.Find(h => h.Halftone == halftone)?.Profile).ToList());
+                        colorServer.Get(cmSetName).SetG7(printMode.G7);
+                        colorServer.Get(cmSetName).SetDescription(printMode.Description);
+                    }
+                }
+                persist.RestoreColorConfiguration(configuration);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Proglibs.Dus.Dus.NonFatalException(e);
+                return false;
+            }
+        }
 
-        internal bool WriteColorConfiguration(string zipFileName) => false;
+        /// <summary>
+        /// Writes mediasettings.xml (the families, the catalogue and the special media as the
+        /// persist holds them) and mpacks.zip (every family as a media pack, for the CM sets and
+        /// profiles of its print modes).
+        /// </summary>
+        internal bool WriteColorConfiguration(string zipFileName)
+        {
+            var configuration = new Mcat2PersistData.ColorConfigurationExport
+            {
+                Product = AllInternalParameterDetails.ProductFamilyExportKey,
+                MediaFamilies = persist.GetMediaFamilies(),
+                MediaCatalog = persist.GetMedia(),
+                SpecialMediaCatalog = SpecialMediaIds.Select(id => new Mcat2PersistData.SpecialMediaDescriptor { Id = id, Media = persist.GetSpecialMedia(id) }).ToList()
+            };
+            using (var packs = new Ionic.Zip.ZipFile { Password = Constants.MPackZipPassword })
+            using (var packsStream = new MemoryStream())
+            using (var zip = new Ionic.Zip.ZipFile { Password = Constants.ColorConfigurationZipPassword })
+            {
+                var written = configuration.MediaFamilies.All(family => AddFamilyToPack(packs, family.Name, new List<Media>(), null));
+                packs.Save(packsStream);
+                zip.AddEntry(Constants.ColorSettingsMpackZipFileName, packsStream.ToArray());
+                zip.AddEntry(Constants.ColorSettingsMediaFileName, XmlBytes(writer => new XmlSerializer(typeof(Mcat2PersistData.ColorConfigurationExport)).Serialize(writer, configuration)));
+                zip.Save(zipFileName);
+                return written;
+            }
+        }
 
         internal ReadMpackResult ReadMediaPack(string zipFileName, bool splitMediaFamiliesPerMediaPrintMode) =>
             new MpackImporter(storage, colorServer, mediaPackRepository).Import(zipFileName, splitMediaFamiliesPerMediaPrintMode);
 
-        internal bool WriteMediaPack(List<int> mediaIds, string zipFileName, string version) => false;
+        /// <summary>
+        /// Writes the media as a version-3 pack that ReadMediaPack reads: per family its
+        /// mediapackfamily.xml, its mediadescription.xml and the profiles of its print modes.
+        /// </summary>
+        internal bool WriteMediaPack(List<int> mediaIds, string zipFileName, string version)
+        {
+            var media = storage.GetMediaList().Where(m => mediaIds.Contains(m.Id)).Select(m => m.Media).ToList();
+            using (var zip = new Ionic.Zip.ZipFile { Password = Constants.MPackZipPassword })
+            {
+                var written = media.GroupBy(m => m.ProductSpecificParameters.MediaFamily).All(family => AddFamilyToPack(zip, family.Key, family, version));
+                zip.Save(zipFileName);
+                return written && media.Count > 0;
+            }
+        }
+
+        /// <summary>
+        /// Adds the family's folder to a pack. Colori hands out profile names only, so each profile
+        /// entry holds its name. Without a version the legacy one is written.
+        /// </summary>
+        private bool AddFamilyToPack(Ionic.Zip.ZipFile zip, string familyName, IEnumerable<Media> media, string version)
+        {
+            string ExportKey(string key) => AllInternalParameterDetails[key].ExportKey;
+            var info = mediaFamilyManager.GetMediaFamilyInfo(familyName);
+            var family = new MCat2.MediaPacks.MediaFamily
+            {
+                Name = familyName,
+                Description = info.Descriptor.Description,
+                Version = version ?? "V2.3 Build x; " + DateTime.Now,
+                MediaPackVersion = Constants.MediaPackVersion,
+                MediaCompatibilityVersion = Constants.MediaCompatibilityVersion,
+                Parameterdetails = mediaFamilyManager.GetMediaFamilyParameterDetails(familyName)
+                    .Where(d => ExportKey(d.Key) != "").Select(d => new ParameterDetail(d) { Key = ExportKey(d.Key) }).ToList(),
+                PrintModes = info.MediaPrintModes.Select(pm => new MCat2.MediaPacks.PrintMode
+                {
+                    Id = pm.Id,
+                    Name = pm.Descriptor.Name,
+                    Description = pm.Descriptor.Description,
+                    DefaultPrintMode = pm.Descriptor.DefaultPrintMode,
+                    Enabled = pm.Descriptor.Enabled,
+                    G7 = pm.Descriptor.G7,
+                    HalftoneProfiles = pm.Descriptor.HalftoneProfiles
+                        .Select(h => new MCat2.MediaPacks.HalftoneProfile { Halftone = h.Halftone, Profile = h.Profile, Path = h.Profile }).ToList(),
+                    Parameters = pm.Descriptor.Parameters.Select(p => new Parameter(p) { Key = ExportKey(p.Key) }).ToList()
+                }).ToList()
+            };
+            string folder = $"{family.MediaPackVersion}/{family.MediaCompatibilityVersion}/{Utils.MpackUtilities.ToHex(familyName)}/";
+            zip.AddEntry(folder + Constants.MediaPackFamilyFileName, XmlBytes(writer => new XmlSerializer(typeof(MCat2.MediaPacks.MediaFamily)).Serialize(writer, family)));
+            var failed = false;
+            zip.AddEntry(folder + Constants.MediaPackMediaDescriptionFileName, XmlBytes(writer =>
+            {
+                var exporter = new Exporter(this, writer);
+                exporter.StartOtsMediaCatalogExport();
+                media.ToList().ForEach(m => exporter.AddMedia(m, MediaInternalParameterDetails));
+                failed = exporter.EndDocument();
+            }));
+            family.PrintModes.ForEach(pm => pm.HalftoneProfiles.Select(h => h.Path).Distinct().ToList()
+                .ForEach(profile => zip.AddEntry($"{folder}profiles/{pm.Id}/{profile}", profile)));
+            return !failed;
+        }
+
+        private static byte[] XmlBytes(Action<XmlWriter> write)
+        {
+            using (var stream = new MemoryStream())
+            {
+                using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = Exporter.UpperCaseUTF8Encoding.UpperCaseUTF8, Indent = true }))
+                {
+                    write(writer);
+                }
+                return stream.ToArray();
+            }
+        }
 
         internal bool WriteCatalog(string stream) => Export(stream, exporter =>
         {

@@ -115,8 +115,8 @@ namespace Ixvera.Ctlrsvc.MCat2.Exceptions
     }
 
     /// <summary>
-    /// The legacy converter throws this with version 1 as actual and the modern one as expected when narrowing
-    /// leaves no valid values.
+    /// The legacy converter throws this with version 1 as actual and the modern version as
+    /// expected when narrowing leaves no valid values.
     /// </summary>
     class MediaPackVersionIncompatibleException : VersionIncompatibleException
     {
