@@ -38,40 +38,35 @@ namespace Mcat2.Tests
             $"<MediaPackFamily name=\"{name}\" description=\"From a pack\" version=\"1.0\" mediaPackVersion=\"{version}\" mediaCompatibilityVersion=\"{compatibility}\">" +
             $"<ParameterDetails/><PrintModes>{modes}</PrintModes></MediaPackFamily>";
 
+        static string Zip(string dir, IEnumerable<(string Name, string Content)> entries)
+        {
+            string zip = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
+            using (var z = new ZipFile())
+            {
+                foreach (var entry in entries) z.AddEntry(entry.Name, entry.Content);
+                z.Save(zip);
+            }
+            return zip;
+        }
+
         /// <summary>A version-3 pack: family XML, media description and one profile per halftone of each print mode id.</summary>
         static string Pack(string dir, string name, string familyXml, string descriptionXml, params int[] modeIds)
         {
             string folder = $"3/2/{Hex(name)}/";
-            string zip = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
-            using (var z = new ZipFile())
-            {
-                z.AddEntry(folder + "mediapackfamily.xml", familyXml);
-                z.AddEntry(folder + "mediadescription.xml", descriptionXml);
-                foreach (var id in modeIds)
-                {
-                    z.AddEntry($"{folder}profiles/{id}/Standard.icc", "icc");
-                    z.AddEntry($"{folder}profiles/{id}/Fine.icc", "icc");
-                }
-                z.Save(zip);
-            }
-            return zip;
+            return Zip(dir, new[] { (folder + "mediapackfamily.xml", familyXml), (folder + "mediadescription.xml", descriptionXml) }
+                .Concat(modeIds.SelectMany(id => new[] { ($"{folder}profiles/{id}/Standard.icc", "icc"), ($"{folder}profiles/{id}/Fine.icc", "icc") })));
         }
 
         /// <summary>A legacy version-1 pack: folder named after the family, profiles in one folder.</summary>
         static string LegacyPack(string dir, string name, string descriptionXml)
         {
             string folder = $"1/1/{name}/";
-            string zip = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
-            using (var z = new ZipFile())
+            return Zip(dir, new[]
             {
-                z.AddEntry(folder + "mediapackfamily.xml", $"<mediapackfamily name=\"{name}\" version=\"1.0\" Mpv=\"1\" Mcv=\"1\"><halftone2profiles>" +
-                    $"<ht2p htn=\"Standard\" prn=\"{name}_S.icc\" path=\"s.icc\"/><ht2p htn=\"Fine\" prn=\"{name}_F.icc\" path=\"f.icc\"/></halftone2profiles></mediapackfamily>");
-                z.AddEntry(folder + "mediadescription.xml", descriptionXml);
-                z.AddEntry(folder + "profiles/s.icc", "icc");
-                z.AddEntry(folder + "profiles/f.icc", "icc");
-                z.Save(zip);
-            }
-            return zip;
+                (folder + "mediapackfamily.xml", $"<mediapackfamily name=\"{name}\" version=\"1.0\" Mpv=\"1\" Mcv=\"1\"><halftone2profiles>" +
+                    $"<ht2p htn=\"Standard\" prn=\"{name}_S.icc\" path=\"s.icc\"/><ht2p htn=\"Fine\" prn=\"{name}_F.icc\" path=\"f.icc\"/></halftone2profiles></mediapackfamily>"),
+                (folder + "mediadescription.xml", descriptionXml), (folder + "profiles/s.icc", "icc"), (folder + "profiles/f.icc", "icc")
+            });
         }
 
         static string GlossPack(string dir, string name = "Gloss") => Pack(dir, name,
@@ -95,10 +90,10 @@ namespace Mcat2.Tests
 
             Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, result.ResultCode);
             Assert.Contains("Gloss", host.Host.Server.MediaFamilyNames);
-            var info = session.GetMediaFamilyManager().GetMediaFamilyInterface("Gloss").MediaFamilyInterface.GetMediaFamilyInfo();
+            var family = session.GetMediaFamilyManager().GetMediaFamilyInterface("Gloss").MediaFamilyInterface;
+            var info = family.GetMediaFamilyInfo();
             Assert.Equal(new[] { "Normal", "Fast" }, info.MediaPrintModes.Select(m => m.Descriptor.Name));
             Assert.Equal("speed_833", info.MediaPrintModes[0].Descriptor.Parameters.Single(p => p.Key == "print_speed").Value);
-            var family = session.GetMediaFamilyManager().GetMediaFamilyInterface("Gloss").MediaFamilyInterface;
             var cmSet = family.GetCmsetForMediaPrintMode("Fast");
             Assert.False(cmSet.OverruledToDefault);
             Assert.Equal("Fast_Fine.icc", cmSet.CMSet.GetProfile("Fine"));
@@ -106,9 +101,9 @@ namespace Mcat2.Tests
             var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily == "Gloss").ToList();
             Assert.Equal(new[] { "Gloss 120", "Gloss 120 A3" }, media.Select(m => m.Name).OrderBy(n => n));
             Assert.All(media, m => Assert.Equal("60", m.AdjustmentParameters.Single(p => p.Key == "fix_speed").Value));
-            Assert.Contains("CatalogChanged", host.Heard);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (host.Heard) return host.Heard.Contains("CatalogChanged"); }, 5000));
         }
-    
+
         [Fact]
         public void ReadsALegacyPackAsOneFamilyPerSetOfPrintModeValues()
         {
@@ -126,7 +121,7 @@ namespace Mcat2.Tests
             var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily.StartsWith("Old")).OrderBy(m => m.Name).ToList();
             Assert.Equal(new[] { "Old 1:Old 1:180", "Old 2:Old 2:200" }, media.Select(m => $"{m.Name}:{m.ProductSpecificParameters.MediaFamily}:{m.GenericParameters.Single(p => p.Key == "thickness").Value}"));
         }
-    
+
         [Fact]
         public void SplitGivesOneFamilyPerPrintMode()
         {
@@ -142,7 +137,7 @@ namespace Mcat2.Tests
             var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily.StartsWith("Gloss")).Select(m => $"{m.ProductSpecificParameters.MediaFamily}/{m.Name}/{m.Type}");
             Assert.Equal(new[] { "Gloss 1/Gloss 120 A3/Normal: Gloss", "Gloss 1/Gloss 120/Normal: Gloss", "Gloss 2/Gloss 120 A3/Fast: Gloss", "Gloss 2/Gloss 120/Fast: Gloss" }, media.OrderBy(m => m));
         }
-    
+
         [Fact]
         public void RefusalsComeBackAsTheirResultCodes()
         {
@@ -173,7 +168,7 @@ namespace Mcat2.Tests
             Assert.Equal("MediaFamilyAlreadyExistsWithArgsForReadMpackResult Gloss", Read(gloss));
             Assert.Equal(5, host.Host.Server.NumberOfMedia);
         }
-    
+
         [Fact]
         public void WritesAPackThatReadsBackOnAFreshDataFolder()
         {
@@ -198,7 +193,7 @@ namespace Mcat2.Tests
             }
             File.Delete(zip);
         }
-    
+
         [Fact]
         public async Task WritesAColourConfigurationThatReadsBackOnAFreshDataFolder()
         {

@@ -308,14 +308,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// Name is "mprf" + UTC seconds + three digits from 100 to 998 (the upper bound is
-        /// exclusive). A new Random created in the same instant may repeat its value, so two calls
-        /// within one second can return the same name.
+        /// Name is "mprf" + UTC seconds + a new GUID, so two calls within one second differ.
         /// </summary>
         internal string GenerateSafeProfileFilename()
         {
-            Random random = new Random();
-            return "mprf" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + random.Next(100, 999) + ".icc";
+            return "mprf" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".icc";
         }
     }
 }
