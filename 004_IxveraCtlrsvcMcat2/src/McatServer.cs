@@ -245,6 +245,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     }
                 }
                 persist.RestoreColorConfiguration(configuration);
+                Directory.Delete(folder, true);
                 return true;
             }
             catch (Exception e)

@@ -259,7 +259,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// targetdir must end with the directory separator. Every entry is checked against the full target path
+        /// targetdir must end with a separator. Every entry is checked against the full target path
         /// before it is extracted, so a name like "..\x" is rejected instead of being written
         /// outside the folder. Any failure, including that rejection, is wrapped in
         /// MediaPackExtractionException.
