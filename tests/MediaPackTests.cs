@@ -207,6 +207,8 @@ namespace Mcat2.Tests
             }
             using (var host = new TestHost())
             {
+                File.WriteAllText(Path.Combine(host.DataFolder, "bad.zip"), "not a zip");
+                Assert.False(await host.Register().ReadColorConfiguration(Path.Combine(host.DataFolder, "bad.zip")));
                 Assert.True(await host.Register().ReadColorConfiguration(zip));
                 host.Restart();
                 var session = host.Register();
