@@ -2,7 +2,6 @@
 // MCat2 (PrintModeService, MediaFamilyController, Extensions), not from the real product.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace Ixvera.IFace.Colori
 {
@@ -21,8 +20,6 @@ namespace Ixvera.IFace.Colori
             public bool IsEmpty => Curves == null && Date == null && !Target;
         }
 
-        static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-
         readonly ColorServer owner;
         internal readonly Dictionary<string, string> Profiles = new Dictionary<string, string>(StringComparer.Ordinal);
         internal readonly Dictionary<string, CmykCurveSettings> Adjustments = new Dictionary<string, CmykCurveSettings>(StringComparer.Ordinal);
@@ -39,17 +36,15 @@ namespace Ixvera.IFace.Colori
             Name = name;
         }
 
-        /// <summary>Deep copy under a new name; the opaque curve and media objects are cloned.</summary>
+        /// <summary>Copy under a new name; the opaque curve and media objects are shared.</summary>
         internal CMSet CopyAs(string name)
         {
-            var copy = new CMSet(owner, name) { Description = Description, G7 = G7, Interval = Interval, Media = Clone(Media) };
+            var copy = new CMSet(owner, name) { Description = Description, G7 = G7, Interval = Interval, Media = Media };
             foreach (var p in Profiles) copy.Profiles[p.Key] = p.Value;
-            foreach (var a in Adjustments) copy.Adjustments[a.Key] = Clone(a.Value);
-            foreach (var s in Sides) copy.Sides[s.Key] = new SideState { Curves = Clone(s.Value.Curves), Date = s.Value.Date, Target = s.Value.Target };
+            foreach (var a in Adjustments) copy.Adjustments[a.Key] = a.Value;
+            foreach (var s in Sides) copy.Sides[s.Key] = new SideState { Curves = s.Value.Curves, Date = s.Value.Date, Target = s.Value.Target };
             return copy;
         }
-
-        internal static T Clone<T>(T value) where T : class => value == null ? null : (T)memberwiseClone.Invoke(value, null);
 
         static (string, SheetSide) Key(HalftoneSheetSide halftoneSheetSide)
         {

@@ -21,7 +21,6 @@ namespace Ixvera.IFace.Colori
         readonly string dataFile;
         readonly List<string> halftones;
         readonly Dictionary<string, CMSet> sets = new Dictionary<string, CMSet>(StringComparer.Ordinal);
-        readonly HashSet<string> conversionData = new HashSet<string>(StringComparer.Ordinal);
         readonly OutputProfiles outputProfiles;
         string defaultCMSet;
 
@@ -48,9 +47,6 @@ namespace Ixvera.IFace.Colori
                 }
             }
         }
-
-        /// <summary>The halftone names this server was created with, in order.</summary>
-        public IReadOnlyList<string> HalftoneNames => halftones;
 
         // ---- ICMSets ----
 
@@ -129,29 +125,9 @@ namespace Ixvera.IFace.Colori
 
         // ---- IConversionData ----
 
-        /// <summary>Records that the family has ILS conversion data (cleared by ClearIlsConversionData).</summary>
-        public void SetIlsConversionData(string familyName)
-        {
-            if (familyName == null) throw new ArgumentNullException(nameof(familyName));
-            lock (Sync)
-            {
-                if (conversionData.Add(familyName)) Save();
-            }
-        }
-
-        public bool HasIlsConversionData(string familyName)
-        {
-            if (familyName == null) return false;
-            lock (Sync) return conversionData.Contains(familyName);
-        }
-
+        /// <summary>Nothing gives this stand-in conversion data, so there is none to clear.</summary>
         public void ClearIlsConversionData(string familyName)
         {
-            if (familyName == null) return;
-            lock (Sync)
-            {
-                if (conversionData.Remove(familyName)) Save();
-            }
         }
 
         // ---- IConfiguration ----
@@ -257,8 +233,7 @@ namespace Ixvera.IFace.Colori
                         new XAttribute("curves", k.Value.Curves != null),
                         Attr("date", k.Value.Date?.ToString("o", CultureInfo.InvariantCulture)),
                         new XAttribute("target", k.Value.Target)))))),
-                new XElement("OutputProfiles", outputProfiles.All.Select(p => new XElement("Profile", new XAttribute("name", p.Name), Attr("path", p.Path)))),
-                new XElement("ConversionData", conversionData.OrderBy(f => f, StringComparer.Ordinal).Select(f => new XElement("Family", new XAttribute("name", f)))));
+                new XElement("OutputProfiles", outputProfiles.All.Select(p => new XElement("Profile", new XAttribute("name", p.Name), Attr("path", p.Path)))));
             string dir = Path.GetDirectoryName(dataFile);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             string temp = dataFile + ".tmp";
@@ -299,7 +274,6 @@ namespace Ixvera.IFace.Colori
                 sets[set.Name] = set;
             }
             foreach (var p in Children(root, "OutputProfiles", "Profile")) outputProfiles.Put(new Profile(Required(p, "name"), (string)p.Attribute("path")));
-            foreach (var f in Children(root, "ConversionData", "Family")) conversionData.Add(Required(f, "name"));
         }
 
         static IEnumerable<XElement> Children(XElement root, string list, string item) => root.Elements(list).Elements(item);
