@@ -179,7 +179,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 try
                 {
-                    var mediaFamilyController = DoAddMediaFamily(mediaFamilyDescriptor, mediaPrintModeDescriptor, defaultParameterDetails);
+                    var mediaFamilyController = DoAddMediaFamily(mediaFamilyDescriptor, mediaPrintModeDescriptor, defaultParameterDetails.Select(pd => new ParameterDetail(pd)).ToList());
                     FireMediaFamiliesAdded(Enumerable.Repeat(mediaFamilyController, 1));
                     return MediaFamilyActionResult.Ok;
                 }
