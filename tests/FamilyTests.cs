@@ -195,6 +195,44 @@ namespace Mcat2.Tests
         }
 
         [Fact]
+        public void RestoringColourFactoryDefaultsLeavesTheFactoryFamilyAndCatalogue()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            var detailed = new Detailed();
+            host.Host.Server.Register(detailed);
+            var manager = session.GetMediaFamilyManager();
+            manager.AddMediaFamily(Family("Glossy"), PrintMode("Normal"));
+            var plain = FamilyOf(manager, "Plain");
+            plain.AddMediaPrintMode(PrintMode("Extra", true));
+            var extra = plain.GetMediaFamilyInfo().MediaPrintModes.Single(m => m.Descriptor.Name == "Extra").Id;
+            SetDefaultFamily(host, "Glossy");
+            var it = session.OpenCatalog();
+            it.NextMedia();
+            it.EraseMedia();
+            Assert.Equal(CommitResult.CR_SUCCESS_POST_INSTALLATION, it.Commit());
+            Assert.Equal(2, host.Host.Server.NumberOfMedia);
+            lock (host.Heard) host.Heard.Clear();
+
+            session.RestoreColorFactoryDefaults();
+            Assert.Equal(3, host.Host.Server.NumberOfMedia);
+            Assert.Equal(new[] { "Plain" }, Names(host));
+            Assert.Equal("Plain", DefaultFamily(host));
+            void AssertRestored(IMediaFamilyManager m) =>
+                Assert.Equal(new[] { ("Default", true) }, Info(m, "Plain").MediaPrintModes.Select(p => (p.Descriptor.Name, p.Descriptor.DefaultPrintMode)));
+            AssertRestored(manager);
+            Assert.Equal("1", host.Host.ColorServer.GetDefaultCMSet());
+            Assert.False(host.Host.ColorServer.Contains(extra.ToString()));
+            WaitFor(() => { lock (host.Heard) return host.Heard.Contains("CatalogChanged"); });
+            WaitFor(() => { lock (detailed) return detailed.Families.Any(c => c.Deleted.Count == 1); });
+
+            host.Restart();
+            AssertRestored(host.Register().GetMediaFamilyManager());
+            Assert.Equal(new[] { "Plain" }, Names(host));
+            Assert.Equal(3, host.Host.Server.NumberOfMedia);
+        }
+
+        [Fact]
         public void PrintModesAreWrittenWithProfilesAndParametersAndTheColourReportListsTheirCMSets()
         {
             using var host = new TestHost();
@@ -332,5 +370,34 @@ namespace Mcat2.Tests
             Assert.Equal(new[] { "Default", "Off" }, plain.GetMediaFamilyInfo().MediaPrintModes.Select(m => m.Descriptor.Name));
         }
 
+        [Fact]
+        public void ARestoreThatCannotRunIsFlaggedAndDoneAtTheNextStart()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            var manager = session.GetMediaFamilyManager();
+            manager.AddMediaFamily(Family("Glossy"), PrintMode("Normal"));
+            var plain = FamilyOf(manager, "Plain");
+            var factory = plain.GetMediaFamilyInfo().MediaPrintModes.Single();
+            factory.Descriptor.FactoryInstalled = false;
+            plain.EditMediaPrintMode(factory.Id, factory.Descriptor, true);
+            var it = session.OpenCatalog();
+            it.NextMedia();
+            it.EraseMedia();
+            it.Commit();
+
+            session.RestoreColorFactoryDefaults();
+            Assert.Equal(2, host.Host.Server.NumberOfMedia);
+            Assert.Equal(new[] { "Glossy", "Plain" }, Names(host));
+            Assert.True(host.Host.Persist.ShouldRestoreColorFactoryDefaultsAfterRestart());
+            factory.Descriptor.FactoryInstalled = true;
+            plain.EditMediaPrintMode(factory.Id, factory.Descriptor, true);
+
+            host.Restart();
+            Assert.Equal(new[] { "Plain" }, Names(host));
+            Assert.Equal(3, host.Host.Server.NumberOfMedia);
+            Assert.False(host.Host.Persist.ShouldRestoreColorFactoryDefaultsAfterRestart());
+            Assert.Equal(FamilyResult.Ok, host.Register().GetMediaFamilyManager().AddMediaFamily(Family("Glossy"), PrintMode("Normal")));
+        }
     }
 }

@@ -9,6 +9,7 @@ using Ixvera.IFace.Colori;
 using Ixvera.IFace.Flogi;
 using Ixvera.IFace.Mcat;
 using Ixvera.Proglibs.AO;
+using Ixvera.Proglibs.Dus;
 
 namespace Ixvera.Ctlrsvc.Mcat2
 {
@@ -93,6 +94,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 SpecialMediaIds = storage.ConnectToPersist();
                 mediaFamilyManager.Prepare(storage.GetInUseMediaFamilies(), AllInternalParameterDetails.Values);
                 Settings = new Settings(this, mediaFamilyManager);
+                if (persist.ShouldRestoreColorFactoryDefaultsAfterRestart())
+                {
+                    persist.SetRestoreColorFactoryDefaultsAfterRestart(false);
+                    RestoreColorFactoryDefaults();
+                }
             });
             ConfirmInit();
         }
@@ -199,9 +205,23 @@ namespace Ixvera.Ctlrsvc.Mcat2
             transaction.EndTransaction();
         }
 
+        /// <summary>
+        /// The families and print modes back to the factory installed ones, the product's default
+        /// family the default again, and the catalog back to the factory media. When it cannot run,
+        /// it is flagged and done at the next start.
+        /// </summary>
         internal void RestoreColorFactoryDefaults()
         {
-            persist.RestoreColorFactoryDefaults(mediaFamilyManager.GetDefaultMediaFamilyName());
+            try
+            {
+                mediaFamilyManager.RestoreColorFactoryDefaults(defaultMedia.ProductSpecificParameters.MediaFamily);
+                RevertToDefault(true);
+            }
+            catch (Exception e)
+            {
+                Dus.NonFatalException(e);
+                persist.SetRestoreColorFactoryDefaultsAfterRestart(true);
+            }
         }
 
         internal bool ReadColorConfiguration(string zipFileName) => false;

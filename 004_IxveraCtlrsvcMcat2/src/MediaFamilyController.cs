@@ -298,6 +298,19 @@ namespace Ixvera.Ctlrsvc.Mcat2
       ForceDeletePrintModes(InternalMediaFamily.Value.PrintModes.Select(p => p.Info.Id).ToList());
     }
 
+    /// <summary>
+    /// Drops the print modes that are not factory installed (CM sets, persist, memory); the first
+    /// print mode left becomes the default and is enabled.
+    /// </summary>
+    internal void RestoreFactoryInstalledPrintModes()
+    {
+      var printModes = InternalMediaFamily.Value.PrintModes;
+      ForceDeletePrintModes(printModes.Where(mpm => !mpm.Info.Descriptor.FactoryInstalled).Select(mpm => mpm.Info.Id).ToList());
+      printModes.ForEach(mpm => mpm.Info.Descriptor.DefaultPrintMode = false);
+      printModes[0].Info.Descriptor.DefaultPrintMode = true;
+      printModes[0].Info.Descriptor.Enabled = true;
+    }
+
     CmsetMediaPrintModeResult IMediaFamily.GetCmsetForMediaPrintMode(string printModeName)
     {
       return activeObject.RunSynchronously(() =>

@@ -117,6 +117,30 @@ namespace Ixvera.Ctlrsvc.Mcat2
             }
         }
 
+        /// <summary>
+        /// Must run inside the active object. Leaves the factory installed families with only their
+        /// factory installed print modes, the first of them the default, and the given family the
+        /// default family, whose default print mode becomes the default CM set. The persist does the
+        /// same in its own restore. Listeners hear of the deleted and the changed families.
+        /// </summary>
+        internal void RestoreColorFactoryDefaults(string defaultMediaFamilyName)
+        {
+            var families = mediaFamiliesByName.Value.Values.Select(f => f.InternalMediaFamily.Value).ToList();
+            Dus.Assert(families.All(f => !f.Descriptor.FactoryInstalled || f.PrintModes.Exists(p => p.Info.Descriptor.FactoryInstalled)), "Every factory installed media family should have at least one factory installed print mode");
+            var deletedFamilyIds = families.Where(f => !f.Descriptor.FactoryInstalled).Select(f => f.Id).ToList();
+            RestoreFactoryDefaults();
+            foreach (var mediaFamilyController in mediaFamiliesByName.Value.Values)
+            {
+                mediaFamilyController.RestoreFactoryInstalledPrintModes();
+                var descriptor = mediaFamilyController.InternalMediaFamily.Value.Descriptor;
+                descriptor.DefaultMediaFamily = descriptor.Name == defaultMediaFamilyName;
+            }
+            colorDefaults.SetDefaultCMSet(GetDefaultMediaFamily().InternalMediaFamily.Value.GetDefaultPrintMode().Info.Id.ToCmSetName());
+            persist.RestoreColorFactoryDefaults(defaultMediaFamilyName);
+            FireMediaFamiliesDeleted(deletedFamilyIds);
+            FireAllMediaFamiliesChanged("Color factory defaults restored");
+        }
+
         internal void UpdateAfterProfilesChanged()
         {
             // Runs as a scheduled job on the active object rather than synchronously. Before
