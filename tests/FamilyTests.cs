@@ -296,7 +296,8 @@ namespace Mcat2.Tests
         {
             using var host = new TestHost();
             var manager = host.Register().GetMediaFamilyManager();
-            manager.AddMediaFamily(Family("Glossy"), PrintMode("Normal"));
+            Assert.ThrowsAny<Exception>(() => manager.AddMediaFamily(Family("Glossy"), PrintMode("Normal", false)));
+            Assert.Equal(FamilyResult.Ok, manager.AddMediaFamily(Family("Glossy"), PrintMode("Normal")));
             manager.AddMediaFamily(Family("Matte"), PrintMode("Normal"));
             FamilyOf(manager, "Glossy").AddMediaPrintMode(PrintMode("Fast", false));
             manager.DeleteMediaFamilies(new() { Info(manager, "Matte").Id });

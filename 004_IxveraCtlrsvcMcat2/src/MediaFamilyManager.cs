@@ -240,9 +240,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// Throws MediaFamilyAlreadyExistsException2 when the name is already taken, before any id
-        /// is reserved or anything is created on Colori. This method does not notify; its callers
-        /// do.
+        /// Throws MediaFamilyAlreadyExistsException2 when the name is already taken, and asserts a
+        /// default print mode, before any id is reserved or anything is created on Colori. This
+        /// method does not notify; its callers do.
         /// </summary>
         MediaFamilyController DoAddMediaFamily(MediaFamilyDescriptor mediaFamilyDescriptor, MediaPrintModeDescriptor mediaPrintModeDescriptor, List<ParameterDetail> parameterDetails)
         {
@@ -250,6 +250,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 throw new MediaFamilyAlreadyExistsException2(mediaFamilyDescriptor.Name);
             }
+            Dus.Assert(mediaPrintModeDescriptor.DefaultPrintMode, "Cannot create a media family without a default print mode");
 
             var mediaFamilyId = CalculateNextFreeFamilyId();
 
