@@ -261,7 +261,7 @@ namespace Mcat2.Tests
             Assert.Same(told, kept);
             Assert.Equal(new[] { "Tray 1", "Tray 2" }, kept.Select(m => m.Name));
             Assert.Equal(("4200", "50", "Plain"), (Value(kept[1], "length"), Value(kept[1], "fix_speed"), Value(kept[1], "media_family")));
-            Assert.NotEqual(kept[0].Id, kept[1].Id);
+            Assert.Equal(new[] { 4, 5 }, kept.Select(m => m.Id));
         }
 
         [Fact]

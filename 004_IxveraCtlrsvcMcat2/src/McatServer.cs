@@ -94,6 +94,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 mediaPackRepository = new MediaPackRepository(colorServer, this, mediaFamilyManager, halftoneNames);
                 storage = new Storage(this, ActiveObject, persist, mediaPackRepository);
                 SpecialMediaIds = storage.ConnectToPersist();
+                mediaPackRepository.MpackHighestMediaId = storage.GetMediaList().Select(m => m.Id).DefaultIfEmpty().Max();
                 mediaFamilyManager.Prepare(storage.GetInUseMediaFamilies(), AllInternalParameterDetails.Values);
                 Settings = new Settings(this, mediaFamilyManager);
                 if (persist.ShouldRestoreColorFactoryDefaultsAfterRestart())
@@ -360,28 +361,30 @@ namespace Ixvera.Ctlrsvc.Mcat2
             };
             string folder = $"{family.MediaPackVersion}/{family.MediaCompatibilityVersion}/{Utils.MpackUtilities.ToHex(familyName)}/";
             zip.AddEntry(folder + Constants.MediaPackFamilyFileName, XmlBytes(writer => new XmlSerializer(typeof(MCat2.MediaPacks.MediaFamily)).Serialize(writer, family)));
-            var failed = false;
-            zip.AddEntry(folder + Constants.MediaPackMediaDescriptionFileName, XmlBytes(writer =>
+            var description = new MemoryStream();
+            var written = Export(description, exporter =>
             {
-                var exporter = new Exporter(this, writer);
                 exporter.StartOtsMediaCatalogExport();
                 media.ToList().ForEach(m => exporter.AddMedia(m, MediaInternalParameterDetails));
-                failed = exporter.EndDocument();
-            }));
+            });
+            zip.AddEntry(folder + Constants.MediaPackMediaDescriptionFileName, description.ToArray());
             family.PrintModes.ForEach(pm => pm.HalftoneProfiles.Select(h => h.Path).Distinct().ToList()
                 .ForEach(profile => zip.AddEntry($"{folder}profiles/{pm.Id}/{profile}", profile)));
-            return !failed;
+            return written;
         }
 
         private static byte[] XmlBytes(Action<XmlWriter> write)
         {
-            using (var stream = new MemoryStream())
+            var stream = new MemoryStream();
+            WriteXml(stream, write);
+            return stream.ToArray();
+        }
+
+        private static void WriteXml(Stream stream, Action<XmlWriter> write)
+        {
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = Exporter.UpperCaseUTF8Encoding.UpperCaseUTF8, Indent = true }))
             {
-                using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = Exporter.UpperCaseUTF8Encoding.UpperCaseUTF8, Indent = true }))
-                {
-                    write(writer);
-                }
-                return stream.ToArray();
+                write(writer);
             }
         }
 
@@ -404,15 +407,25 @@ namespace Ixvera.Ctlrsvc.Mcat2
             SpecialMediaIds.ForEach(id => exporter.AddSpecialMedia(storage.GetSpecialMedia(id), id));
         });
 
-        /// <summary>Writes one document; true when it was written without error.</summary>
         private bool Export(string file, Action<Exporter> write)
         {
-            using (var writer = XmlWriter.Create(file, new XmlWriterSettings { Encoding = Exporter.UpperCaseUTF8Encoding.UpperCaseUTF8, Indent = true }))
+            using (var stream = File.Create(file))
+            {
+                return Export(stream, write);
+            }
+        }
+
+        /// <summary>Writes one document; true when it was written without error.</summary>
+        private bool Export(Stream stream, Action<Exporter> write)
+        {
+            var failed = true;
+            WriteXml(stream, writer =>
             {
                 var exporter = new Exporter(this, writer);
                 write(exporter);
-                return !exporter.EndDocument();
-            }
+                failed = exporter.EndDocument();
+            });
+            return !failed;
         }
 
         internal void CreateColorConfigurationReport(string file)
