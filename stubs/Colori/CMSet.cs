@@ -48,12 +48,9 @@ namespace Ixvera.IFace.Colori
 
         static (string, SheetSide) Key(HalftoneSheetSide halftoneSheetSide)
         {
-            if (halftoneSheetSide == null) throw new ArgumentNullException(nameof(halftoneSheetSide));
-            if (halftoneSheetSide.Halftone == null) throw new ArgumentException("Halftone is null", nameof(halftoneSheetSide));
             return (halftoneSheetSide.Halftone, halftoneSheetSide.SheetSide);
         }
 
-        static string Check(string halftone) => halftone ?? throw new ArgumentNullException(nameof(halftone));
 
         T Read<T>(Func<T> read)
         {
@@ -95,11 +92,11 @@ namespace Ixvera.IFace.Colori
 
         public void SetProfile(string halftone, string profile) => Change(() =>
         {
-            if (profile == null) Profiles.Remove(Check(halftone));
-            else Profiles[Check(halftone)] = profile;
+            if (profile == null) Profiles.Remove(halftone);
+            else Profiles[halftone] = profile;
         });
 
-        public string GetProfile(string halftone) => Read(() => Profiles.TryGetValue(Check(halftone), out var profile) ? profile : null);
+        public string GetProfile(string halftone) => Read(() => Profiles.TryGetValue(halftone, out var profile) ? profile : null);
         public CMYKCurves GetCalibration(HalftoneSheetSide halftoneSheetSide) => Read(() => Side(halftoneSheetSide)?.Curves);
         public DateTime? GetCalibrationDate(HalftoneSheetSide halftoneSheetSide) => Read(() => Side(halftoneSheetSide)?.Date);
         public bool HasCalibration(HalftoneSheetSide halftoneSheetSide) => Read(() => Side(halftoneSheetSide)?.Curves != null);
@@ -107,7 +104,6 @@ namespace Ixvera.IFace.Colori
         /// <summary>Stores the curves, stamps the date and makes this calibration the target.</summary>
         public void SetCalibration(HalftoneSheetSide halftoneSheetSide, CMYKCurves curves)
         {
-            if (curves == null) throw new ArgumentNullException(nameof(curves));
             var key = Key(halftoneSheetSide);
             Change(() => Sides[key] = new SideState { Curves = curves, Date = DateTime.Now, Target = true });
         }
@@ -131,14 +127,14 @@ namespace Ixvera.IFace.Colori
             DropIfEmpty(halftoneSheetSide);
         });
 
-        public CmykCurveSettings GetAdjustment(string halftone) => Read(() => Adjustments.TryGetValue(Check(halftone), out var settings) ? settings : null);
+        public CmykCurveSettings GetAdjustment(string halftone) => Read(() => Adjustments.TryGetValue(halftone, out var settings) ? settings : null);
 
         public void SetAdjustment(string halftone, CmykCurveSettings settings) => Change(() =>
         {
-            if (settings == null) Adjustments.Remove(Check(halftone));
-            else Adjustments[Check(halftone)] = settings;
+            if (settings == null) Adjustments.Remove(halftone);
+            else Adjustments[halftone] = settings;
         });
 
-        public void ClearAdjustment(string halftone) => Change(() => Adjustments.Remove(Check(halftone)));
+        public void ClearAdjustment(string halftone) => Change(() => Adjustments.Remove(halftone));
     }
 }

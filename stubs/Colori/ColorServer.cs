@@ -31,11 +31,8 @@ namespace Ixvera.IFace.Colori
         /// </summary>
         public ColorServer(string dataFile, IEnumerable<string> halftoneNames)
         {
-            if (string.IsNullOrEmpty(dataFile)) throw new ArgumentException("Data file path is empty", nameof(dataFile));
-            if (halftoneNames == null) throw new ArgumentNullException(nameof(halftoneNames));
             this.dataFile = Path.GetFullPath(dataFile);
             halftones = halftoneNames.Distinct(StringComparer.Ordinal).ToList();
-            if (halftones.Any(string.IsNullOrEmpty)) throw new ArgumentException("Empty halftone name", nameof(halftoneNames));
             outputProfiles = new OutputProfiles(this);
             lock (Sync)
             {
@@ -52,13 +49,11 @@ namespace Ixvera.IFace.Colori
 
         public bool Contains(string name)
         {
-            if (name == null) return false;
             lock (Sync) return sets.ContainsKey(name);
         }
 
         public ICMSet Get(string name)
         {
-            if (name == null) return null;
             lock (Sync) return sets.TryGetValue(name, out var set) ? set : null;
         }
 
@@ -142,8 +137,6 @@ namespace Ixvera.IFace.Colori
         /// </summary>
         public void WriteReport(string file, IEnumerable<KeyValuePair<string, string>> cmSetNames)
         {
-            if (string.IsNullOrEmpty(file)) throw new ArgumentException("Report file path is empty", nameof(file));
-            if (cmSetNames == null) throw new ArgumentNullException(nameof(cmSetNames));
             var ci = CultureInfo.InvariantCulture;
             var text = new StringBuilder();
             lock (Sync)
@@ -243,10 +236,7 @@ namespace Ixvera.IFace.Colori
 
         void Load()
         {
-            XElement root;
-            try { root = XDocument.Load(dataFile).Root; }
-            catch (System.Xml.XmlException e) { throw new InvalidDataException("Colour server data file " + dataFile + " is not valid XML", e); }
-            if (root == null || root.Name != "Colori") throw new InvalidDataException("Colour server data file " + dataFile + " has no Colori root");
+            XElement root = XDocument.Load(dataFile).Root;
             defaultCMSet = (string)root.Attribute("defaultCMSet");
             foreach (var e in Children(root, "CMSets", "CMSet"))
             {
@@ -261,7 +251,7 @@ namespace Ixvera.IFace.Colori
                 foreach (var a in e.Elements("Adjustment")) set.Adjustments[Required(a, "halftone")] = new CmykCurveSettings();
                 foreach (var c in e.Elements("Calibration"))
                 {
-                    if (!Enum.TryParse(Required(c, "side"), out SheetSide side)) throw new InvalidDataException("Unknown sheet side in " + dataFile);
+                    var side = Enum.Parse<SheetSide>(Required(c, "side"));
                     string date = (string)c.Attribute("date");
                     var state = new CMSet.SideState
                     {

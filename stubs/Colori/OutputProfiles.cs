@@ -62,9 +62,7 @@ namespace Ixvera.IFace.Colori
         /// <summary>Adds or replaces the profile of that name.</summary>
         public void Add(IProfile profile)
         {
-            if (profile == null) throw new ArgumentNullException(nameof(profile));
             string name = profile.GetName();
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("Profile has no name", nameof(profile));
             lock (owner.Sync)
             {
                 Put(new Profile(name, (profile as Profile)?.Path));
