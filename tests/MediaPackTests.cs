@@ -17,12 +17,12 @@ namespace Mcat2.Tests
 
         static string Hex(string name) => Convert.ToHexString(MD5.HashData(Encoding.Default.GetBytes(name)));
 
-        static string Item(string name, string family, int width = 2100) =>
+        static string Item(string name, string family, int width = 2100, string productDependent = "") =>
             $"<MediaItem><MediaIdentification><MediaName>{name}</MediaName><MediaType><StandardMediaType>Gloss</StandardMediaType></MediaType>" +
             $"<MediaSize><MediaWidth>{width}</MediaWidth><MediaHeight>2970</MediaHeight></MediaSize><MediaWeight><Weight>120</Weight></MediaWeight>" +
             "<MediaColor><StandardColor>White</StandardColor></MediaColor><PrePunchedMedia>0</PrePunchedMedia><TabMedia>No</TabMedia><Insert>No</Insert><CycleLength>1</CycleLength></MediaIdentification>" +
             "<MediaDescription><MediaThickness>150</MediaThickness></MediaDescription>" +
-            $"<ProductDependentList><ProductDependent DeviceType=\"STANDARD\"><MediaFamily>{family}</MediaFamily><Coated>Coated</Coated><FixSpeed>60</FixSpeed></ProductDependent></ProductDependentList></MediaItem>";
+            $"<ProductDependentList><ProductDependent DeviceType=\"STANDARD\"><MediaFamily>{family}</MediaFamily><Coated>Coated</Coated><FixSpeed>60</FixSpeed>{productDependent}</ProductDependent></ProductDependentList></MediaItem>";
 
         static string Legacy(string item, string speed, int sheetThickness) =>
             item.Replace("<FixSpeed>", $"<PrintSpeed>{speed}</PrintSpeed><SheetThickness>{sheetThickness}</SheetThickness><FixSpeed>");
@@ -109,7 +109,7 @@ namespace Mcat2.Tests
         {
             using var host = new TestHost();
             var session = host.Register();
-            var zip = LegacyPack(host.DataFolder, "Old", Description(Legacy(Item("Old 1", "Old"), "Speed625", 180), Legacy(Item("Old 2", "Old", 2970), "Speed833", 200)));
+            var zip = LegacyPack(host.DataFolder, "Old", Description(Legacy(Item("Old 1", "Old", 2100, "<MeasuredXSheetSizeDeltaSef>-5</MeasuredXSheetSizeDeltaSef>"), "Speed625", 180), Legacy(Item("Old 2", "Old", 2970), "Speed833", 200)));
             var result = session.ReadMediaPack(zip, false);
 
             Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, result.ResultCode);
@@ -119,7 +119,8 @@ namespace Mcat2.Tests
             Assert.Equal(new[] { "Default speed_625", "Default speed_833" }, speeds);
             Assert.Equal("Old_F.icc", manager.GetMediaFamilyInterface("Old 2").MediaFamilyInterface.GetCmsetForMediaPrintMode("Default").CMSet.GetProfile("Fine"));
             var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily.StartsWith("Old")).OrderBy(m => m.Name).ToList();
-            Assert.Equal(new[] { "Old 1:Old 1:180", "Old 2:Old 2:200" }, media.Select(m => $"{m.Name}:{m.ProductSpecificParameters.MediaFamily}:{m.GenericParameters.Single(p => p.Key == "thickness").Value}"));
+            Assert.Equal(new[] { "Old 1:Old 1:180:2965", "Old 2:Old 2:200:2970" }, media.Select(m => $"{m.Name}:{m.ProductSpecificParameters.MediaFamily}:" +
+                $"{m.GenericParameters.Single(p => p.Key == "thickness").Value}:{m.AdjustmentParameters.Concat(m.MediaParameters).Single(p => p.Key == "measured_x_sheet_size_sef").Value}"));
         }
 
         [Fact]
@@ -190,6 +191,31 @@ namespace Mcat2.Tests
                 var media = Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily == "Gloss").OrderBy(m => m.Name).ToList();
                 Assert.Equal(new[] { "Gloss 120 60 coated", "Gloss 120 A3 60 coated" }, media.Select(m =>
                     $"{m.Name} {m.AdjustmentParameters.Single(p => p.Key == "fix_speed").Value} {m.MediaParameters.Single(p => p.Key == "coated").Value}"));
+            }
+            File.Delete(zip);
+        }
+
+        [Fact]
+        public void PackMediaKeepTheirMeasuredSheetSizeDeltasWhenReadAndWritten()
+        {
+            string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            string Sizes(IServerSession session) => string.Join(" ", Catalogue(session).Where(m => m.Name == "D").SelectMany(m => m.AdjustmentParameters.Concat(m.MediaParameters))
+                .Where(p => p.Key.StartsWith("measured_x_sheet_size_")).Select(p => p.Key + "=" + p.Value).OrderBy(p => p));
+            const string expected = "measured_x_sheet_size_lef=2104 measured_x_sheet_size_sef=2965";
+            using (var host = new TestHost())
+            {
+                var session = host.Register();
+                var pack = Pack(host.DataFolder, "D", Family("D", Mode(1, "Normal", true, "speed_833", "Standard", "Fine")),
+                    Description(Item("D", "D", 2100, "<MeasuredXSheetSizeDeltaLef>4</MeasuredXSheetSizeDeltaLef><MeasuredXSheetSizeDeltaSef>-5</MeasuredXSheetSizeDeltaSef>")), 1);
+                Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, session.ReadMediaPack(pack, false).ResultCode);
+                Assert.Equal(expected, Sizes(session));
+                Assert.True(session.WriteMediaPack(zip, Catalogue(session).Where(m => m.Name == "D").Select(m => m.Id).ToList(), "1.2.3.4"));
+            }
+            using (var host = new TestHost())
+            {
+                var session = host.Register();
+                Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, session.ReadMediaPack(zip, false).ResultCode);
+                Assert.Equal(expected, Sizes(session));
             }
             File.Delete(zip);
         }

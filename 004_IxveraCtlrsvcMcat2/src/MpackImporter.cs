@@ -352,7 +352,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			while (numMedia-- > 0)
 			{
 				Media media;
-				it.GetNextMedia(out media);
+				it.GetNextMediaInternal(out media);
 				var name = repository.GetMediaFamilyName(media);
 				// All media in the description must belong to the folder's family, and one
 				// mismatch fails the whole folder.
