@@ -171,6 +171,20 @@ namespace Mcat2.Tests
         }
 
         [Fact]
+        public void ABadItemInAPackIsSkippedAndAWrongDescriptionVersionReadsNoMedia()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            var modes = Mode(1, "Normal", true, "speed_833", "Standard", "Fine");
+            var items = new[] { Item("B 1", "B"), Item("B 2", "B").Replace("<CycleLength>1<", "<CycleLength>x9<"), Item("B 3", "B") };
+            Assert.Equal(ReadMpackResultCode.ReadSuccessfulReadMpackResult, session.ReadMediaPack(Pack(host.DataFolder, "B", Family("B", modes), Description(items), 1), false).ResultCode);
+            Assert.Equal(new[] { "B 1", "B 3" }, Catalogue(session).Where(m => m.ProductSpecificParameters.MediaFamily == "B").Select(m => m.Name).OrderBy(n => n));
+
+            var oldVersion = Description(Item("W 1", "W")).Replace("version=\"1.1\"", "version=\"1.0\"");
+            Assert.Equal(ReadMpackResultCode.ReadFailedDueToNoMediaFoundReadMpackResult, session.ReadMediaPack(Pack(host.DataFolder, "W", Family("W", modes), oldVersion, 1), false).ResultCode);
+        }
+
+        [Fact]
         public void WritesAPackThatReadsBackOnAFreshDataFolder()
         {
             string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");

@@ -13,7 +13,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
     {
         private readonly McatServer server;
 
-        private List<ReadResult> readResultList;
+        private List<ReadResult> readResultList = new List<ReadResult>();
 
         private Boolean parseErrorDetected;
 
