@@ -34,11 +34,11 @@ namespace Mcat2.Tests
             Assert.True(condition());
         }
 
-        static MediaFamilyDescriptor Family(string name, int interval = 7) =>
+        internal static MediaFamilyDescriptor Family(string name, int interval = 7) =>
             new MediaFamilyDescriptor { Name = name, Description = name + " paper", CalibrationInterval = interval };
 
         /// <summary>A print mode with all nine print-mode parameters and a profile for each halftone.</summary>
-        static MediaPrintModeDescriptor PrintMode(string name, bool isDefault = true, string speed = "speed_833") => new MediaPrintModeDescriptor
+        internal static MediaPrintModeDescriptor PrintMode(string name, bool isDefault = true, string speed = "speed_833") => new MediaPrintModeDescriptor
         {
             Name = name, Description = name + " mode", DefaultPrintMode = isDefault, Enabled = true,
             Parameters = ("print_speed=" + speed + ";ip_halftoning_type=ds4;max_number_of_stamps=2;fix_drum_temperature=170;ip_single_color_coverage_limitation=90;"
@@ -49,9 +49,9 @@ namespace Mcat2.Tests
 
         static IEnumerable<string> Names(TestHost host) => host.Host.Server.MediaFamilyNames.OrderBy(n => n);
 
-        static string DefaultFamily(TestHost host) => host.Host.Server.Settings.GetSetting(new List<string> { DefaultFamilyKey }).Single().Value;
+        internal static string DefaultFamily(TestHost host) => host.Host.Server.Settings.GetSetting(new List<string> { DefaultFamilyKey }).Single().Value;
 
-        static void SetDefaultFamily(TestHost host, string name) =>
+        internal static void SetDefaultFamily(TestHost host, string name) =>
             host.Host.Server.Settings.SetSetting(new List<SettingItem> { new SettingItem { Key = DefaultFamilyKey, Value = name } });
 
         static ParameterDetail Stamps(List<ParameterDetail> details) => details.Single(d => d.Key == "max_number_of_stamps");

@@ -235,6 +235,34 @@ namespace Mcat2.Tests
         }
 
         [Fact]
+        public async Task AColourConfigurationLeavesExactlyItsCmSetsAndItsDefaultCmSet()
+        {
+            string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            using (var host = new TestHost())
+            {
+                host.Register().ReadMediaPack(GlossPack(host.DataFolder), false);
+                FamilyTests.SetDefaultFamily(host, "Gloss");
+                Assert.True(await host.Register().WriteColorConfiguration(zip));
+            }
+            using (var host = new TestHost())
+            {
+                var session = host.Register();
+                session.ReadMediaPack(GlossPack(host.DataFolder, "Other"), false);
+                session.ReadMediaPack(GlossPack(host.DataFolder, "More"), false);
+                Assert.True(host.Host.ColorServer.Contains("5"));
+                Assert.False(await session.ReadColorConfiguration(GlossPack(host.DataFolder, "Wrong")));
+                Assert.False(Directory.Exists(Ixvera.Ctlrsvc.Mcat2.Constants.ColorConfigurationImportPath));
+                Assert.True(await session.ReadColorConfiguration(zip));
+                host.Restart();
+                Assert.Equal(("Gloss", "2", false, false), (FamilyTests.DefaultFamily(host), host.Host.ColorServer.GetDefaultCMSet(), host.Host.ColorServer.Contains("4"), host.Host.ColorServer.Contains("5")));
+                var manager = host.Register().GetMediaFamilyManager();
+                Assert.Equal(MediaFamilyActionResult.Ok, manager.AddMediaFamily(FamilyTests.Family("Silk"), FamilyTests.PrintMode("Normal")));
+                Assert.Equal(MediaPrintModeActionResult.OK, manager.GetMediaFamilyInterface("Silk").MediaFamilyInterface.AddMediaPrintMode(FamilyTests.PrintMode("Fast", false)));
+            }
+            File.Delete(zip);
+        }
+
+        [Fact]
         public async Task WritesAColourConfigurationThatReadsBackOnAFreshDataFolder()
         {
             string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");

@@ -237,7 +237,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         /// <summary>
         /// Restores what WriteColorConfiguration wrote: the CM set and profiles of every print mode
-        /// on Colori, then the families, the catalogue and the special media in the persist. The
+        /// on Colori, no CM set of a print mode that it lacks, and its default family's default
+        /// CM set; then the families, the catalogue and the special media in the persist. The
         /// server reads them at its next start.
         /// </summary>
         internal bool ReadColorConfiguration(string zipFileName)
@@ -273,14 +274,21 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         colorServer.Get(cmSetName).SetDescription(printMode.Description);
                     }
                 }
+                var printModes = configuration.MediaFamilies.SelectMany(f => f.Printmodes).Select(p => p.Id).ToList();
+                persist.GetMediaFamilies().SelectMany(f => f.Printmodes).Where(p => !printModes.Contains(p.Id)).ToList()
+                    .ForEach(p => colorServer.Remove(Utils.Extensions.ToCmSetName(p.Id)));
+                colorServer.SetDefaultCMSet(Utils.Extensions.ToCmSetName(configuration.MediaFamilies.Single(f => f.DefaultMediaFamily).Printmodes.Single(p => p.DefaultPrintMode).Id));
                 persist.RestoreColorConfiguration(configuration);
-                Directory.Delete(folder, true);
                 return true;
             }
             catch (Exception e)
             {
                 Proglibs.Dus.Dus.NonFatalException(e);
                 return false;
+            }
+            finally
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
             }
         }
 
