@@ -265,6 +265,23 @@ namespace Mcat2.Tests
         }
 
         [Fact]
+        public void EngineMediaIdsNeverMeetCatalogueIds()
+        {
+            using var host = new TestHost();
+            var session = host.Register();
+            void Add(params Media[] media)
+            {
+                var it = session.OpenCatalog();
+                foreach (var m in media) it.AddMedia(m);
+                it.Commit();
+            }
+            Add(Sheet("A"), Sheet("B", 2970, 4200));
+            session.SetEngineMediaList(new List<Media> { Sheet("Tray 1"), Sheet("Tray 2", 2970, 4200) });
+            Add(Sheet("C", 2100, 2970, 100));
+            Assert.Equal(8, Catalog(session).Select(m => m.Id).Concat(session.GetEngineMediaList().Select(m => m.Id)).Distinct().Count());
+        }
+
+        [Fact]
         public void RevertToDefaultBringsBackTheFactoryCatalogue()
         {
             using var host = new TestHost();

@@ -94,7 +94,6 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 mediaPackRepository = new MediaPackRepository(colorServer, this, mediaFamilyManager, halftoneNames);
                 storage = new Storage(this, ActiveObject, persist, mediaPackRepository);
                 SpecialMediaIds = storage.ConnectToPersist();
-                mediaPackRepository.MpackHighestMediaId = storage.GetMediaList().Select(m => m.Id).DefaultIfEmpty().Max();
                 mediaFamilyManager.Prepare(storage.GetInUseMediaFamilies(), AllInternalParameterDetails.Values);
                 Settings = new Settings(this, mediaFamilyManager);
                 if (persist.ShouldRestoreColorFactoryDefaultsAfterRestart())

@@ -117,8 +117,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // complete the parameter list
             ProductSpecificConverter.CompleteParameters(media, innerData.Value.Server.DefaultMedia, innerData.Value.Server.DefaultMedia, innerData.Value.Server.MediaInternalParameterDetails);
 
-            // assign id
+            // assign id: above every catalogue id, and later catalogue ids above it
             media.Id = ++innerData.Value.MediaPackRepository.MpackHighestMediaId;
+            innerData.Value.MediaId = Math.Max(innerData.Value.MediaId, media.Id);
             VerifyParameterOrder(media);
         }
 
@@ -452,6 +453,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 innerData.Value.MediaId = id;
             }
+            // Engine and pack media count their ids on from the highest catalogue id.
+            innerData.Value.MediaPackRepository.MpackHighestMediaId = Math.Max(innerData.Value.MediaPackRepository.MpackHighestMediaId, id);
 
             copiedMedia.Id = id;
             VerifyParameterOrder(copiedMedia);
