@@ -49,7 +49,6 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         public ISettings Settings { get; private set; }
-        public IMediaFamilyManager MediaFamilyManager => mediaFamilyManager;
         public int NumberOfMedia => ActiveObject.RunSynchronously(() => storage.NumberOfMedia);
 
         internal IActiveObject ActiveObject { get; } = ActiveObjectFactory.CreateActiveObject();
