@@ -1299,7 +1299,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// again later.
         /// </summary>
         private static readonly AttributeProperties ReadWriteAttributeProperties = new AttributeProperties {
-            Access = AccessType.WRITE_ONLY,
+            Access = AccessType.READ_WRITE,
             Backup = BackupType.STORE_NORMAL,
             Notification = false,
             Temporary = false
