@@ -190,6 +190,7 @@ namespace Mcat2.Tests
                 Assert.Empty(session.ReadCatalog(written, false));
                 Assert.Equal(before, Content(session));
             }
+            Assert.All(System.Xml.Linq.XDocument.Load(written).Root.Elements(), item => Assert.Single(item.Descendants(), e => e.Name.LocalName == "PrintSpeed"));
             Assert.Empty(session.ReadCatalog(File(host, "one.xml", "MediaCatalog", Item("Alone", 2100, 2970, 80)), false));
             Assert.Equal("Alone", Names(session));
         }

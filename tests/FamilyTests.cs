@@ -252,7 +252,7 @@ namespace Mcat2.Tests
             var fast = families[1].Elements().Single(e => (string)e.Attribute("Name") == "Fast");
             Assert.Equal("False", (string)fast.Attribute("IsDefault"));
             Assert.Contains(fast.Descendants(), e => (string)e.Attribute("Halftone") == "Fine" && (string)e.Attribute("Name") == "Fast_fine.icc");
-            Assert.Contains(fast.Descendants(), e => (string)e.Attribute("Key") == "PrintSpeed" && (string)e.Attribute("Value") == "speed_1250");
+            Assert.Contains(fast.Descendants(), e => e.Name.LocalName == "Parameter" && (string)e.Attribute("Key") == "PrintSpeed" && (string)e.Attribute("Value") == "speed_1250");
 
             var report = Path.Combine(host.DataFolder, "report.txt");
             session.CreateColorConfigurationReport(report);
@@ -363,7 +363,7 @@ namespace Mcat2.Tests
 
             var missing = PrintMode("Missing", false);
             missing.Parameters.RemoveAt(0);
-            Assert.Contains("missing", Assert.ThrowsAny<Exception>(() => plain.AddMediaPrintMode(missing)).Message);
+            Assert.Equal(ModeResult.InvalidParameter, plain.AddMediaPrintMode(missing));
             Assert.Equal(ModeResult.InvalidParameter, plain.EditMediaPrintMode(off, missing, false));
             var oneHalftone = PrintMode("Off", false);
             oneHalftone.HalftoneProfiles.RemoveAt(1);

@@ -367,7 +367,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             return server.ActiveObject.RunSynchronously(() =>
             {
-                return server.WriteCatalog(stream);
+                return server.WriteCatalogInPreOtsFormat(stream);
             });
         }
 

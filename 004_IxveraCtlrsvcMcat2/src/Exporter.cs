@@ -231,7 +231,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     // A parameter with no export key cannot be named in the output, so the
                     // definition must provide one for every print-mode parameter.
                     Dus.Assert(details[par.Key] != null && details[par.Key].ExportKey != null, @"Invalid CEI media parameter definition: printmode parameter without ExportKey");
-                    xmlWriter.WriteStartElement(@"Parameters");
+                    xmlWriter.WriteStartElement(@"Parameter");
                     xmlWriter.WriteAttributeString(@"Key", null, details[par.Key].ExportKey);
                     xmlWriter.WriteAttributeString(@"Value", null, par.Value);
                     xmlWriter.WriteEndElement();

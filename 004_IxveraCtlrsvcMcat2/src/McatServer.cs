@@ -400,6 +400,17 @@ namespace Ixvera.Ctlrsvc.Mcat2
             storage.GetMediaList().ForEach(m => exporter.AddMedia(m.Media, MediaInternalParameterDetails));
         });
 
+        /// <summary>
+        /// The older format has no print modes: each media item also carries the parameters of its
+        /// family's default print mode.
+        /// </summary>
+        internal bool WriteCatalogInPreOtsFormat(string stream) => Export(stream, exporter =>
+        {
+            exporter.StartOtsMediaCatalogExport();
+            storage.GetMediaList().ForEach(m => exporter.AddMedia(m.Media, AllInternalParameterDetails, media =>
+                mediaFamilyManager.GetMediaFamilyInfo(media.ProductSpecificParameters.MediaFamily).MediaPrintModes.Find(pm => pm.Descriptor.DefaultPrintMode)?.Descriptor.Parameters));
+        });
+
         internal bool WriteCatalogPrintmodes(string stream) => Export(stream, exporter =>
         {
             exporter.StartOtsMediaCatalogExport();

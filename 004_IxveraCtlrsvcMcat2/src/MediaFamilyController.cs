@@ -50,8 +50,6 @@ namespace Ixvera.Ctlrsvc.Mcat2
       {
         try
         {
-          // PrintModeMissingParametersException is not caught here, so it reaches the caller
-          // instead of becoming a result code.
           DoAddMediaPrintMode(descriptor);
           FireFamilyChanged("Added media print mode");
           return MediaPrintModeActionResult.OK;
@@ -60,6 +58,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
           Dus.Trace1(e.Message);
           return MediaPrintModeActionResult.PrintmodeNameAlreadyExists;
+        }
+        catch (PrintModeMissingParametersException e)
+        {
+          Dus.Trace1(e.Message);
+          return MediaPrintModeActionResult.InvalidParameter;
         }
         catch (FailedToCreateCmSetException e)
         {
