@@ -413,11 +413,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // server's thread. The subscribed client is read on the same queue that sets it.
             activeObject.Schedule(() =>
             {
-                // Changes that arrive before any client has subscribed are dropped.
-                if (engineMediaListClient != null)
-                {
-                    engineMediaListClient.EngineMediaListChanged(engineMediaList, genericMediaList);
-                }
+                // Changes that arrive before any client has subscribed, or after Dispose cleared
+                // it, are dropped. The field is read once, as Dispose clears it on another thread.
+                engineMediaListClient?.EngineMediaListChanged(engineMediaList, genericMediaList);
             });
         }
 

@@ -30,7 +30,7 @@ namespace Ixvera.Ctlrsvc.MCat2
         /// </summary>
         internal override void MediaFamiliesChanged(MediaFamilyChanges mfcs, bool full)
         {
-            activeObject.Schedule(() => detailedClient.MediaFamiliesChanged(mfcs, false));
+            activeObject.Schedule(() => detailedClient?.MediaFamiliesChanged(mfcs, false));
         }
 
         internal override void CatalogChanged(List<Media> added, List<Media> changed, List<int> deleted, List<MovedMedia> moved, bool catalogFull)
@@ -83,8 +83,7 @@ namespace Ixvera.Ctlrsvc.MCat2
 
         internal override void SpecialMediaChanged(SpecialMediaId id)
         {
-            // Unlike the catalogue callbacks, this one does not check for a disposed client.
-            activeObject.Schedule(() => detailedClient.SpecialMediaChanged(id));
+            activeObject.Schedule(() => detailedClient?.SpecialMediaChanged(id));
         }
     }
 }

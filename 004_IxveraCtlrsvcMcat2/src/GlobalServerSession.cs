@@ -28,22 +28,22 @@ namespace Ixvera.Ctlrsvc.MCat2
         /// </summary>
         internal override void MediaFamiliesChanged(MediaFamilyChanges mfcs, bool full)
         {
-            activeObject.Schedule(() => client.CatalogChanged());
+            activeObject.Schedule(() => client?.CatalogChanged());
         }
 
         internal override void CatalogChanged(List<Media> added, List<Media> changed, List<int> deleted, List<MovedMedia> moved, bool catalogFull)
         {
-            activeObject.Schedule(() => client.CatalogChanged());
+            activeObject.Schedule(() => client?.CatalogChanged());
         }
 
         internal override void SpecialMediaChanged(SpecialMediaId id)
         {
-            activeObject.Schedule(() => client.SpecialMediaChanged(id));
+            activeObject.Schedule(() => client?.SpecialMediaChanged(id));
         }
 
         internal override void CatalogChanged(List<Media> changed, List<ParameterDetail> parameterDetails, bool catalogFull)
         {
-            activeObject.Schedule(() => client.CatalogChanged());
+            activeObject.Schedule(() => client?.CatalogChanged());
         }
     }
 }

@@ -539,7 +539,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
                                     }
                             }
 
-                            if (doParameterTypeCheck)
+                            // A parameter already in the list keeps its place and is not added twice.
+                            if (doParameterTypeCheck && !parms.Contains(p))
                             {
                                 parms.Add(p);
                             }

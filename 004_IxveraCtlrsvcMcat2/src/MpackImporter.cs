@@ -635,8 +635,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			var availableHalftoneNames = repository.AvailableHalftones.OrderBy(h => h).ToList();
 
 			// Each print mode must use exactly the available halftones, after both lists are
-			// sorted. A repeated halftone also fails the comparison, but it may then pass both
-			// checks below without throwing.
+			// sorted. A repeated halftone also fails the comparison, and is reported as unknown.
 			if (!availableHalftoneNames.SequenceEqual(halftonesInPrintModeAreAvailable))
 			{
 				Dus.Trace2($"Unexisting or too few halftone names in print mode {printMode.Name}. " +
@@ -644,7 +643,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
 				           $"Available halftone names: {string.Join(", ", availableHalftoneNames)}.");
 
 				var missingHalftoneNames = availableHalftoneNames.Except(halftonesInPrintModeAreAvailable).ToList();
-				var unknownHalftoneNames = halftonesInPrintModeAreAvailable.Except(availableHalftoneNames).ToList();
+				var unknownHalftoneNames = halftonesInPrintModeAreAvailable.ToList();
+				availableHalftoneNames.ForEach(h => unknownHalftoneNames.Remove(h));
 
 				// Missing halftones are reported before unknown ones, so a mode with both errors
 				// gets the missing-halftones error.
@@ -706,11 +706,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
 		{
 			string hashed = "";
 
-			SHA256 mySHA256 = SHA256.Create();
+			using SHA256 mySHA256 = SHA256.Create();
 
 			try
 			{
-				using (FileStream fileStream = new FileStream(filename, FileMode.Open))
+				using (FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
 				{
 					fileStream.Position = 0;
 					hashed = BitConverter.ToString(mySHA256.ComputeHash(fileStream)).Replace("-", string.Empty);

@@ -21,7 +21,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 // The path is relative, so the file is looked up in the process's current
                 // directory.
-                xd = XDocument.Load("ProductSpecificMediaParameters.xml");
+                xd = XDocument.Load("ProductSpecificMediaParameters.xml", LoadOptions.SetLineInfo);
 
                 AssertName(xd.Root, "ProductSpecificMediaParameters");
 
@@ -292,9 +292,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         void AssertName(XElement x, string name)
         {
-            // The cast to IXmlLineInfo yields line numbers only because the cast succeeds on
-            // XElement; the numbers are 0 unless the document was loaded with line info.
-            Dus.Assert(x != null && x.Name.LocalName == name, "Syntax error, expected [" + name + "] line: " + ((IXmlLineInfo)x).LineNumber);
+            // The document is loaded with line info; a missing section has no line.
+            Dus.Assert(x != null && x.Name.LocalName == name, "Syntax error, expected [" + name + "] line: " + ((IXmlLineInfo)x)?.LineNumber);
         }
 
         string GetAttributeString(XElement x, string name, bool optional = false)
