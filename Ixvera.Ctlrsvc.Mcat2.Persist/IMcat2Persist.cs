@@ -8,7 +8,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
   public interface IMcat2Persist
   {
     // during server startup, architecture attempts to InitPersist, but can fail
-    void InitPersist(InternalParameterDetails allInternalParameterDetailsdetails,
+    void InitPersist(InternalParameterDetails allInternalParameterDetails,
       InternalParameterDetails mediaInternalParameterDetails, 
       InternalParameterDetails printModeInternalParameterDetails, Media defaultMedia);
 
@@ -17,7 +17,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
      */
 
     /// <summary>
-    /// Attempts to restore color factory defaults and if unsuccessful, sets to do so after a restart. Preferrred method.
+    /// Attempts to restore color factory defaults and if unsuccessful, sets to do so after a restart. Preferred method.
     /// </summary>
     /// <param name="defaultFamilyName">The default family name.</param>
     /// <exception cref="Exception">Attempting to restore color factory defaults.</exception>

@@ -158,9 +158,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// Must be called before any family or media is loaded. The loaders and the correction
         /// logic look every key up in these dictionaries, and they are null until this runs.
         /// </summary>
-        public void InitPersist(InternalParameterDetails allInternalParameterDetailsdetails, InternalParameterDetails mediaInternalParameterDetails, InternalParameterDetails printModeInternalParameterDetails, Media defaultMedia)
+        public void InitPersist(InternalParameterDetails allInternalParameterDetails, InternalParameterDetails mediaInternalParameterDetails, InternalParameterDetails printModeInternalParameterDetails, Media defaultMedia)
         {
-            allInternalParameterDetails = allInternalParameterDetailsdetails;
+            this.allInternalParameterDetails = allInternalParameterDetails;
             this.mediaInternalParameterDetails = mediaInternalParameterDetails;
             this.printModeInternalParameterDetails = printModeInternalParameterDetails;
             InitPersistFamilies(defaultMedia);
@@ -578,7 +578,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             return activeObject.RunSynchronously(() => {
                 // Special media are located by the string form of the id, matching what
                 // SetSpecialMedia stores.
-                IResource mediaResource = specialMediaListResource.GetChildResourceByAttributeValue((int)(Attributes.RA_SPECIAL_MEDIA_TYPE), id.ToString(), out var success);
+                IResource mediaResource = specialMediaListResource.GetChildResourceByAttributeValue((int)Attributes.RA_SPECIAL_MEDIA_TYPE, id.ToString(), out var success);
                 Dus.Assert(success, "Could not find special media: " + id);
                 Dus.Assert(mediaResource.GetResourceId() == (int)Resources.RES_SPECIAL_MEDIA_ITEM, "Invalid resource item");
 
@@ -981,9 +981,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             Dus.Assert(success, "Failed to get/create RES_LIST_MEDIA_PARAMETERS");
 
             // Add parameters to print mode
-            success = StoreParametersResource(pr, mpi.Parameters);
-
-            return success;
+            return StoreParametersResource(pr, mpi.Parameters);
         }
 
         /// <summary>
@@ -1134,13 +1132,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         };
 
                         if (childResource.HasAttribute((int)Attributes.RA_MIN_RANGE)) {
-                            var minRangeStr = childResource.GetStringAttribute((int)Attributes.RA_MIN_RANGE);
-                            pd.Range.Min = int.Parse(minRangeStr);
+                            pd.Range.Min = int.Parse(childResource.GetStringAttribute((int)Attributes.RA_MIN_RANGE));
                         }
 
                         if (childResource.HasAttribute((int)Attributes.RA_MAX_RANGE)) {
-                            var maxRangeStr = childResource.GetStringAttribute((int)Attributes.RA_MAX_RANGE);
-                            pd.Range.Max = int.Parse(maxRangeStr);
+                            pd.Range.Max = int.Parse(childResource.GetStringAttribute((int)Attributes.RA_MAX_RANGE));
                         }
                     }
 
@@ -1197,7 +1193,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             Dus.Trace3("");
 
             List<Parameter> parameters = new List<Parameter>();
-            HashSet<string> mKeys = new HashSet<string>();
+            HashSet<string> addedKeys = new HashSet<string>();
 
             IResource paramList = res.GetChildResource((int)id);
             paramList.GetAllChildResources().ForEach(parameter => {
@@ -1216,9 +1212,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     Dus.Trace3("Media family from persist: " + param.Value + ", Defined = " + param.IsDefined);
                 }
 
-                if (mediaInternalParameterDetails.ContainsKey(key) && mediaInternalParameterDetails[key].ParamType == paramType && !mKeys.Contains(key)) {
+                if (mediaInternalParameterDetails.ContainsKey(key) && mediaInternalParameterDetails[key].ParamType == paramType && !addedKeys.Contains(key)) {
                     parameters.Add(param);
-                    mKeys.Add(key);
+                    addedKeys.Add(key);
                     if (key == "media_family") {
                         Dus.Trace3("... added!");
                     }
@@ -1229,21 +1225,20 @@ namespace Ixvera.Ctlrsvc.Mcat2
             });
 
             foreach (KeyValuePair<string, InternalParameterDetail> kvp in mediaInternalParameterDetails) {
-                if (kvp.Value.ParamType == paramType && !mKeys.Contains(kvp.Key)) {
+                if (kvp.Value.ParamType == paramType && !addedKeys.Contains(kvp.Key)) {
                     if (kvp.Key == "media_family") {
                         Dus.Trace3("media_family was not in set");
                     }
 
                     // A newly added critical parameter starts as undefined, and a non-critical one
                     // as defined.
-                    string defaultValue = kvp.Value.ParameterDetail.Defaultvalue;
                     Parameter param = new Parameter {
                         Key = kvp.Key,
-                        Value = defaultValue,
+                        Value = kvp.Value.ParameterDetail.Defaultvalue,
                         IsDefined = !kvp.Value.ParameterDetail.Critical
                     };
                     parameters.Add(param);
-                    mKeys.Add(param.Key);
+                    addedKeys.Add(param.Key);
 
                     var pr = persistSession.CreateResource((int)Resources.RES_PARAMETER, new ResourceProperties {
                         Access = AccessType.READ_WRITE,
