@@ -2565,17 +2565,16 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
             Action<string, string, bool> move_to_adjustments = (measured_key, delta_key, lef) =>
             {
-                // The found entry holds the measured size, not a delta, despite the variable name.
-                Parameter delta = adjustments.Find((p) => p.Key == measured_key);
-                if (delta != null)
+                Parameter measured = adjustments.Find((p) => p.Key == measured_key);
+                if (measured != null)
                 {
                     dynamicsHacked = true;
                     // This is the inverse of PerformDirtyHackTrident, but against the dimensions
                     // of `offset`, which need not be the same media. Example: measured 207 with
                     // width 210 gives -3.
-                    int value = Int32.Parse(delta.Value) - (lef ? offset.Width : offset.Length);
+                    int value = Int32.Parse(measured.Value) - (lef ? offset.Width : offset.Length);
 
-                    adjustments.Remove(delta);
+                    adjustments.Remove(measured);
                     // The stored delta is clamped to [-40, 40]. Example: measured 260 with width
                     // 210 gives 50, which is stored as 40, so a round trip is lossy outside that
                     // range. The delta is defined as the measured size was.
@@ -2583,7 +2582,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     {
                         Key = delta_key,
                         Value = Math.Min(40, Math.Max(-40, value)).ToString(),
-                        IsDefined = delta.IsDefined
+                        IsDefined = measured.IsDefined
                     });
                 }
             };
