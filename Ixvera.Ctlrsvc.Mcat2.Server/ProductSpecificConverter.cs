@@ -2510,7 +2510,6 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // The caller's list is copied, so removing and adding entries never changes the media
             // that was passed in.
             List<Parameter> adjustments = new List<Parameter>(media.AdjustmentParameters);
-            Ixvera.IFace.Mcat.Media media_ = media;
 
             bool dynamicsHacked = false;
 
@@ -2525,7 +2524,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     int value = Int32.Parse(delta.Value);
                     // LEF measures against the media width and SEF against its length. The delta
                     // is added as a signed offset to that nominal size.
-                    int size = (lef ? media_.Width : media_.Length) + value;
+                    int size = (lef ? media.Width : media.Length) + value;
 
                     // The delta entry is removed and the measured entry, defined as the delta was,
                     // is appended at the end, so the order of the adjustment list changes.
@@ -2542,13 +2541,13 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // instance is returned unchanged.
             if (dynamicsHacked)
             {
-                media_ = new Ixvera.IFace.Mcat.Media(media_);
-                media_.AdjustmentParameters = adjustments;
-                return media_;
+                media = new Ixvera.IFace.Mcat.Media(media);
+                media.AdjustmentParameters = adjustments;
+                return media;
             }
             else
             {
-                return media_;
+                return media;
             }
         }
 
@@ -2559,7 +2558,6 @@ namespace Ixvera.Ctlrsvc.Mcat2
         UndoDirtyHackTrident(Ixvera.IFace.Mcat.Media media, Ixvera.IFace.Mcat.Media offset)
         {
             List<Parameter> adjustments = new List<Parameter>(media.AdjustmentParameters);
-            Ixvera.IFace.Mcat.Media media_ = media;
 
             bool dynamicsHacked = false;
 
@@ -2594,13 +2592,13 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
             if (dynamicsHacked)
             {
-                media_ = new Ixvera.IFace.Mcat.Media(media_);
-                media_.AdjustmentParameters = adjustments;
-                return media_;
+                media = new Ixvera.IFace.Mcat.Media(media);
+                media.AdjustmentParameters = adjustments;
+                return media;
             }
             else
             {
-                return media_;
+                return media;
             }
         }
 
