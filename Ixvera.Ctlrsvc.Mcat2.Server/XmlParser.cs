@@ -133,8 +133,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // added to the same collection.
             Dus.Assert(!details.ContainsKey(d.ParameterDetail.Key), "Key already exists: " + d.ParameterDetail.Key);
 
-            var e_grp = param.Element("group");
-            d.ParameterDetail.Group = e_grp?.Value ?? "";
+            d.ParameterDetail.Group = param.Element("group")?.Value ?? "";
 
             d.ParamType = GetAttributeEnum<ParamType>(param, "paramtype");
             d.ExportKey = GetAttributeString(param, "exportkey", true);
@@ -345,8 +344,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         T GetAttributeEnum<T>(XElement x, string name)
         {
-            string s = GetAttributeString(x, name);
-            return (T)Enum.Parse(typeof(T), s, true);
+            return (T)Enum.Parse(typeof(T), GetAttributeString(x, name), true);
         }
 
         /// <summary>
