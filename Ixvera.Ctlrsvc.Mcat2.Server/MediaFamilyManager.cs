@@ -11,8 +11,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Halftone = System.String;
 using ParamList = System.Collections.Generic.IEnumerable<Ixvera.IFace.Mcat.ParameterDetail>;
-using MediaFamilyChanged_ = System.Collections.Generic.List<Ixvera.IFace.Mcat.ChangedMediaFamily>;
-using MediaFamilyAdded_ = System.Collections.Generic.List<Ixvera.IFace.Mcat.AddedMediaFamily>;
+using ChangedMediaFamilies = System.Collections.Generic.List<Ixvera.IFace.Mcat.ChangedMediaFamily>;
+using AddedMediaFamilies = System.Collections.Generic.List<Ixvera.IFace.Mcat.AddedMediaFamily>;
 using MediaFamilyDescriptor = Ixvera.IFace.Mcat.MediaFamilyDescriptor;
 using MediaPrintModeDescriptor = Ixvera.IFace.Mcat.MediaPrintModeDescriptor;
 
@@ -178,7 +178,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             // Wraps a single family change reported by a controller; the callback runs on the
             // active object thread.
-            var mediaFamilyChanges = new MediaFamilyChanges { Changed = new MediaFamilyChanged_ { changedMediaFamily } };
+            var mediaFamilyChanges = new MediaFamilyChanges { Changed = new ChangedMediaFamilies { changedMediaFamily } };
             mediaFamiliesChangedCallback(reason, mediaFamilyChanges, full: false, allMediaFamilyNames: GetMediaFamilyNames()); // is called from active object thread
         }
 
