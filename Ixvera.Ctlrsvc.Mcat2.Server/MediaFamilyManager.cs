@@ -339,8 +339,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 // A missing id yields a default KeyValuePair whose Value is null, which the check
                 // below relies on.
                 var kvp = mediaFamiliesByName.Value.FirstOrDefault(mf => mf.Value.InternalMediaFamily.Value.Id == familyId);
-                var mif = kvp.Value;
-                if (mif == null)
+                var mediaFamilyController = kvp.Value;
+                if (mediaFamilyController == null)
                 {
                     return MediaFamilyActionResult.MediaFamilyUnknownError;
                 }
@@ -355,7 +355,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 // Only the default print mode takes the new print mode descriptor; the other print
                 // modes just get the family's calibration interval and media written into their CM
                 // sets.
-                foreach (var printMode in mif.InternalMediaFamily.Value.PrintModes)
+                foreach (var printMode in mediaFamilyController.InternalMediaFamily.Value.PrintModes)
                 {
                     if (printMode.Info.Descriptor.DefaultPrintMode)
                     {
@@ -368,8 +368,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     }
                 }
 
-                var oldName = mif.InternalMediaFamily.Value.Descriptor.Name;
-                mif.InternalMediaFamily.Value.Descriptor = descriptor;
+                var oldName = mediaFamilyController.InternalMediaFamily.Value.Descriptor.Name;
+                mediaFamilyController.InternalMediaFamily.Value.Descriptor = descriptor;
 
                 var newName = descriptor.Name;
 
@@ -377,11 +377,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 // the old key, then add under the new one. Removing first lets an unchanged name
                 // be re-added without a duplicate-key exception.
                 mediaFamiliesByName.Value.Remove(oldName);
-                mediaFamiliesByName.Value.Add(newName, mif);
+                mediaFamiliesByName.Value.Add(newName, mediaFamilyController);
 
-                persist.EditMediaFamily(mif.InternalMediaFamily.Value.ToPersistType());
+                persist.EditMediaFamily(mediaFamilyController.InternalMediaFamily.Value.ToPersistType());
 
-                FireMediaFamilyChanged("Media family edited", mif);
+                FireMediaFamilyChanged("Media family edited", mediaFamilyController);
                 return MediaFamilyActionResult.Ok;
             });
         }
@@ -498,9 +498,9 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// </summary>
         internal MediaFamilyInfo GetMediaFamilyInfo (string name)
         {
-            var mfPair = GetMediaFamilyWithLock(name);
-            Dus.Assert(mfPair != null);
-            return new MediaFamilyInfo(mfPair.InternalMediaFamily.Value.Info);
+            var mediaFamilyController = GetMediaFamilyWithLock(name);
+            Dus.Assert(mediaFamilyController != null);
+            return new MediaFamilyInfo(mediaFamilyController.InternalMediaFamily.Value.Info);
         }
 
         internal ParamList GetMediaFamilyParameterDetails(string familyName)
