@@ -165,8 +165,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
         // print-mode-scoped keys. For example, 3 details and 4 parameters fails even when all 3
         // keys are present.
         var hasInvalidParameterCount = parameterDetails.Count != descriptor.Parameters.Count;
-        var hasInvalidParameterSettings = parameterDetails.All(pd => descriptor.Parameters.Exists(p => p.Key == pd.Key));
-        var hasMissingParameters = hasInvalidParameterCount || !hasInvalidParameterSettings;
+        var hasAllPrintModeParameters = parameterDetails.All(pd => descriptor.Parameters.Exists(p => p.Key == pd.Key));
+        var hasMissingParameters = hasInvalidParameterCount || !hasAllPrintModeParameters;
         if (hasMissingParameters)
         {
           Dus.Trace2($"Invalid parameters for print mode with id {id}");
