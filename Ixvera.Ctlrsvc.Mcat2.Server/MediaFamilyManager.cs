@@ -684,12 +684,12 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             return mediaFamiliesByName.Value
                                       .Select(family => new { family, internalFamily = family.Value.InternalMediaFamily.Value })
-                                      .Select(family => new { family, hasPrintModes = family.internalFamily.ParameterDetails.Exists (p => p.Scope == ScopeType.PrintMode) })
+                                      .Select(family => new { family, hasPrintModeParameters = family.internalFamily.ParameterDetails.Exists (p => p.Scope == ScopeType.PrintMode) })
                                       .SelectMany (family => family.family.internalFamily.PrintModes,
                                                    (family,printMode) => new CmSetNameMapping
                                                    {
                                                        InternalName = printMode.Info.Id.ToCmSetName(),
-                                                       PresentationName = family.hasPrintModes ? $"{family.family.internalFamily.Info.Descriptor.Name}|{printMode.Info.Descriptor.Name}" : family.family.internalFamily.Info.Descriptor.Name
+                                                       PresentationName = family.hasPrintModeParameters ? $"{family.family.internalFamily.Info.Descriptor.Name}|{printMode.Info.Descriptor.Name}" : family.family.internalFamily.Info.Descriptor.Name
                                                    }
                                                   )
                                       .ToList();
