@@ -206,7 +206,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Services
         private IEnumerable<HalftoneSheetSide> GetHalftoneSheetSidesThatHaveCalibration(ICMSet cmSet)
         {
             return availableHalftoneNames
-                .SelectMany(halftone => ((SheetSide[]) SheetSide.GetValues(typeof(SheetSide))).Cast<SheetSide>(),
+                .SelectMany(halftone => (SheetSide[]) SheetSide.GetValues(typeof(SheetSide)),
                     (halftone, sheetSide) => new {halftone, sheetSide})
                 .Select(a => new {a, halftoneSheetSide = new HalftoneSheetSide
                 {
