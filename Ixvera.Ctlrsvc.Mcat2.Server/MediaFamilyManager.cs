@@ -54,12 +54,6 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
             this.mediaFamiliesByName = activeObject.CreateInner<Dictionary<string, MediaFamilyController>>(new Dictionary<string, MediaFamilyController>());
 
-
-
-
-
-
-
             this.mediaFamiliesChangedCallback = mediaFamiliesChangedCallback;
             this.parameterDetailsChangedCallback = parameterDetailsChangedCallback;
         }
