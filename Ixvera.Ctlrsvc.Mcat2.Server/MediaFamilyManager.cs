@@ -625,11 +625,11 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 // The copy is always a user family: not factory installed, not in use and not the
                 // default, whatever the source was. This keeps it deletable.
                 var targetDescriptor = new MediaFamilyDescriptor(sourceInternalFamily.Descriptor) { Name = targetMediaFamilyName, FactoryInstalled = false, InUse = false, DefaultMediaFamily = false };
-                var mediaFamiliy = new InternalDataModel.InternalMediaFamily(CalculateNextFreeFamilyId(), targetDescriptor, targetPrintModes, targetParameterDetails);
-                var newMediaFamiliyController = new MediaFamilyController(activeObject, mediaFamiliy, persist, cmSets, availableHalftones, printModeService, flog,
+                var mediaFamily = new InternalDataModel.InternalMediaFamily(CalculateNextFreeFamilyId(), targetDescriptor, targetPrintModes, targetParameterDetails);
+                var newMediaFamilyController = new MediaFamilyController(activeObject, mediaFamily, persist, cmSets, availableHalftones, printModeService, flog,
                                                                           mediaFamiliesChangedCallback: this.MediaFamilyChanged, calculateNextFreePrintModeIdCallback: this.CalculateNextFreePrintModeId);
-                persist.AddMediaFamily(mediaFamiliy.ToPersistType());
-                UpdateMediaFamiliesWithAddedMediaFamily(newMediaFamiliyController);
+                persist.AddMediaFamily(mediaFamily.ToPersistType());
+                UpdateMediaFamiliesWithAddedMediaFamily(newMediaFamilyController);
                 return true;
             });
         }
@@ -650,7 +650,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// </summary>
         internal void UpdateInUseMediaFamilies (ICollection<string> inUseMediaFamilies)
         {
-            var changedMediaFamiliys = new List<MediaFamilyController>();
+            var changedMediaFamilies = new List<MediaFamilyController>();
             var mediaFamilies = mediaFamiliesByName.Value.Values;
             foreach (var mediaFamilyController in mediaFamilies)
             {
@@ -660,12 +660,12 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 if (newInUse != oldInUse)
                 {
                     mediaFamilyDescriptor.InUse = newInUse;
-                    changedMediaFamiliys.Add(mediaFamilyController);
+                    changedMediaFamilies.Add(mediaFamilyController);
                 }
             }
-            if (changedMediaFamiliys.Count > 0)
+            if (changedMediaFamilies.Count > 0)
             {
-                FireMediaFamiliesChanged("In use media families updated", changedMediaFamiliys);
+                FireMediaFamiliesChanged("In use media families updated", changedMediaFamilies);
             }
         }
 
@@ -698,15 +698,15 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             return activeObject.RunSynchronously(() =>
             {
-                var mediaFamilyContoller = mediaFamiliesByName.Value.FirstOrDefault(m => m.Value.InternalMediaFamily.Value.Id == mfId).Value;
+                var mediaFamilyController = mediaFamiliesByName.Value.FirstOrDefault(m => m.Value.InternalMediaFamily.Value.Id == mfId).Value;
 
                 var actionResult = MediaFamilyActionResult.MediaFamilyUnknownError;
-                if (mediaFamilyContoller != null)
+                if (mediaFamilyController != null)
                 {
-                    actionResult = mediaFamilyContoller.UpdateParameterDetails(parameterDetails);
+                    actionResult = mediaFamilyController.UpdateParameterDetails(parameterDetails);
                     if (actionResult == MediaFamilyActionResult.Ok)
                     {
-                        var internalMediaFamily = mediaFamilyContoller.InternalMediaFamily.Value;
+                        var internalMediaFamily = mediaFamilyController.InternalMediaFamily.Value;
                         // Listeners hear about parameter changes only when the controller accepted
                         // them.
                         parameterDetailsChangedCallback(internalMediaFamily.Descriptor.Name, internalMediaFamily.ParameterDetails);
