@@ -284,19 +284,19 @@ namespace Ixvera.Ctlrsvc.Mcat2
             if (xs != null)
             {
                 var genPs = media.GenericParameters;
-                this.SetStringParameter(genPs, "name", xs, "MediaName", 40);
+                this.SetStringParameter(genPs, "name", xs, "MediaName", Constants.OtsMediaMaxStringLength);
                 // CustomMediaType is read after StandardMediaType, so it wins when both are
                 // present; the same holds for the colour.
-                this.SetStringParameter(genPs, "type", xs, "MediaType", "StandardMediaType", 40);
-                this.SetStringParameter(genPs, "type", xs, "MediaType", "CustomMediaType", 40);
+                this.SetStringParameter(genPs, "type", xs, "MediaType", "StandardMediaType", Constants.OtsMediaMaxStringLength);
+                this.SetStringParameter(genPs, "type", xs, "MediaType", "CustomMediaType", Constants.OtsMediaMaxStringLength);
                 this.SetIntegerParameter(genPs, "width", xs, "MediaSize", "MediaWidth", mediaInstance, 1, 65535);
                 this.SetIntegerParameter(genPs, "length", xs, "MediaSize", "MediaHeight", mediaInstance, 1, 65535);
                 this.SetIntegerParameter(genPs, "weight", xs, "MediaWeight", "Weight", mediaInstance, 1, 999);
                 // Runs after the size and weight have been read and clamped; it assumes these
                 // generic parameters hold integer text.
                 this.CheckMediaSizeAndWeight(genPs);
-                this.SetStringParameter(genPs, "color_name", xs, "MediaColor", "StandardColor", 40);
-                this.SetStringParameter(genPs, "color_name", xs, "MediaColor", "CustomColor", 40);
+                this.SetStringParameter(genPs, "color_name", xs, "MediaColor", "StandardColor", Constants.OtsMediaMaxStringLength);
+                this.SetStringParameter(genPs, "color_name", xs, "MediaColor", "CustomColor", Constants.OtsMediaMaxStringLength);
                 // Unlike the other values, these elements are read straight from
                 // MediaIdentification, not from a sub-element.
                 this.SetIntegerParameter(genPs, "punch_count", xs, "PrePunchedMedia", mediaInstance, 0, 999);
