@@ -771,12 +771,12 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
         internal void AddParseError(Int32 lineNumber, Int32 mediaInstance, ReadError errorType, String errorParam)
         {
-            var mm = new ReadResult();
+            var readResult = new ReadResult();
 
             this.parseErrorDetected = true;
 
-            mm.Line = lineNumber;
-            mm.Error = errorType;
+            readResult.Line = lineNumber;
+            readResult.Error = errorType;
 
             var msg = "";
             // Instance 0 means the error is file-level, so no media prefix is added.
@@ -786,8 +786,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
             }
 
             msg += errorParam;
-            mm.Message = msg;
-            this.readResultList.Add(mm);
+            readResult.Message = msg;
+            this.readResultList.Add(readResult);
         }
 
         private void SetStringParameter(List<Parameter> parameters, String key, XElement x, String subElement, String name, Int32 maxLength)
