@@ -559,14 +559,14 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 if (familyParameter != null && !innerData.Value.Server.MediaFamilyNames.Contains(familyParameter.Value))
                 {
                     Dus.Trace3("Overriding media family name");
-                    var defmedfamparam = (internalFamilyParameterDetails.ParamType == ParamType.Generic
+                    var defaultFamilyParameter = (internalFamilyParameterDetails.ParamType == ParamType.Generic
                         ? defaultMedia.GenericParameters
                         : internalFamilyParameterDetails.ParamType == ParamType.Media
                             ? defaultMedia.MediaParameters
                             : defaultMedia.AdjustmentParameters).Find(prm => prm.Key == familyParameter.Key);
-                    if (defmedfamparam != null)
+                    if (defaultFamilyParameter != null)
                     {
-                        familyParameter.Value = defmedfamparam.Value;
+                        familyParameter.Value = defaultFamilyParameter.Value;
                         familyParameter.IsDefined = !innerData.Value.Server.MediaInternalParameterDetails[familyParameter.Key].ParameterDetail.Critical;
                         switch (internalFamilyParameterDetails.ParamType)
                         {
