@@ -628,8 +628,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 Dus.Assert(ipds.ContainsKey(param.Key), "ParameterKey does not exist: " + param.Key);
                 var details = ipds[param.Key];
                 Dus.Assert(details.ParamType == paramType, "Parameter [" + param.Key + "] has wrong type [" + paramType + "] instead of [" + details.ParamType + "]");
-                var filtertype = details.ParameterDetail.ParameterType;
-                switch (filtertype)
+                switch (details.ParameterDetail.ParameterType)
                 {
                     case ParameterType.Boolean:
                         try
