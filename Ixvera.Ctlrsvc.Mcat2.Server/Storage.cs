@@ -649,7 +649,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         Dus.Assert(details.ParameterDetail.EnumValues.Contains(param.Value), "Parameter [" + param.Key + "] has invalid value [" + param.Value + "]");
                         break;
                     case ParameterType.Integer:
-                        if (!int.TryParse(param.Value, out var ii))
+                        if (!int.TryParse(param.Value, out _))
                         {
                             Dus.Fatal("Parameter [" + param.Key + "] has no integer value [" + param.Value + "]");
                         }
