@@ -183,9 +183,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             // Every returned media goes through PerformDirtyHackTrident, matching the media
             // reported in transaction results.
-            return innerData.Value.MediaList.Select(localMedia => new { localMedia, media = localMedia.Media })
-                .Select(a => new { a, hackedMedia = ProductSpecificConverter.PerformDirtyHackTrident(a.media)})
-                .Select(a => a.hackedMedia)
+            return innerData.Value.MediaList.Select(localMedia => ProductSpecificConverter.PerformDirtyHackTrident(localMedia.Media))
                 .ToList();
         }
 
@@ -193,8 +191,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             // Media with no product-specific parameters, or with no family, are skipped. Duplicate
             // families are not removed.
-            return innerData.Value.MediaList.Select(localMedia => new { localMedia, mediaFamily = localMedia.Media.ProductSpecificParameters?.MediaFamily })
-                .Where(a => a.mediaFamily != null).Select(a => a.mediaFamily).ToList();
+            return innerData.Value.MediaList.Select(localMedia => localMedia.Media.ProductSpecificParameters?.MediaFamily)
+                .Where(mediaFamily => mediaFamily != null).ToList();
         }
 
         internal Iterator CreateIterator()
