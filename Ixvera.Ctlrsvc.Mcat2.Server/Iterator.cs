@@ -18,7 +18,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// Upper bound on entries the storage may hold after a commit; checked only against the
         /// count of new entries.
         /// </summary>
-        private const int maxNumberOfMedia = 300;
+        private const int maxNumberOfMedia = Storage.MaxNumberOfMedia;
 
         private readonly Storage storage;
         private readonly McatServer server;
