@@ -706,14 +706,14 @@ namespace Ixvera.Ctlrsvc.Mcat2
 		{
 			string hashed = "";
 
-			using SHA256 mySHA256 = SHA256.Create();
+			using SHA256 sha256 = SHA256.Create();
 
 			try
 			{
 				using (FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
 				{
 					fileStream.Position = 0;
-					hashed = BitConverter.ToString(mySHA256.ComputeHash(fileStream)).Replace("-", string.Empty);
+					hashed = BitConverter.ToString(sha256.ComputeHash(fileStream)).Replace("-", string.Empty);
 				}
 			}
 			catch (Exception e)
