@@ -93,7 +93,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         /// </summary>
         internal string GetMediaPackPath(MediaPackFamilyDescriptor mediaFamily)
         {
-            return Path.Combine(GetMediaPackRootPath(mediaFamily), mediaFamily.MediaFamily.MediaPackVersion==3 ? MpackUtilities.ToHex(mediaFamily.OriginalName) : mediaFamily.OriginalName);
+            return Path.Combine(GetMediaPackRootPath(mediaFamily), mediaFamily.MediaFamily.MediaPackVersion == Constants.MediaPackVersion ? MpackUtilities.ToHex(mediaFamily.OriginalName) : mediaFamily.OriginalName);
         }
         
         internal void MakeProfilesAvailableOnColori(MediaPackFamilyDescriptor familyDescriptor)
@@ -105,7 +105,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 foreach (var halftoneProfile in pm.HalftoneProfiles)
                 {
-                    String fqProfilepath = Path.Combine(GetMediaPackPath(familyDescriptor), "profiles", familyDescriptor.MediaFamily.MediaPackVersion == 3 ? pm.Id.ToString() : "", halftoneProfile.Path);
+                    String fqProfilepath = Path.Combine(GetMediaPackPath(familyDescriptor), "profiles", familyDescriptor.MediaFamily.MediaPackVersion == Constants.MediaPackVersion ? pm.Id.ToString() : "", halftoneProfile.Path);
                     IProfile profile;
                     profiles.Parse(halftoneProfile.Profile, "en_US", fqProfilepath, out profile);
                     profiles.Add(profile);

@@ -482,32 +482,32 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			// Pack version 3 needs compatibility version 2, and pack version 1 needs compatibility
 			// version 1. Any other pack version is rejected, and 3 is reported as the expected
 			// one.
-			if (mediaFamily.MediaPackVersion == 3)
+			if (mediaFamily.MediaPackVersion == Constants.MediaPackVersion)
 			{
-				if (mediaFamily.MediaCompatibilityVersion != 2)
+				if (mediaFamily.MediaCompatibilityVersion != Constants.MediaCompatibilityVersion)
 				{
 					importResult.result = MediaPackImportMediaPackImportResult.MediaPackImportIncompatibleMediaPackCompatibilityVersionForMediaPackImportResult;
 					importResult.resultDetails =
-						$"Version in media pack is {mediaFamily.MediaCompatibilityVersion}, but should be {2}";
+						$"Version in media pack is {mediaFamily.MediaCompatibilityVersion}, but should be {Constants.MediaCompatibilityVersion}";
 					throw new MediaCompatibilityVersionIncompatible(mediaFamily.MediaCompatibilityVersion,
-						2);
+						Constants.MediaCompatibilityVersion);
 				}
 			}
-			else if (mediaFamily.MediaPackVersion == 1)
+			else if (mediaFamily.MediaPackVersion == Constants.LegacyMediaPackVersion)
 			{
-				if (mediaFamily.MediaCompatibilityVersion != 1)
+				if (mediaFamily.MediaCompatibilityVersion != Constants.LegacyMediaCompatibilityVersion)
 				{
 					importResult.result = MediaPackImportMediaPackImportResult.MediaPackImportIncompatibleMediaPackCompatibilityVersionForMediaPackImportResult;
 					importResult.resultDetails =
-						$"Version in media pack is {mediaFamily.MediaCompatibilityVersion}, but should be {1}";
-					throw new MediaCompatibilityVersionIncompatible(mediaFamily.MediaCompatibilityVersion, 1);
+						$"Version in media pack is {mediaFamily.MediaCompatibilityVersion}, but should be {Constants.LegacyMediaCompatibilityVersion}";
+					throw new MediaCompatibilityVersionIncompatible(mediaFamily.MediaCompatibilityVersion, Constants.LegacyMediaCompatibilityVersion);
 				}
 			}
 			else
 			{
 				importResult.result = MediaPackImportMediaPackImportResult.MediaPackImportIncompatibleMediaPackVersionForMediaPackImportResult;
 				importResult.resultDetails = $"Media pack version {mediaFamily.MediaPackVersion} is not supported";
-				throw new MediaPackVersionIncompatibleException(mediaFamily.MediaPackVersion, 3);
+				throw new MediaPackVersionIncompatibleException(mediaFamily.MediaPackVersion, Constants.MediaPackVersion);
 			}
 
 			Dus.Trace3($"Parsing media family info: {mediaFamily.Name} {mediaFamily.Version}");
@@ -531,7 +531,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 					// Version 3 packs keep their profiles in one subfolder per print mode id,
 					// while version 1 keeps them all in "profiles".
 					string printModeProfilesPath =
-						mediaFamily.MediaPackVersion == 3
+						mediaFamily.MediaPackVersion == Constants.MediaPackVersion
 							? Path.Combine("profiles", printMode.Id.ToString())
 							: "profiles";
 
@@ -605,7 +605,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			var mediaFamily = mediaPackFamilyDescriptor.MediaFamily;
 			string profilePathinPack = repository.GenerateSafeProfileFilename();
 			string printModeProfilesPath =
-				mediaFamily.MediaPackVersion == 3
+				mediaFamily.MediaPackVersion == Constants.MediaPackVersion
 					? Path.Combine("profiles", printMode.Id.ToString())
 					: "profiles";
 			
@@ -687,7 +687,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			}
 
 			// Version 3 additionally needs a profiles subfolder for every print mode id.
-			if (mfam.MediaFamily.MediaPackVersion == 3)
+			if (mfam.MediaFamily.MediaPackVersion == Constants.MediaPackVersion)
 			{
 				foreach (var printMode in mfam.MediaFamily.PrintModes)
 				{
