@@ -216,7 +216,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
                 // left after narrowing, so the pack counts as incompatible.
                 if (minValue > restrictedDetail.Range.Max || maxValue < restrictedDetail.Range.Min)
                 {
-                    throw new MediaPackVersionIncompatibleException((int) MpackValidator.FIRST_MPACK_VERSION, (int) MpackValidator.SECOND_MPACK_VERSION);
+                    throw new MediaPackVersionIncompatibleException(MpackValidator.FIRST_MPACK_VERSION, MpackValidator.SECOND_MPACK_VERSION);
                 }
                 // Example: with a declared range of 50..400 and media values 80..300, the range
                 // becomes 80..300. With media values 30..300 it becomes 50..300, and 30 is then
@@ -241,8 +241,8 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
 
                 if (restrictedDetail.EnumValues.Count == 0)
                 {
-                    throw new MediaPackVersionIncompatibleException((int) MpackValidator.FIRST_MPACK_VERSION,
-                        (int) MpackValidator.SECOND_MPACK_VERSION);
+                    throw new MediaPackVersionIncompatibleException(MpackValidator.FIRST_MPACK_VERSION,
+                        MpackValidator.SECOND_MPACK_VERSION);
                 }
 
                 // The default is checked after narrowing: a default no media uses is replaced by
