@@ -26,7 +26,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
             this.server = server;
             // Copy of the server's details with sheet_thickness added; the shared server
             // collection itself is left unchanged.
-            var paramDetailsWithoutPrintmode = new InternalParameterDetails(server.AllInternalParameterDetails)
+            var paramDetailsWithSheetThickness = new InternalParameterDetails(server.AllInternalParameterDetails)
             {
                 // sheet thickness param needs to be added to include it as possibly adjustable
                 {
@@ -57,7 +57,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
             };
             // Exposed through ParamDetailsToParse so that legacy media are parsed with
             // sheet_thickness treated as a known adjustment parameter.
-            this.paramDetailsToParse = paramDetailsWithoutPrintmode;
+            this.paramDetailsToParse = paramDetailsWithSheetThickness;
         }
 
         public InternalParameterDetails ParamDetailsToParse => this.paramDetailsToParse;
