@@ -236,8 +236,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
             {
                 // Keeps only the declared enum values that some media uses, in declared order and
                 // without duplicates.
-                List<string> restrictedEnums = restrictedDetail.EnumValues.Intersect(mediaParams.Select(p => p.Value)).Distinct().ToList();
-                restrictedDetail.EnumValues = restrictedEnums;
+                restrictedDetail.EnumValues = restrictedDetail.EnumValues.Intersect(mediaParams.Select(p => p.Value)).Distinct().ToList();
 
                 if (restrictedDetail.EnumValues.Count == 0)
                 {
@@ -300,8 +299,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
         {
             public bool Equals(List<Parameter> params1, List<Parameter> params2)
             {
-                var ret = params1.SequenceEqual(params2);
-                return ret;
+                return params1.SequenceEqual(params2);
             }
 
             public int GetHashCode(List<Parameter> parameters)
