@@ -63,7 +63,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
 			ReadMpackResult result = new ReadMpackResult {ResultCode = ReadMpackResultCode.SomeErrorForReadMpackResult};
 
-			bool resultfull = false;
+			bool anyFolderPrepared = false;
 			try
 			{
 				repository.UnZip(zipFileName, repositorypath + packsegment + Path.DirectorySeparatorChar);
@@ -100,7 +100,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 							// One successfully prepared folder is enough to go on to storing.
 							// Folders that failed are skipped, and their error result is dropped
 							// when another folder succeeds.
-							resultfull = true;
+							anyFolderPrepared = true;
 						}
 						catch (MediaFamilyNameTooLongException e)
 						{
@@ -244,7 +244,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
 			// Nothing prepared, so the last caught error is returned. If no folder was found at
 			// all, the result stays SomeError.
-			if (!resultfull)
+			if (!anyFolderPrepared)
 			{
 				Clean(zipFileName, packsegment);
 				return result;
@@ -259,18 +259,18 @@ namespace Ixvera.Ctlrsvc.Mcat2
 			{
 				// Stays true until the first media of this family is seen. The family is stored
 				// once, and only if it has at least one media.
-				var mediaPackAdded = true;
+				var familyEmpty = true;
 				foreach (var media in mediaList)
 				{
 					Dus.Trace3(
 						$"Checking media name: {media.Name}, family: {repository.GetMediaFamilyName(media)}, version: {media.ProductSpecificParameters.Version}");
 					if (repository.GetMediaFamilyName(media).Equals(mfam.MediaFamily.Name))
 					{
-						if (mediaPackAdded)
+						if (familyEmpty)
 						{
 							Dus.Trace3("Adding family to PackRepository: " + mfam.MediaFamily.Name);
 							repository.StoreMediapackFamily(mfam);
-							mediaPackAdded = false;
+							familyEmpty = false;
 							status = ReadMpackResultCode.ReadSuccessfulReadMpackResult;
 						}
 
@@ -279,7 +279,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 					}
 				}
 
-				if (mediaPackAdded)
+				if (familyEmpty)
 				{
 					Dus.Trace2("Empty family: " + mfam.MediaFamily.Name);
 					repository.Server.LogMediaPackImport(MediaPackImportMediaPackImportResult.MediaPackImportMediaPackParseFailurForMediaPackImportResult,
@@ -404,8 +404,8 @@ namespace Ixvera.Ctlrsvc.Mcat2
 
 			try
 			{
-				var folename = Path.Combine(path, "mediadescription.xml");
-				XDocument doc = XDocument.Load(folename);
+				var fileName = Path.Combine(path, "mediadescription.xml");
+				XDocument doc = XDocument.Load(fileName);
 
 				Dus.Trace2("mediadescription.xml loaded");
 
