@@ -128,7 +128,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 Dus.Trace3("Unknown family name");
                 return;
             }
-            MediaFamily mof = descr.MediaFamily;
+            MediaFamily mediaFamily = descr.MediaFamily;
 
             // Step 2 - Installing profiles
             // Step 2.1 - make ICC profiles available on Colori Framework
@@ -139,15 +139,15 @@ namespace Ixvera.Ctlrsvc.Mcat2
             // Add the new profiles to the system.
             MediaFamilyDescriptor family = new MediaFamilyDescriptor()
             {
-                Name = mof.Name,
-                Description = mof.Description ?? "",
+                Name = mediaFamily.Name,
+                Description = mediaFamily.Description ?? "",
                 FactoryInstalled = false,
                 InUse = true,
                 DefaultMediaFamily = false
             };
             // Converting parameters can throw. That happens here, outside the try below, so it
             // reaches the caller and does not go to FatalException.
-            List<MediaPrintModeDescriptor> modes = mof.PrintModes.Select(printMode =>
+            List<MediaPrintModeDescriptor> modes = mediaFamily.PrintModes.Select(printMode =>
             {
                 MediaPrintModeDescriptor modeDescriptor =
                     new MediaPrintModeDescriptor
@@ -159,7 +159,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                         Enabled = true,
                         Parameters = MpackUtilities.ValidateAndConvertMediapackPrintmode(
                                                         printMode.Parameters,
-                                                        mof.Parameterdetails,
+                                                        mediaFamily.Parameterdetails,
                                                         Server.PrintModeInternalParameterDetails),
                         G7 = printMode.G7
                     };
@@ -187,19 +187,19 @@ namespace Ixvera.Ctlrsvc.Mcat2
                 mediaFamilyManager.
                     AddMediaFamilyFromMediaPack(family,     // new media family name and description. The 'mediapack' family name has lost identity
                                                 modes,
-                                                mof.Parameterdetails);
+                                                mediaFamily.Parameterdetails);
             }
-            catch (Ixvera.Ctlrsvc.MCat2.Exceptions.AlreadyExistsException e1)
+            catch (Ixvera.Ctlrsvc.MCat2.Exceptions.AlreadyExistsException e)
             {
-                Dus.Trace1(e1.Message);
+                Dus.Trace1(e.Message);
             }
-            catch (FailedToCreateCmSetException e2)
+            catch (FailedToCreateCmSetException e)
             {
-                Ixvera.Proglibs.Dus.Dus.FatalException(e2);
+                Ixvera.Proglibs.Dus.Dus.FatalException(e);
             }
-            catch (Exception xe)
+            catch (Exception e)
             {
-                Ixvera.Proglibs.Dus.Dus.FatalException(xe);
+                Ixvera.Proglibs.Dus.Dus.FatalException(e);
             }
         }
 
@@ -213,10 +213,10 @@ namespace Ixvera.Ctlrsvc.Mcat2
             {
                 // Finds the parameter by the exact key "media_family". The assert expects it
                 // whenever HasMediaFamily is set.
-                Parameter pp = m.MediaParameters.Find(q => q.Key.Equals("media_family"));
-                Dus.Assert(pp != null, "");
-                Ixvera.Proglibs.Dus.Dus.Trace2(pp.Value);
-                return pp.Value;
+                Parameter familyParameter = m.MediaParameters.Find(q => q.Key.Equals("media_family"));
+                Dus.Assert(familyParameter != null, "");
+                Ixvera.Proglibs.Dus.Dus.Trace2(familyParameter.Value);
+                return familyParameter.Value;
             }
             Dus.Trace2("Unexpected attempt to obtain FamilyName from media: " + m);
             return "";
