@@ -41,10 +41,10 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
         {
             try
             {
-                var reader = new XmlSerializer(typeof(MediaFamily));
+                var serializer = new XmlSerializer(typeof(MediaFamily));
                 using (var fstream = File.Open(Path.Combine(path, "mediapackfamily.xml"), FileMode.Open))
                 {
-                    return (MediaFamily)reader.Deserialize(fstream);
+                    return (MediaFamily)serializer.Deserialize(fstream);
                 }
             }
             catch(Exception)
