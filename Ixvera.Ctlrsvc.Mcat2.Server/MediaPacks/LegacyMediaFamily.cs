@@ -67,8 +67,7 @@ namespace Ixvera.Ctlrsvc.MCat2.MediaPacks
         {
             try
             {
-                XmlSerializer serializer;
-                serializer = new XmlSerializer(typeof(LegacyMediaFamily));
+                XmlSerializer serializer = new XmlSerializer(typeof(LegacyMediaFamily));
 
                 using (var fs = File.Open(Path.Combine(path, "mediapackfamily.xml"), FileMode.Open))
                 using (var reader = XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
