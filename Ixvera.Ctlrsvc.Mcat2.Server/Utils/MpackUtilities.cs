@@ -109,8 +109,7 @@ namespace Ixvera.Ctlrsvc.Mcat2.Utils
       parameterDetails.AddRange(
         internalParameterDetails
           .Where(theParameterDetail => !parameterDetails.Exists(pd => pd.Key == theParameterDetail.Value.ParameterDetail.Key))
-          .Select(theParameterDetail => new {theParameterDetail, addedParameterDetail = new ParameterDetail(theParameterDetail.Value.ParameterDetail)})
-          .Select(a => a.addedParameterDetail)
+          .Select(theParameterDetail => new ParameterDetail(theParameterDetail.Value.ParameterDetail))
           .ToList()
       );
     }
