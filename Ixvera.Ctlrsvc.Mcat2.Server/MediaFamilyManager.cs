@@ -201,7 +201,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
                     FireMediaFamiliesAdded(Enumerable.Repeat(mediaFamilyController, 1));
                     return MediaFamilyActionResult.Ok;
                 }
-                catch (MediaFamilyAlreadyExistsException2 e)
+                catch (MediaFamilyAlreadyExistsException e)
                 {
                     Dus.Trace1(e.Message);
                     return MediaFamilyActionResult.MediaFamilyAlreadyExistsError;
@@ -234,7 +234,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         }
 
         /// <summary>
-        /// Throws MediaFamilyAlreadyExistsException2 when the name is already taken, and asserts a
+        /// Throws MediaFamilyAlreadyExistsException when the name is already taken, and asserts a
         /// default print mode, before any id is reserved or anything is created on Colori. This
         /// method does not notify; its callers do.
         /// </summary>
@@ -242,7 +242,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
         {
             if (ExistsFamilyWithName(mediaFamilyDescriptor.Name))
             {
-                throw new MediaFamilyAlreadyExistsException2(mediaFamilyDescriptor.Name);
+                throw new MediaFamilyAlreadyExistsException(mediaFamilyDescriptor.Name);
             }
             Dus.Assert(mediaPrintModeDescriptor.DefaultPrintMode, "Cannot create a media family without a default print mode");
 

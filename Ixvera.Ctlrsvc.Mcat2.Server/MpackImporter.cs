@@ -180,7 +180,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 									{e.MediaFamilyName, e.ExpectedFamilyName}
 							};
 						}
-						catch (MediaFamilyAlreadyExistsException2 e)
+						catch (MediaFamilyAlreadyExistsException e)
 						{
 							Dus.Trace1(e.Message);
 							result = new ReadMpackResult
@@ -387,7 +387,7 @@ namespace Ixvera.Ctlrsvc.Mcat2
 				Dus.Trace2("Duplicate media family found, skipping mfam and profile info: " +
 				           mediaFamily.MediaFamily.Name);
 				importResult.result = MediaPackImportMediaPackImportResult.MediaPackImportMediaPackFamilyAlreadyExistsForMediaPackImportResult;
-				throw new MediaFamilyAlreadyExistsException2(mediaFamily.MediaFamily.Name);
+				throw new MediaFamilyAlreadyExistsException(mediaFamily.MediaFamily.Name);
 			}
 
 			splitOrAdjustedFamilies.ForEach(mf =>

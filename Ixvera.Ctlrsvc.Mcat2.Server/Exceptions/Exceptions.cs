@@ -6,13 +6,13 @@ namespace Ixvera.Ctlrsvc.MCat2.Exceptions
     /// <summary>
     /// During import of an mpack, a media family with the same name already exists.
     /// </summary>
-    class MediaFamilyAlreadyExistsException2 : AlreadyExistsException
+    class MediaFamilyAlreadyExistsException : AlreadyExistsException
     {
         /// <summary>
         /// The item type is "media family", so the message reads "media family &lt;name&gt; already
         /// exists."
         /// </summary>
-        internal MediaFamilyAlreadyExistsException2(string mediaFamilyName) : base("media family", mediaFamilyName)
+        internal MediaFamilyAlreadyExistsException(string mediaFamilyName) : base("media family", mediaFamilyName)
         {
         }
     }
